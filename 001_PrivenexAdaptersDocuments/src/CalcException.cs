@@ -16,7 +16,7 @@ public sealed class CalcException : Exception
     {
     }
 
-    public CalcException(string message, Exception inner) : this(message)
+    public CalcException(string message, Exception inner) : base(message, inner)
     {
     }
 }

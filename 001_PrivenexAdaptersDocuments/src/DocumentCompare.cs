@@ -136,7 +136,7 @@ public static class DocumentCompare
 		// Without a header in the first file, columns pair by position across the widest row of
 		// either side, and each data row starts at index 0.
 		if (headerRowA.Count == 0)
-			pairs = Enumerable.Range(0, Math.Max(a.Rows.Max(r => r.Cells.Count), b.Rows.Max(r => r.Cells.Count)))
+			pairs = Enumerable.Range(0, Math.Max(a.Rows.Select(r => r.Cells.Count).DefaultIfEmpty(0).Max(), b.Rows.Select(r => r.Cells.Count).DefaultIfEmpty(0).Max()))
 				.Select(i => ($"column {i + 1}", i, i)).ToList();
 
 		foreach (var (key, (row, cellsA)) in dataA)

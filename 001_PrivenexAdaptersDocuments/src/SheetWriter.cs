@@ -149,7 +149,7 @@ public static class NoteWriter
     public static byte[] Build(OutputNote note, bool docx)
     {
         if (!docx)
-            return new UTF8Encoding(false).GetBytes(note.PlainText().Replace("\n", "\r\n", StringComparison.Ordinal));
+            return new UTF8Encoding(false).GetBytes(note.PlainText().Replace("\r\n", "\n", StringComparison.Ordinal).Replace("\n", "\r\n", StringComparison.Ordinal));
 
         using var stream = new MemoryStream();
         using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(

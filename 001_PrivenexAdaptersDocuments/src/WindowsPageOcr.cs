@@ -62,7 +62,7 @@ public sealed class WindowsPageOcr : IPageOcr
         var width = Math.Min(RenderWidth, Math.Max(1u, OcrEngine.MaxImageDimension));
         await page.RenderToStreamAsync(stream, new PdfPageRenderOptions { DestinationWidth = width }).AsTask(cancellationToken).ConfigureAwait(false);
         var decoder = await BitmapDecoder.CreateAsync(stream).AsTask(cancellationToken).ConfigureAwait(false);
-        using var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapPrivenexMode.Premultiplied).AsTask(cancellationToken).ConfigureAwait(false);
+        using var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied).AsTask(cancellationToken).ConfigureAwait(false);
         var result = await engine.RecognizeAsync(bitmap).AsTask(cancellationToken).ConfigureAwait(false);
         return result.Lines.Select(LineText).Where(l => l.Length > 0).ToList();
     }

@@ -48,7 +48,7 @@ public sealed class ExcelAdapter : IAdapter
         // rejected before any background work is queued.
         if (!ExcelEngine.CapabilityIds.Contains(invocation.Capability, StringComparer.Ordinal))
         {
-            throw new AdapterException(Contracts.IpcErrorCode.UnsupportedRoute, "This step is not supported in Excel.");
+            throw new AdapterException(Contracts.IpcErrorCode.UnsupportedCapability, "This step is not supported in Excel.");
         }
 
         // The token only stops the task from starting; once started, the engine call does not

@@ -85,7 +85,7 @@ public sealed class AppWindowAdapter : IAdapter
             "window.close" => Task.Run(() => Desktop.CloseOwnWindow(_ui, invocation, _log, (_, _) => null, cancellationToken), cancellationToken),
             "window.arrange" => Task.Run(() => Desktop.ArrangeOwnWindow(_ui, _arrange, invocation, _log, cancellationToken), cancellationToken),
             "calculator.enter" => Task.Run(() => EnterCalculation(invocation, cancellationToken), cancellationToken),
-            _ => throw new AdapterException(IpcErrorCode.RequestUnsupported, "This step is not supported for this app.")
+            _ => throw new AdapterException(IpcErrorCode.UnsupportedCapability, "This step is not supported for this app.")
         };
 
     /// <summary>Phase 2 A6: type an arithmetic expression into the Calculator window we opened
@@ -100,7 +100,7 @@ public sealed class AppWindowAdapter : IAdapter
         if (session.Kind != "calculator")
         {
             AdapterLog.DesktopVerify(_log, inv.Capability, false, "not_calculator");
-            throw new AdapterException(IpcErrorCode.RequestInvalid,
+            throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 "That window isn't a Calculator I opened.");
         }
         return CalculatorEntry.Enter(_calculator, _arrange, hwnd, expression, _culture, _log, ct);
@@ -111,15 +111,15 @@ public sealed class AppWindowAdapter : IAdapter
         var appId = inv.RequireString("appId");
         var sessionKey = inv.RequireString("sessionKey");
         if (!_apps.TryGetValue(appId, out var app))
-            throw new AdapterException(IpcErrorCode.RequestInvalid, "This application is not approved.");
+            throw new AdapterException(IpcErrorCode.ArgsInvalid, "This application is not approved.");
         // Checked before any health probe or launch so a repeated session key never starts a
         // second process.
         Desktop.RejectDuplicate(inv, sessionKey);
         // Only standalone health paths are probed here, matching the health check, so a
         // WindowsApps alias alone cannot start a launch.
         if (!app.HealthPaths.Any(_ui.FileExists))
-            throw new AdapterException(IpcErrorCode.DependencyMissing, $"{app.DisplayName} is not available on this PC.",
-                recoveryAvailable: true);
+            throw new AdapterException(IpcErrorCode.AdapterUnavailable, $"{app.DisplayName} is not available on this PC.",
+                retryable: true);
 
         var sw = Stopwatch.StartNew();
         // The window set is taken before launching so that only windows appearing afterwards count
@@ -172,11 +172,11 @@ public sealed class AppWindowAdapter : IAdapter
             new DesktopSession(appId, found, true, null, foundClass, app.ProcessNames)));
         AdapterLog.DesktopVerify(_log, inv.Capability, responsive, responsive ? "responsive" : "not_responsive", sw.ElapsedMilliseconds);
         if (!responsive)
-            throw new AdapterException(IpcErrorCode.ActionNotVerified, $"{app.DisplayName} opened but is not responding.",
-                verificationStatus: VerificationStatus.Failed, verificationChecks: checks);
+            throw new AdapterException(IpcErrorCode.VerificationFailed, $"{app.DisplayName} opened but is not responding.",
+                verification: VerificationStatus.Failed, checks: checks);
 
         // Gated on/off→pin (D17): a placement problem becomes arrange_failed, not a failed launch.
-        checks.Add(_placer.PlaceAsCheck(found, responsive: true));
+        checks.Add(_placer.PlaceAsCheck(found, createdByPrivenex: true));
         // The evidence hash depends only on the app id, so every verified launch of the same app
         // yields the same digest.
         return AdapterOutcome.Verified(checks, new IpcEvidence(

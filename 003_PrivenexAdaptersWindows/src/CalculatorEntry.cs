@@ -72,7 +72,7 @@ public static class CalculatorEntry
                 AdapterLog.DesktopVerify(log, "calculator.enter", false, "button_failed", elapsed.ElapsedMilliseconds);
                 throw new AdapterException(IpcErrorCode.DesktopNotReady,
                     "A Calculator button didn't respond, so the calculation may be incomplete.", retryable: true,
-                    verificationStatus: VerificationStatus.Failed,
+                    verification: VerificationStatus.Failed,
                     checks: [new VerificationCheck("buttons_pressed", false, "A Calculator button could not be pressed")]);
             }
         }
@@ -108,7 +108,7 @@ public static class CalculatorEntry
                 readable
                     ? "The Calculator shows a different result than I worked out, so I can't confirm it."
                     : "I couldn't read the Calculator's result.",
-                verificationStatus: VerificationStatus.Failed,
+                verification: VerificationStatus.Failed,
                 checks:
                 [
                     new VerificationCheck("window_is_alphas", true, "The Calculator is one PRIVENEX opened"),

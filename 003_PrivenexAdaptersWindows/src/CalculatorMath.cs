@@ -58,13 +58,13 @@ public static class CalculatorMath
                 var evaluated = new Evaluator(tokens).Expression();
                 // The mode turns on whether Calculator's left-to-right entry gives the precedence
                 // answer. For "2+3*4" precedence gives 14 but left to right gives 20, so it goes
-                // to Programmer. "2*3+4" gives 10 either way, so it stays on Standard. Any bracket
-                // forces Programmer.
+                // to Scientific. "2*3+4" gives 10 either way, so it stays on Standard. Any bracket
+                // forces Scientific.
                 var unparenthesized = hasParens ? (decimal?)null : LeftToRight(tokens);
                 value = evaluated;
                 mode = unparenthesized is not null && unparenthesized == evaluated
                     ? CalculatorMode.Standard             // left to right gives the same answer
-                    : CalculatorMode.Programmer;          // brackets or precedence the standard page cannot keep
+                    : CalculatorMode.Scientific;          // brackets or precedence the standard page cannot keep
             }
         }
         catch (DivideByZeroException)
@@ -450,7 +450,7 @@ public static class CalculatorMath
     }
 
     private static AdapterException Invalid(string message) =>
-        new(IpcErrorCode.InvalidArguments, message, retryable: false, VerificationStatus.NotChecked);
+        new(IpcErrorCode.ArgsInvalid, message, retryable: false, VerificationStatus.NotRun);
 
     // Standard arithmetic precedence, left to right; division by zero is a reportable problem.
     private sealed class Evaluator(List<Token> tokens)

@@ -53,9 +53,9 @@ internal static partial class Desktop
     public static void ClaimSession(AdapterInvocation inv, string sessionKey, SessionHandle handle)
     {
         if (!inv.Sessions.TryAdd(sessionKey, handle))
-            throw new AdapterException(IpcErrorCode.failed,
+            throw new AdapterException(IpcErrorCode.ActionFailed,
                 "That window is already open for this task.",
-                verification: VerificationStatus.refuted);
+                verification: VerificationStatus.Failed);
     }
 
     /// <summary>
@@ -66,9 +66,9 @@ internal static partial class Desktop
     public static void RejectDuplicate(AdapterInvocation inv, string sessionKey)
     {
         if (inv.Sessions.TryGet(sessionKey, out _))
-            throw new AdapterException(IpcErrorCode.failed,
+            throw new AdapterException(IpcErrorCode.ActionFailed,
                 "That window is already open for this task.",
-                verification: VerificationStatus.refuted);
+                verification: VerificationStatus.Failed);
     }
 
     /// <summary>
@@ -87,9 +87,9 @@ internal static partial class Desktop
         if (refuse(owned, hwnd) is { } block)
         {
             AdapterLog.DesktopVerify(log, inv.Capability, false, "refused");
-            throw new AdapterException(IpcErrorCode.failed,
+            throw new AdapterException(IpcErrorCode.ActionFailed,
                 block,
-                verification: VerificationStatus.refuted);
+                verification: VerificationStatus.Failed);
         }
 
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -100,9 +100,9 @@ internal static partial class Desktop
         if (!ui.IsWindowEnabled(hwnd))
         {
             AdapterLog.DesktopVerify(log, inv.Capability, false, "dialog_open", sw.ElapsedMilliseconds);
-            throw new AdapterException(IpcErrorCode.user_action_required,
+            throw new AdapterException(IpcErrorCode.UserActionRequired,
                 "That window is waiting for an answer, so I left it open for you.",
-                verification: VerificationStatus.uncertain,
+                verification: VerificationStatus.Uncertain,
                 checks: [new VerificationCheck("window_closed", false, "The window has a dialog open")]);
         }
 
@@ -113,10 +113,10 @@ internal static partial class Desktop
             var dialog = !ui.IsWindowEnabled(hwnd);
             AdapterLog.DesktopVerify(log, inv.Capability, false, dialog ? "dialog_open" : "still_open",
                 sw.ElapsedMilliseconds);
-            throw new AdapterException(IpcErrorCode.user_action_required, dialog
+            throw new AdapterException(IpcErrorCode.UserActionRequired, dialog
                     ? "The window asked a question before closing (for example, to save), so I left it open for you."
                     : "The window didn't close, so I left it as it is.",
-                verification: VerificationStatus.uncertain,
+                verification: VerificationStatus.Uncertain,
                 checks: [new VerificationCheck("window_closed", false,
                     dialog ? "A dialog is waiting for an answer" : "The window is still open after 5 s")]);
         }
@@ -146,14 +146,14 @@ internal static partial class Desktop
         if (!owned.NewTopLevelWindow)
         {
             AdapterLog.DesktopVerify(log, inv.Capability, false, "refused");
-            throw new AdapterException(IpcErrorCode.failed,
+            throw new AdapterException(IpcErrorCode.ActionFailed,
                 "That opened as a tab in a window you already had, so I left that window as it is.",
-                verification: VerificationStatus.refuted);
+                verification: VerificationStatus.Failed);
         }
 
         return WindowArranger.Arrange(arrange, hwnd, action, log, ct);
     }
 
     public static AdapterException Uncertain(string message, params VerificationCheck[] checks) =>
-        new(IpcErrorCode.uncertain, message, verification: VerificationStatus.uncertain, checks: checks);
+        new(IpcErrorCode.Uncertain, message, verification: VerificationStatus.Uncertain, checks: checks);
 }

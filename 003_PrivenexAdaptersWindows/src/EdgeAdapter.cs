@@ -72,7 +72,7 @@ public sealed class EdgeAdapter : IAdapter
                 _ui, invocation, _log, RefuseEdgeClose, cancellationToken), cancellationToken),
             "window.arrange" => Task.Run(() => Desktop.ArrangeOwnWindow(
                 _ui, _arrange, invocation, _log, cancellationToken), cancellationToken),
-            _ => throw new AdapterException(IpcErrorCode.CapabilityNotSupported, "This step is not supported for the browser.")
+            _ => throw new AdapterException(IpcErrorCode.UnsupportedCapability, "This step is not supported for the browser.")
         };
 
     private AdapterOutcome Open(AdapterInvocation inv, CancellationToken ct)
@@ -82,7 +82,7 @@ public sealed class EdgeAdapter : IAdapter
         // bad address never launches anything.
         if (!UrlPolicy.TryValidate(inv.RequireString("url"), out Uri? url))
         {
-            throw new AdapterException(IpcErrorCode.InvalidArgument, "That web address isn't one I can open.");
+            throw new AdapterException(IpcErrorCode.ArgsInvalid, "That web address isn't one I can open.");
         }
 
         Desktop.RejectDuplicate(inv, sessionKey);
@@ -90,7 +90,7 @@ public sealed class EdgeAdapter : IAdapter
         // The retry flag is set only on this error, as installing Edge can make the same request
         // succeed.
         string edge = EdgePaths.FirstOrDefault(_ui.FileExists)
-            ?? throw new AdapterException(IpcErrorCode.ApplicationUnavailable, "Microsoft Edge is not available on this PC.", true);
+            ?? throw new AdapterException(IpcErrorCode.AdapterUnavailable, "Microsoft Edge is not available on this PC.", true);
 
         // Compared lowercase in its IDN (punycode) form, so a Unicode host and its ASCII form
         // match the address-bar reading.
@@ -161,7 +161,7 @@ public sealed class EdgeAdapter : IAdapter
             Id, "edge", 0, window, null,
             new DesktopSession("browser", window, true, digest, EdgeWindowClass, ["msedge"])));
         AdapterLog.DesktopVerify(_log, inv.Capability, true, "host_match", stopwatch.ElapsedMilliseconds);
-        checks.Add(_placer.PlaceAsCheck(window, newWindow: true));
+        checks.Add(_placer.PlaceAsCheck(window, createdByPrivenex: true));
         return AdapterOutcome.Verified(checks, new IpcEvidence(digest,
             "uia.addressbar", "Edge shows the requested site", DateTimeOffset.UtcNow));
     }

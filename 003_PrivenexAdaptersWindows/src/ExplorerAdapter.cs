@@ -82,7 +82,7 @@ public sealed class ExplorerAdapter : IAdapter
                 _ui, invocation, _log, RefuseExplorerClose, cancellationToken), cancellationToken),
             "window.arrange" => Task.Run(() => Desktop.ArrangeOwnWindow(
                 _ui, _arrange, invocation, _log, cancellationToken), cancellationToken),
-            _ => throw new AdapterException(IpcErrorCode.CapabilityNotSupported, "This step is not supported for folders.")
+            _ => throw new AdapterException(IpcErrorCode.UnsupportedCapability, "This step is not supported for folders.")
         };
 
     // A tab in another File Explorer window, or a new file view inside a window that was already open, is someone else's
@@ -114,7 +114,7 @@ public sealed class ExplorerAdapter : IAdapter
         // folder's children.
         if (!Folders.Contains(folder) || folder == ThisPc)
         {
-            throw new AdapterException(IpcErrorCode.InvalidArgument,
+            throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 folder == ThisPc ? "This PC isn't a folder I can list; try Documents or Downloads." :
                     "That folder is not one I can list.");
         }
@@ -124,7 +124,7 @@ public sealed class ExplorerAdapter : IAdapter
         string path = _ui.KnownFolderPath(folder);
         if (string.IsNullOrEmpty(path) || !Path.IsPathFullyQualified(path) || !_fs.DirectoryExists(path))
         {
-            throw new AdapterException(IpcErrorCode.TargetNotFound, "That folder could not be found on this PC.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "That folder could not be found on this PC.");
         }
 
         // A null or empty subpath lists the known folder itself.
@@ -139,7 +139,7 @@ public sealed class ExplorerAdapter : IAdapter
             AdapterLog.DesktopVerify(_log, "folder.resolve", sub.Found, sub.Found ? "found" : sub.Suggestions.Count > 0 ? "suggested" : "none", sub.Suggestions.Count);
             if (!sub.Found)
             {
-                throw new AdapterException(IpcErrorCode.InvalidArgument, SubpathResolver.NotFoundMessage(sub));
+                throw new AdapterException(IpcErrorCode.ArgsInvalid, SubpathResolver.NotFoundMessage(sub));
             }
 
             path = sub.Path;
@@ -169,7 +169,7 @@ public sealed class ExplorerAdapter : IAdapter
         int folderCount = entries.Count(e => e.Type == "folder");
 
         return new AdapterOutcome(
-            VerificationStatus.Verified,
+            VerificationStatus.Passed,
             [
                 new VerificationCheck("folder_resolved", true, "Folder resolved inside the Windows known folder"),
                 new VerificationCheck("listing_read", true,
@@ -211,7 +211,7 @@ public sealed class ExplorerAdapter : IAdapter
         string sessionKey = inv.RequireString("sessionKey");
         if (!Folders.Contains(folder))
         {
-            throw new AdapterException(IpcErrorCode.InvalidArgument, "That folder is not one I can open.");
+            throw new AdapterException(IpcErrorCode.ArgsInvalid, "That folder is not one I can open.");
         }
 
         // Fails before anything is launched if this session key is already in use, so one key
@@ -223,7 +223,7 @@ public sealed class ExplorerAdapter : IAdapter
         string path = folder == ThisPc ? ThisPcParsingName : _ui.KnownFolderPath(folder);
         if (string.IsNullOrEmpty(path) || (folder != ThisPc && !Path.IsPathFullyQualified(path)))
         {
-            throw new AdapterException(IpcErrorCode.TargetNotFound, "That folder could not be found on this PC.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "That folder could not be found on this PC.");
         }
 
         string? subpath = inv.Arguments["subpath"]?.GetValue<string>();
@@ -233,7 +233,7 @@ public sealed class ExplorerAdapter : IAdapter
             if (folder == ThisPc)
             {
                 // Only drives are children of This PC, so there is nothing bounded under it to resolve against.
-                throw new AdapterException(IpcErrorCode.InvalidArgument,
+                throw new AdapterException(IpcErrorCode.ArgsInvalid,
                     "This PC has no folders of its own to open; try Documents or Downloads.");
             }
 
@@ -242,7 +242,7 @@ public sealed class ExplorerAdapter : IAdapter
             AdapterLog.DesktopVerify(_log, "folder.resolve", sub.Found, sub.Found ? "found" : sub.Suggestions.Count > 0 ? "suggested" : "none", sub.Suggestions.Count);
             if (!sub.Found)
             {
-                throw new AdapterException(IpcErrorCode.InvalidArgument, SubpathResolver.NotFoundMessage(sub));
+                throw new AdapterException(IpcErrorCode.ArgsInvalid, SubpathResolver.NotFoundMessage(sub));
             }
 
             path = sub.Path;
@@ -309,7 +309,7 @@ public sealed class ExplorerAdapter : IAdapter
         AdapterLog.DesktopVerify(_log, inv.Capability, responsive, newWindow ? "new_window" : "new_tab", stopwatch.ElapsedMilliseconds);
         if (!responsive)
         {
-            throw new AdapterException(IpcErrorCode.ApplicationNeedsAttention,
+            throw new AdapterException(IpcErrorCode.Uncertain,
                 "File Explorer opened but is not responding.", false, VerificationStatus.Uncertain, checks);
         }
 

@@ -70,7 +70,7 @@ public sealed class FileOpenAdapter : IAdapter
             "window.arrange" => Task.Run(
                 () => Desktop.ArrangeOwnWindow(_ui, _arrange, invocation, _log, cancellationToken),
                 cancellationToken),
-            _ => throw new AdapterException(IpcErrorCode.InvalidRequest, "This step is not supported for files."),
+            _ => throw new AdapterException(IpcErrorCode.UnsupportedCapability, "This step is not supported for files."),
         };
     }
 
@@ -88,9 +88,9 @@ public sealed class FileOpenAdapter : IAdapter
         // The folder is checked against the fixed set before anything is resolved, so an unknown
         // name never reaches the known-folder lookup.
         if (!Folders.Contains(folder))
-            throw new AdapterException(IpcErrorCode.NotResolved, "That folder is not one I can open files from.");
+            throw new AdapterException(IpcErrorCode.ArgsInvalid, "That folder is not one I can open files from.");
         if (!FileTargets.IsSafeOpenName(fileName))
-            throw new AdapterException(IpcErrorCode.NotResolved,
+            throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 "I can only open documents, spreadsheets, slides, PDFs, pictures and text files.");
         // Checked before any disk or window work, so a repeated session key fails without opening
         // anything.
@@ -100,7 +100,7 @@ public sealed class FileOpenAdapter : IAdapter
         // A folder that resolves empty, relative or absent is refused rather than searched from
         // the working directory.
         if (string.IsNullOrEmpty(root) || !Path.IsPathFullyQualified(root) || !_fs.DirectoryExists(root))
-            throw new AdapterException(IpcErrorCode.AppFailed, "That folder could not be found on this PC.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "That folder could not be found on this PC.");
 
         var directory = root; var label = ExplorerAdapter.DisplayName(folder);
         var subpath = inv.Arguments["subpath"]?.GetValue<string>();
@@ -113,7 +113,7 @@ public sealed class FileOpenAdapter : IAdapter
             fuzzy = res.Fuzzy;
             AdapterLog.DesktopVerify(_log, "folder.resolve", res.Found,
                 res.Found ? "found" : res.Suggestions.Count > 0 ? "suggested" : "none", res.Suggestions.Count);
-            if (!res.Found) throw new AdapterException(IpcErrorCode.NotResolved,
+            if (!res.Found) throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 SubpathResolver.NotFoundMessage(res));
             directory = res.Path; root = res.Root ?? root;
             label = label + "/" + Path.GetRelativePath(root, directory).Replace(Path.DirectorySeparatorChar, '/');
@@ -129,7 +129,7 @@ public sealed class FileOpenAdapter : IAdapter
         {
             AdapterLog.DesktopVerify(_log, inv.Capability, false,
                 matches.Count == 0 ? "file_not_found" : "file_ambiguous", matches.Count);
-            throw new AdapterException(IpcErrorCode.NotResolved,
+            throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 $"I couldn't find '{fileName}' in {label}.");
         }
 
@@ -142,11 +142,11 @@ public sealed class FileOpenAdapter : IAdapter
         // may have moved the directory.
         if (!FileTargets.IsInside(target, root) ||
             !FileTargets.OpenableExtensions.Contains(Path.GetExtension(resolved).ToLowerInvariant()))
-            throw new AdapterException(IpcErrorCode.NotResolved, "That file isn't one I can open.");
+            throw new AdapterException(IpcErrorCode.ArgsInvalid, "That file isn't one I can open.");
         if (_fs.IsLink(target))
         {
             AdapterLog.DesktopVerify(_log, inv.Capability, false, "link_refused", 0);
-            throw new AdapterException(IpcErrorCode.NotResolved,
+            throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 "That file is a link to somewhere else, so I won't open it.");
         }
 
@@ -207,8 +207,8 @@ public sealed class FileOpenAdapter : IAdapter
         // The session is claimed before the responsiveness check fails, so a hung window stays
         // bound to this step and can still be closed or arranged.
         Desktop.ClaimSession(inv, sessionKey,
-            new SessionHandle(Id, kind: "file", pid: 0, hwnd, UiComponent: null,
-                new DesktopSession(kind: "file", hwnd, isNew, identity, ours.ClassName,
+            new SessionHandle(Id, "file", 0, hwnd, null,
+                new DesktopSession("file", hwnd, isNew, identity, ours.ClassName,
                     processes.Count > 0 ? processes : null)));
 
         AdapterLog.DesktopVerify(_log, inv.Capability, responsive,
@@ -216,9 +216,9 @@ public sealed class FileOpenAdapter : IAdapter
         // Not retryable: the file has already been handed to the shell, and a retry would open it
         // again.
         if (!responsive)
-            throw new AdapterException(IpcErrorCode.AppBusy,
+            throw new AdapterException(IpcErrorCode.Uncertain,
                 "The file opened but its app is not responding.",
-                retryable: false, VerificationStatus.Unverified, evidence);
+                retryable: false, VerificationStatus.Uncertain, evidence);
 
         // Placement runs only after the window answered, and its outcome is added as one more
         // check.

@@ -50,7 +50,7 @@ public sealed partial class ScreenCaptureAdapter : IAdapter
     public Task<AdapterOutcome> ExecuteAsync(AdapterInvocation invocation, CancellationToken cancellationToken)
     {
         if (invocation.Capability != "screen.capture")
-            throw new AdapterException(IpcErrorCode.InvalidRequest, "This step is not supported for screenshots.");
+            throw new AdapterException(IpcErrorCode.UnsupportedCapability, "This step is not supported for screenshots.");
         return Task.Run(() => Capture(invocation, cancellationToken), cancellationToken);
     }
 
@@ -79,7 +79,7 @@ public sealed partial class ScreenCaptureAdapter : IAdapter
         // Asking for another task's window without a session key is refused rather than quietly
         // capturing the whole screen.
         if (sessionKey is null && inv.Arguments["ofTask"] is not null)
-            throw new AdapterException(IpcErrorCode.NotResolved,
+            throw new AdapterException(IpcErrorCode.ArgsInvalid,
                 "Tell me which window to capture, or I'll capture the whole screen.");
 
         // A window is captured only through this step's own session.
@@ -88,14 +88,14 @@ public sealed partial class ScreenCaptureAdapter : IAdapter
         {
             hwnd = OwnWindow(inv, sessionKey);
             if (_capture.IsMinimized(hwnd))
-                throw new AdapterException(IpcErrorCode.NotResolved,
+                throw new AdapterException(IpcErrorCode.ArgsInvalid,
                     "That window is minimised, so there's nothing to capture. Ask me to restore it first.");
         }
 
         var pictures = _folders.Resolve("pictures");
         if (string.IsNullOrEmpty(pictures) || !Path.IsPathFullyQualified(pictures) ||
             !Directory.Exists(pictures))
-            throw new AdapterException(IpcErrorCode.AppFailed, "Your Pictures folder could not be found on this PC.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "Your Pictures folder could not be found on this PC.");
 
         var directory = Path.Combine(pictures, FolderName);
         // CreateDirectory succeeds when the folder already exists, so only real failures reach the
@@ -103,21 +103,21 @@ public sealed partial class ScreenCaptureAdapter : IAdapter
         try { Directory.CreateDirectory(directory); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            throw new AdapterException(IpcErrorCode.AppFailed, "Windows didn't let me create the PRIVENEX Screenshots folder.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "Windows didn't let me create the PRIVENEX Screenshots folder.");
         }
         // A reparse point at the folder could carry the PNG anywhere — in a synced
         // directory, onto a network share. Never follow one out.
         if (new DirectoryInfo(directory).LinkTarget is not null ||
             !FileTargets.IsInside(directory, pictures))
-            throw new AdapterException(IpcErrorCode.AppFailed, "The PRIVENEX Screenshots folder points somewhere else, so I didn't save there.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "The PRIVENEX Screenshots folder points somewhere else, so I didn't save there.");
         ct.ThrowIfCancellationRequested();
 
         var stopwatch = Stopwatch.StartNew();
         var captured = hwnd != 0
-            ? _capture.CaptureWindow(hwnd) ?? throw new AdapterException(IpcErrorCode.AppFailed, "That window couldn't be captured.")
+            ? _capture.CaptureWindow(hwnd) ?? throw new AdapterException(IpcErrorCode.ActionFailed, "That window couldn't be captured.")
             : _capture.CaptureScreen();
         if (captured.Width <= 0 || captured.Height <= 0 || captured.Png.Length == 0)
-            throw new AdapterException(IpcErrorCode.AppFailed, "The screen couldn't be captured.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "The screen couldn't be captured.");
         // The digest is taken from the bytes in memory before saving, so the read-back compares
         // against what was captured, not what was written.
         var digest = Evidence.Sha256HexOf(captured.Png);
@@ -126,7 +126,7 @@ public sealed partial class ScreenCaptureAdapter : IAdapter
         try { (path, displayName) = FileTargets.CreateNew(directory, FileNameFor(_time.GetLocalNow()), captured.Png); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            throw new AdapterException(IpcErrorCode.AppFailed, "Windows didn't let me save the screenshot.");
+            throw new AdapterException(IpcErrorCode.ActionFailed, "Windows didn't let me save the screenshot.");
         }
 
         byte[] read;
@@ -147,11 +147,11 @@ public sealed partial class ScreenCaptureAdapter : IAdapter
         AdapterLog.DesktopVerify(_log, inv.Capability, wasSaved && hasSize, scope, stopwatch.ElapsedMilliseconds);
         // Not retryable: the file is already saved, and a retry would save a second one.
         if (!wasSaved || !hasSize)
-            throw new AdapterException(IpcErrorCode.AppBusy,
+            throw new AdapterException(IpcErrorCode.Uncertain,
                 "I saved the screenshot but couldn't confirm it.",
-                retryable: false, VerificationStatus.Unverified, evidence);
+                retryable: false, VerificationStatus.Uncertain, evidence);
 
-        return new AdapterOutcome(VerificationStatus.Verified, evidence,
+        return new AdapterOutcome(VerificationStatus.Passed, evidence,
             new IpcEvidence(digest, hwnd == 0 ? "gdi.screen" : "gdi.window",
                 $"Screenshot of the {scope} saved ({captured.Width} x {captured.Height})", DateTimeOffset.UtcNow))
         { LocalData = Privenex.Contracts.LocalData.File("screenshot", path, displayName) };

@@ -17,7 +17,7 @@ public interface IRecycleBin
 public interface IScreenCapture
 {
     CapturedImage CaptureScreen();
-    CapturedImage CaptureWindow(nint hwnd);
+    CapturedImage? CaptureWindow(nint hwnd);
     /// <summary>
     /// Lets a caller check before CaptureWindow, because a minimized window shows nothing on screen
     /// to capture.

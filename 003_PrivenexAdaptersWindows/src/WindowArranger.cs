@@ -58,7 +58,7 @@ public static class WindowArranger
         if (!Actions.Contains(action))
         {
             throw new AdapterException(
-                IpcErrorCode.InvalidArgument,
+                IpcErrorCode.ArgsInvalid,
                 "That isn't a way I can arrange a window.",
                 retryable: false,
                 VerificationStatus.Unknown, checks: null);
@@ -67,7 +67,7 @@ public static class WindowArranger
         if (!ui.IsWindow(hwnd))
         {
             throw new AdapterException(
-                IpcErrorCode.NotSupported,
+                IpcErrorCode.ActionFailed,
                 "That window is already closed.",
                 retryable: false,
                 VerificationStatus.Unknown, checks: null);
@@ -155,15 +155,15 @@ public static class WindowArranger
         if (!confirmed)
         {
             throw new AdapterException(
-                IpcErrorCode.QuestionableResult,
+                IpcErrorCode.Uncertain,
                 "I asked the window to be " + WindowArranger.Done(action) +
                 ", but I couldn't confirm it.",
                 retryable: false,
-                VerificationStatus.Unverified,
+                VerificationStatus.Uncertain,
                 checks: new[]
                 {
                     new VerificationCheck("window_arranged", Passed: false,
-                        Details: $"The window was not {WindowArranger.Done(action)} within {limit.TotalSeconds:0} s"),
+                        Detail: $"The window was not {WindowArranger.Done(action)} within {limit.TotalSeconds:0} s"),
                 });
         }
 
@@ -177,8 +177,8 @@ public static class WindowArranger
         return AdapterOutcome.Verified(
             new[]
             {
-                new VerificationCheck("window_is_alphas", Passed: true, Details: "The window is one PRIVENEX opened"),
-                new VerificationCheck("window_arranged", Passed: true, Details: "The window is " + WindowArranger.Done(action)),
+                new VerificationCheck("window_is_alphas", Passed: true, Detail: "The window is one PRIVENEX opened"),
+                new VerificationCheck("window_arranged", Passed: true, Detail: "The window is " + WindowArranger.Done(action)),
             },
             new IpcEvidence(
                 Evidence.Sha256Hex("arranged:" + action + ":" + shown),

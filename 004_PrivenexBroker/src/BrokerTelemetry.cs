@@ -123,8 +123,8 @@ public static class BrokerTelemetry
             activity.SetTag("privenex.retryable", error.Retryable);
         }
         if (response.Adapter is { } adapter) activity.SetTag("privenex.adapter", adapter.Id);
-        // Any outcome other than Success marks the span as an error, which the listener logs as
+        // Any outcome other than Succeeded marks the span as an error, which the listener logs as
         // status "error".
-        activity.SetStatus(response.Outcome == IpcOutcome.Success ? ActivityStatusCode.Ok : ActivityStatusCode.Error);
+        activity.SetStatus(response.Outcome == IpcOutcome.Succeeded ? ActivityStatusCode.Ok : ActivityStatusCode.Error);
     }
 }

@@ -332,10 +332,10 @@ namespace Magic
             ParticleSystem.ColorOverLifetimeModule fade = system.colorOverLifetime;
             fade.enabled = true;
             Gradient gradient = new Gradient();
-            // Colour goes from Hot to Cool while privenex drops from 1 to 0 over each spark's life.
+            // Colour goes from Hot to Cool while alpha drops from 1 to 0 over each spark's life.
             gradient.SetKeys(
                 new[] { new GradientColorKey(Hot, 0f), new GradientColorKey(Cool, 1f) },
-                new[] { new GradientPrivenexKey(1f, 0f), new GradientPrivenexKey(0f, 1f) });
+                new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
             fade.color = gradient;
 
             ParticleSystemRenderer renderer = node.GetComponent<ParticleSystemRenderer>();

@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using Privenex.Abstractions;
 
 namespace Privenex.Adapters.Windows.Excel;
 

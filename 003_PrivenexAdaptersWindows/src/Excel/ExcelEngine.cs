@@ -40,12 +40,12 @@ public sealed class ExcelEngine
 
     public AdapterOutcome Execute(AdapterInvocation inv)
     {
-        // Checked before any argument is read, so a PC without Excel gets Unsupported even for a
+        // Checked before any argument is read, so a PC without Excel gets AdapterUnavailable even for a
         // malformed step.
         if (!_host.IsInstalled)
         {
             throw Refuse("Microsoft Excel isn't installed on this PC, so I can't do that in Excel.",
-                IpcErrorCode.Unsupported);
+                IpcErrorCode.AdapterUnavailable);
         }
 
         AdapterOutcome outcome;
@@ -58,22 +58,22 @@ public sealed class ExcelEngine
                 "excel.format" => Format(inv),
                 "excel.new_workbook" => NewWorkbook(inv),
                 "excel.save_as" => SaveAs(inv),
-                _ => throw new AdapterException(IpcErrorCode.UnknownCapability,
+                _ => throw new AdapterException(IpcErrorCode.UnsupportedCapability,
                     "This step is not supported in Excel.", retryable: false)
             };
-            ExcelLog.Done(_log, inv.Capability, outcome.Status == VerificationStatus.Verified);
+            ExcelLog.Done(_log, inv.Capability, outcome.Status == VerificationStatus.Passed);
         }
         catch (ExcelBusyException)
         {
             ExcelLog.Failed(_log, inv.Capability, "busy");
-            throw new AdapterException(IpcErrorCode.Timeout,
+            throw new AdapterException(IpcErrorCode.Uncertain,
                 "Excel is busy right now (a cell may be in edit mode or a dialog is open). Finish that, then ask me again.",
                 retryable: true);
         }
         catch (ExcelCallException)
         {
             ExcelLog.Failed(_log, inv.Capability, "excel_error");
-            throw new AdapterException(IpcErrorCode.Timeout, "Excel reported a problem with that step.",
+            throw new AdapterException(IpcErrorCode.ActionFailed, "Excel reported a problem with that step.",
                 retryable: false);
         }
         catch (AdapterException e)
@@ -85,7 +85,7 @@ public sealed class ExcelEngine
         return outcome;
     }
 
-    private static AdapterException Refuse(string text, IpcErrorCode code = IpcErrorCode.InvalidArguments)
+    private static AdapterException Refuse(string text, IpcErrorCode code = IpcErrorCode.ArgsInvalid)
         => new(code, text, retryable: false);
 
     private static string? OptString(JsonObject args, string name)
@@ -133,17 +133,17 @@ public sealed class ExcelEngine
                 || bound.State is not string name)
             {
                 throw Refuse("I don't have the workbook I started any more. Please ask me to start a new one.",
-                    IpcErrorCode.SessionLost);
+                    IpcErrorCode.OwnershipMismatch);
             }
             boundName = name;
         }
 
         // With no running Excel instance the message depends on whether a session was named, so a
         // bound step reports a lost session instead of asking the user to open a workbook.
-        var app = _host.Attach() ?? throw boundName is null
+        var app = _host.Attach() ?? throw (boundName is null
             ? Refuse("Excel isn't open with a workbook right now. Open your workbook, or ask me to start a new one.")
             : Refuse("I don't have the workbook I started any more. Please ask me to start a new one.",
-                IpcErrorCode.SessionLost);
+                IpcErrorCode.OwnershipMismatch));
         IExcelWorkbook? workbook = null;
         try
         {
@@ -155,7 +155,7 @@ public sealed class ExcelEngine
                 matchedName = app.WorkbookNames().Contains(boundName, StringComparer.Ordinal)
                     ? boundName
                     : throw Refuse("I don't have the workbook I started any more. Please ask me to start a new one.",
-                        IpcErrorCode.SessionLost);
+                        IpcErrorCode.OwnershipMismatch);
             }
             else if (requested is not null)
             {
@@ -167,9 +167,9 @@ public sealed class ExcelEngine
                 var match = WorkbookMatcher.Match(requested, open);
                 // Logged as counts, never the workbook's name.
                 ExcelLog.Matched(_log, match.Name is not null, match.Ambiguous, open.Count);
-                matchedName = match.Name ?? throw match.Ambiguous
+                matchedName = match.Name ?? throw (match.Ambiguous
                     ? Refuse("More than one open workbook matches that name; please say a bit more of its name.")
-                    : Refuse("I couldn't find an open workbook with that name in Excel.");
+                    : Refuse("I couldn't find an open workbook with that name in Excel."));
             }
             else
             {
@@ -181,7 +181,7 @@ public sealed class ExcelEngine
                      ?? throw Refuse(boundName is not null
                         ? "I don't have the workbook I started any more. Please ask me to start a new one."
                         : "I couldn't find an open workbook with that name in Excel.",
-                        boundName is not null ? IpcErrorCode.SessionLost : IpcErrorCode.InvalidArguments);
+                        boundName is not null ? IpcErrorCode.OwnershipMismatch : IpcErrorCode.ArgsInvalid);
             workbook = wb;
 
             IExcelSheet? sheet = null;
@@ -396,7 +396,7 @@ public sealed class ExcelEngine
 
         // The evidence describes reality: the cells as they are now, and what was asked.
         var hash = Privenex.Broker.Sdk.Evidence.Sha256Hex(string.Join("\n", writes.Select(w => w.Canonical)));
-        var outcome = new AdapterOutcome(VerificationStatus.Verified, checks,
+        var outcome = new AdapterOutcome(VerificationStatus.Passed, checks,
             new IpcEvidence(hash, "excel.readback", summary, DateTimeOffset.UtcNow))
         {
             // The cells as they were read back, for the result tile.
@@ -702,7 +702,7 @@ public sealed class ExcelEngine
                     .Append('|').Append(cell.Formula);
             }
         }
-        var outcome = new AdapterOutcome(VerificationStatus.Verified, checks,
+        var outcome = new AdapterOutcome(VerificationStatus.Passed, checks,
             new IpcEvidence(Privenex.Broker.Sdk.Evidence.Sha256Hex(hashSource.ToString()),
                 "excel.range",
                 $"Read {range.Text} ({Plural((int)range.Cells, "cell")}, {Plural(formulaCells, "formula")})",
@@ -930,7 +930,7 @@ public sealed class ExcelEngine
         // created under it.
         if (string.IsNullOrEmpty(folderPath) || !Path.IsPathFullyQualified(folderPath) || !_fs.DirectoryExists(folderPath))
         {
-            throw new AdapterException(IpcErrorCode.Timeout, "That folder could not be found on this PC.",
+            throw new AdapterException(IpcErrorCode.ActionFailed, "That folder could not be found on this PC.",
                 retryable: false);
         }
 
@@ -939,7 +939,7 @@ public sealed class ExcelEngine
         // created there.
         if (!string.IsNullOrEmpty(subpath))
         {
-            var resolved = SubpathResolver.Resolve(folderPath, subpath, _fs, Explorer.ExplorerAdapter.DisplayName(folder));
+            var resolved = SubpathResolver.Resolve(folderPath, subpath, _fs, ExplorerAdapter.DisplayName(folder));
             if (!resolved.Found)
             {
                 throw Refuse(SubpathResolver.NotFoundMessage(resolved));
@@ -985,7 +985,7 @@ public sealed class ExcelEngine
         }
         if (savedPath == null || savedName == null)
         {
-            throw new AdapterException(IpcErrorCode.Timeout,
+            throw new AdapterException(IpcErrorCode.ActionFailed,
                 "I couldn't find a free file name there. Nothing was overwritten.", retryable: false);
         }
 
@@ -998,7 +998,7 @@ public sealed class ExcelEngine
             // The reservation is released only when Excel's save call fails; after a successful
             // save the file itself holds the name.
             _files.ReleaseReservation(savedPath);
-            throw new AdapterException(IpcErrorCode.Timeout,
+            throw new AdapterException(IpcErrorCode.ActionFailed,
                 "Excel couldn't save the workbook there. Nothing was overwritten.", retryable: false);
         }
 
@@ -1031,7 +1031,7 @@ public sealed class ExcelEngine
         {
             inv.Sessions.Update(target.SessionKey, handle with { State = workbook.Name, DocumentPath = savedPath });
         }
-        return new AdapterOutcome(VerificationStatus.Verified, checks,
+        return new AdapterOutcome(VerificationStatus.Passed, checks,
             new IpcEvidence(_files.HashOf(savedPath), "excel.saveas",
                 "Saved the workbook as a new file", DateTimeOffset.UtcNow))
         {

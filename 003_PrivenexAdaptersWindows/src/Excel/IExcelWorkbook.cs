@@ -20,8 +20,8 @@ public interface IExcelWorkbook : IDisposable
     /// <summary>Sheet names, in Excel's own order.</summary>
     IReadOnlyList<string> SheetNames();
 
-    /// <summary>The sheet in front, or empty when what is in front is not a worksheet.</summary>
-    string ActiveSheetName();
+    /// <summary>The sheet in front, or null when what is in front is not a worksheet.</summary>
+    string? ActiveSheetName();
 
     /// <summary>A sheet of this workbook by name; null when it is not a sheet here.</summary>
     IExcelSheet? Sheet(string name);

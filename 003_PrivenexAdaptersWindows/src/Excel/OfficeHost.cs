@@ -37,8 +37,8 @@ public interface IExcelApp : IDisposable
     /// <summary>Open workbooks (empty when none are open).</summary>
     System.Collections.Generic.IReadOnlyList<string> WorkbookNames();
 
-    /// <summary>The workbook in front of the user, or empty when none is open.</summary>
-    string ActiveWorkbookName();
+    /// <summary>The workbook in front of the user, or null when none is open.</summary>
+    string? ActiveWorkbookName();
 
     /// <summary>An open workbook by name; null when it is not open.</summary>
     IExcelWorkbook? Workbook(string name);

@@ -1,0 +1,11 @@
+namespace Privenex.Speech.Tts;
+
+/// <summary>The <c>--tts-engine</c> choice.</summary>
+public enum TtsPreference
+{
+    Auto,
+    Kokoro,
+    Windows,
+    Off,
+    KokoroEspeakDev,
+}
