@@ -1,7 +1,9 @@
 using DesktopStandIn;
 using Microsoft.Extensions.Logging;
 using Privenex.Adapters.Documents;
+using Privenex.Adapters.Office;
 using Privenex.Adapters.Windows;
+using Privenex.Adapters.Windows.Excel;
 using Privenex.Broker.Sdk;
 
 namespace Privenex.Broker;
@@ -30,6 +32,8 @@ public static class BrokerAdapters
                     arrange: desktop),
                 new ScreenCaptureAdapter(capture: desktop, ui: desktop, folders: desktop, time: time,
                     logger: logs.CreateLogger<ScreenCaptureAdapter>()),
+                new ExcelAdapter(host: new InMemoryExcel(), folders: desktop, fs: new FileSystemProbe(),
+                    logger: logs.CreateLogger<ExcelAdapter>()),
                 // No OCR on the stand-in: scanned pages stay unreadable.
                 new DocumentsAdapter(folders: desktop, logger: logs.CreateLogger<DocumentsAdapter>()),
             ], WindowLiveness.Using(desktop.IsWindow));
@@ -47,6 +51,7 @@ public static class BrokerAdapters
             new ExplorerAdapter(ui: ui, logger: logs.CreateLogger<ExplorerAdapter>()),
             new FileOpenAdapter(ui: ui, logger: logs.CreateLogger<FileOpenAdapter>()),
             new ScreenCaptureAdapter(ui: ui, time: time, logger: logs.CreateLogger<ScreenCaptureAdapter>()),
+            new ExcelAdapter(logger: logs.CreateLogger<ExcelAdapter>()),
             new DocumentsAdapter(ocr: new WindowsPageOcr(), logger: logs.CreateLogger<DocumentsAdapter>()),
         ], WindowLiveness.Using(ui.IsWindow));
     }

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Privenex.Broker.Grants;
 using Privenex.Broker.Sdk;
@@ -39,7 +40,7 @@ public sealed class BrokerApp
         if (appIds.Length > 0)
         {
             var schema = ContractSchemas.Read(LaunchSchemaId);
-            schema["properties"]!["appId"]!["enum"] = new System.Text.Json.Nodes.JsonArray([.. appIds.Select(id => (System.Text.Json.Nodes.JsonNode)id!)]);
+            schema["properties"]!["appId"]!["enum"] = new JsonArray([.. appIds.Select(id => JsonValue.Create(id))]);
             ContractSchemas.Replace(LaunchSchemaId, schema);
         }
         var registry = new CapabilityRegistry(manifest, adapters);

@@ -53,11 +53,9 @@ public sealed class BrokerServer : IAsyncDisposable
         Directory.CreateDirectory(options.SessionDirectory);
         var path = options.SessionFilePath;
         // The key is the only secret of the run: the file is readable by this user alone.
-        using (var file = new FileStream(path, new FileStreamOptions
-        {
-            Mode = FileMode.Create, Access = FileAccess.Write,
-            UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite,
-        }))
+        var create = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) create.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var file = new FileStream(path, create))
         {
             JsonSerializer.Serialize(file, info, PrivenexJson.Options);
         }

@@ -66,7 +66,16 @@ internal static class Program
             return 3;
         }
 
-        ModelManifest manifest = ModelManifest.LoadForThisBuild(manifestPath);
+        ModelManifest manifest;
+        try
+        {
+            manifest = ModelManifest.LoadForThisBuild(manifestPath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            Console.Error.WriteLine($"Cannot read the model manifest {manifestPath}: {ex.Message}\n{Usage}");
+            return 2;
+        }
         var stopwatch = Stopwatch.StartNew();
         using SherpaSpeechEngine engine = new(
             new SpeechEngineOptions(modelsDir, manifest, threads, ttsSpeakerId, ttsPreference, ttsVoice),

@@ -12,10 +12,10 @@ namespace Privenex.Speech;
 public sealed class SpeechLog {
     public static SpeechLog Null { get; } = new SpeechLog(null);
 
-    private readonly System.IO.TextWriter _writer;
+    private readonly System.IO.TextWriter? _writer;
     private readonly System.Threading.Lock _lock = new System.Threading.Lock();
 
-    public SpeechLog(System.IO.TextWriter writer) {
+    public SpeechLog(System.IO.TextWriter? writer) {
         _writer = writer;
     }
 

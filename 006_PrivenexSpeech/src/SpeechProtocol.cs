@@ -32,7 +32,7 @@ public static class SpeechProtocol
     /// <summary>1000-char text cap.</summary>
     public const int MaxTextChars = 1000;
 
-    /// <summary>20 min streaming-TTS cap.</summary>
+    /// <summary>20 min dictation (STT) stream cap.</summary>
     public const int MaxStreamSeconds = 1200;
     /// <summary>
     /// 16000 × 2 = 32000 samples, two seconds per streamed chunk.

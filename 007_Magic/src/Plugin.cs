@@ -151,6 +151,7 @@ namespace Magic
             {
                 listening = true;
                 Lore.Listen();
+                Casts.Listen();
             }
             Whisper.Tick();
 

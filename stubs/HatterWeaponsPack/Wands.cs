@@ -13,7 +13,7 @@ public class ChargedWand : MonoBehaviour
     public float chargeSeconds = 1f;
     public float reloadSeconds = 2f;
     /// <summary>Battery bars left; a shot uses energyCost of them.</summary>
-    public int energy = 6;
+    public int energy = 20;
     public int energyCost = 1;
 
     Transform Tip => gun != null && gun.gunMuzzle != null ? gun.gunMuzzle : transform;
@@ -55,7 +55,7 @@ public class EmberWand : ChargedWand
     /// <summary>The fireball's stats (the plug-in's config in the real pack).</summary>
     public float damage = 100, splashDamage = 25, splashRadius = 1, speed = 15, lifetime = 5, knockback = 10, size = 1;
 
-    /// <summary>Made when a fireball leaves the tip, for whoever wants to change it in flight.</summary>
+    /// <summary>Each fireball as it leaves the tip, for whoever watches.</summary>
     public static event System.Action<EmberWand, EmberFireball> Launched;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -50,12 +50,15 @@ public sealed class Client
         PlayerAvatar.ChatShown += (who, text) => Print($"chat {who.playerName}: \"{text}\"");
         TTSVoice.Spoken += (text, ms) => Print($"tts speaks \"{text}\" at {ms} ms per speech frame");
         Explosions.Happened += line => Print(line);
+        EmberWand.Launched += (w, ball) => Print($"fireball launched: size {ball.Size:0.##}, damage {ball.damage:0.##}, splash {ball.splashDamage:0.##} "
+            + $"within {ball.splashRadius:0.##} m, speed {ball.speed:0.##}, lifetime {ball.lifetime:0.##} s, knockback {ball.knockback:0.##}; "
+            + $"charged {w.chargeSeconds:0.##} s, reload {w.reloadSeconds:0.##} s, {w.energy} energy bars left");
 
         // BepInEx's folders, with the separate voice package among the plug-ins and a config that
         // logs what voice hears.
         Paths.SetRoot(root);
         CopyFolder(Path.Combine(hostDir, "voice", "ember-words"), Path.Combine(Paths.PluginPath, "EmberWordsVoice"));
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, "cam.magic.cfg"), "[Voice]\nLog = true\n\n[Lore]\nDoomChance = 0\nRandomCarriersPerLevel = 0\n");
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "cam.magic.cfg"), "[Voice]\nLog = true\n\n[Lore]\nDoomChance = 0\nRandomCarriersPerLevel = 0\n\n[Shape.Doom]\nChargeSeconds = 3\nLifetime = 2\n");
 
         PhotonNetwork.JoinRoom(room);
         BuildLevel(PhotonNetwork.LocalPlayer.ActorNumber);
@@ -96,7 +99,7 @@ public sealed class Client
         wand = item.AddComponent<EmberWand>();
 
         int id = 4001;
-        foreach (string valuable in new[] { "Crystal Ball", "Snow Globe", "Vase", "Toaster" })
+        foreach (string valuable in new[] { "Crystal Ball", "Snow Globe", "Music Box", "Vase", "Toaster" })
         {
             var go = new GameObject("Valuable " + valuable + "(Clone)");
             View(go, id++, 1);
@@ -161,17 +164,33 @@ public sealed class Client
                 return "";
             case "sparks":
                 ParticleSystem sparks = UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).FirstOrDefault();
-                Print("reload sparks at the muzzle: " + (sparks == null ? "none" : sparks.isEmitting ? "emitting" : "stopped"));
+                return sparks == null ? "none" : sparks.isEmitting ? "emitting" : "stopped";
+            case "volume":
+                return me.GetComponent<AudioSource>().volume.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            case "next-level":
+                RunManager.instance.levelsCompleted++;
+                RunManager.instance.levelCurrent = new Level { name = "Level - Arctic", isRunLevel = true };
+                return "";
+            case "leave":
+                Print("leaves the room");
+                PhotonNetwork.LeaveRoom();
                 return "";
             case "set":
                 // As a settings menu does: the plug-in's own entry, found by binding it again.
-                plugin.Config.Bind(words[1], words[2], false, "").Value = bool.Parse(words[3]);
+                if (bool.TryParse(words[3], out bool on)) plugin.Config.Bind(words[1], words[2], false, "").Value = on;
+                else plugin.Config.Bind(words[1], words[2], 0f, "").Value = float.Parse(words[3], System.Globalization.CultureInfo.InvariantCulture);
                 Print($"setting {words[1]}.{words[2]} = {words[3]}");
                 return "";
             case "room":
                 return PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("ew.words", out object text) ? (string)text : "";
             case "word":
                 return Run("room").Split(',').Select(p => p.Split(':')).FirstOrDefault(p => p[0] == words[1])?[1] ?? "";
+            case "other":
+                return Magic.SpellBook.RoleById(int.Parse(words[1])).Words.First(w => w != Run("word " + words[1]));
+            case "plan":
+                return Magic.Casts.Current.TryGetValue(wand.GetInstanceID(), out Magic.Spell plan)
+                    ? $"shape {plan.ShapeId}, fizzle {plan.Fizzle}, stats " + string.Join(" ", plan.Stats.Select(v => v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)))
+                    : "none";
             case "listening":
                 return string.Join(", ", Magic.SpellBook.ListenWords());
         }

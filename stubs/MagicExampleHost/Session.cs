@@ -49,6 +49,17 @@ public sealed class Session : IDisposable
         Frames(60);
     }
 
+    /// <summary>Runs frames until the answer to a command is the one wanted (at most the given number of frames).</summary>
+    public bool Until(Func<string, string> client, string command, string answer, int most = 500)
+    {
+        for (int i = 0; i < most; i++)
+        {
+            if (client(command) == answer) return true;
+            Frames(1);
+        }
+        return false;
+    }
+
     public void Dispose()
     {
         if (Directory.Exists(Root)) Directory.Delete(Root, true);

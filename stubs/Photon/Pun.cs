@@ -23,22 +23,19 @@ namespace Photon.Realtime
 
     public class Room
     {
-        /// <summary>A copy of the room's properties as the server holds them.</summary>
-        public Hashtable CustomProperties
-        {
-            get
-            {
-                var copy = new Hashtable();
-                foreach (var pair in Pun.PhotonNetwork.Server.Props) copy[pair.Key] = pair.Value;
-                return copy;
-            }
-        }
+        /// <summary>
+        /// This client's copy of the room's properties. As in Photon, a change reaches it (the
+        /// sender's included) when the server's properties-changed event is dispatched.
+        /// </summary>
+        public Hashtable CustomProperties { get; } = new();
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
-            foreach (var pair in propertiesToSet) Pun.PhotonNetwork.Server.Props[pair.Key] = pair.Value;
+            var changes = new Hashtable();
+            foreach (var pair in propertiesToSet) changes[pair.Key] = pair.Value;
             Pun.PhotonNetwork.Trace?.Invoke($"photon: actor {Pun.PhotonNetwork.LocalPlayer.ActorNumber} set room properties "
                 + string.Join(", ", propertiesToSet.Select(p => $"{p.Key}=\"{p.Value}\"")));
+            Pun.PhotonNetwork.SendToServer(changes);
             return true;
         }
     }
@@ -100,6 +97,31 @@ namespace Photon.Pun
                 server = state;
             }
             CurrentRoom = new Room();
+            foreach (var pair in server.Props) CurrentRoom.CustomProperties[pair.Key] = pair.Value;
+            return true;
+        }
+
+        internal const byte PropertiesChanged = 253;
+
+        /// <summary>The server stores changed room properties and tells every actor, the sender too.</summary>
+        internal static void SendToServer(Hashtable changes)
+        {
+            var plain = new Dictionary<object, object>(changes);
+            foreach (var pair in plain) server.Props[pair.Key] = pair.Value;
+            foreach (var box in server.Mail.Values) box.Enqueue(new object[] { PropertiesChanged, plain, 0 });
+        }
+
+        /// <summary>Leaves the room; if this was the master client, the next actor in join order takes over.</summary>
+        public static bool LeaveRoom()
+        {
+            if (server == null) return false;
+            lock (typeof(object))
+            {
+                server.Mail.TryRemove(LocalPlayer.ActorNumber, out _);
+                if (server.Actors[0] == LocalPlayer.ActorNumber) server.Actors[0] = server.Mail.Keys.DefaultIfEmpty(0).Min();
+            }
+            server = null;
+            CurrentRoom = null;
             return true;
         }
 
@@ -131,6 +153,8 @@ namespace Photon.Pun
             {
                 var data = new EventData { Code = (byte)message[0], CustomData = message[1], Sender = (int)message[2] };
                 if (data.Code == PhotonView.RpcEvent) PhotonView.RunRpc((object[])data.CustomData);
+                if (data.Code == PropertiesChanged)
+                    foreach (var pair in (Dictionary<object, object>)data.CustomData) CurrentRoom.CustomProperties[pair.Key] = pair.Value;
                 NetworkingClient.Deliver(data);
             }
         }

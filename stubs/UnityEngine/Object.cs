@@ -102,9 +102,10 @@ public class GameObject : Object
 
     internal override void Kill()
     {
+        Transform[] children = transform.children.ToArray();
         base.Kill();
         foreach (Component c in components.ToArray()) c.Kill();
-        foreach (Transform child in transform.children.ToArray()) child.gameObject.Kill();
+        foreach (Transform child in children) child.gameObject.Kill();
     }
 }
 

@@ -17,19 +17,19 @@ public static class PhoneticKey
         {
             var code = c switch
             {
-                'b' or 'f' or 'p' or 'v' => '1',
-                'c' or 'g' or 'j' or 'k' or 'q' or 's' or 'x' or 'z' => '2',
-                'd' or 't' => '3',
-                'l' => '4',
-                'm' or 'n' => '5',
-                'r' => '6',
-                'a' or 'e' or 'i' or 'o' or 'u' or 'y' => '0',
+                'b' or 'f' or 'p' or 'v' => 'P',
+                'c' or 'g' or 'j' or 'k' or 'q' or 's' or 'x' or 'z' => 'K',
+                'd' or 't' => 'T',
+                'l' => 'L',
+                'm' or 'n' => 'N',
+                'r' => 'R',
+                'a' or 'e' or 'i' or 'o' or 'u' or 'y' => 'A',
                 'h' or 'w' => '\0',
                 _ => c,
             };
-            if (code == '\0' || code == last) continue;
+            if (code == '\0' || (code == last && !char.IsAsciiDigit(c))) continue;
             last = code;
-            if (code != '0' || sb.Length == 0) sb.Append(code);
+            if (code != 'A' || sb.Length == 0) sb.Append(code);
         }
         return sb.ToString();
     }

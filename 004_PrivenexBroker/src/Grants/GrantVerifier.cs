@@ -88,7 +88,7 @@ public sealed class GrantVerifier
         }
         if (!result.IsValid)
         {
-            return GrantVerification.Fail(IpcErrorCode.GrantMissing, HasKeys ? "signature_invalid" : "keys_unavailable");
+            return GrantVerification.Fail(IpcErrorCode.GrantMissing, HasKeys ? "token_invalid" : "keys_unavailable");
         }
 
         var token = (JsonWebToken)result.SecurityToken;

@@ -40,7 +40,7 @@ public sealed partial class EnglishG2p
         ["have"] = "həv", ["had"] = "həd", ["do"] = "du", ["does"] = "dəz", ["can"] = "kən", ["will"] = "wɪl", ["would"] = "wʊd", ["should"] = "ʃʊd", ["could"] = "kʊd", ["shall"] = "ʃal", ["he"] = "hi",
         ["she"] = "ʃi", ["we"] = "wi", ["me"] = "mi", ["they"] = "ðA", ["them"] = "ðəm", ["us"] = "ʌs", ["our"] = "Wə", ["my"] = "mI", ["his"] = "hɪz", ["her"] = "hə", ["its"] = "ɪts", ["that"] = "ðat", ["this"] = "ðɪs", ["there"] = "ðɛə", ["their"] = "ðɛə", ["so"] = "sQ", ["if"] = "ɪf",
         ["not"] = "nˈɒt", ["no"] = "nˈQ", ["yes"] = "jˈɛs", ["ok"] = "ˌQkˈA", ["okay"] = "ˌQkˈA", ["data"] = "dˈAtə", ["either"] = "ˈIðə", ["neither"] = "nˈIðə", ["schedule"] = "ʃˈɛdjuːl", ["route"] = "ɹˈuːt",
-        ["tomato"] = "təmˈɑːtQ", ["aluminium"] = "ˌaljʊmˈɪnɪəm", ["privenex"] = "ˈalfə", ["process"] = "pɹˈQsɛs", ["progress"] = "pɹˈQɡɹɛs", ["privacy"] = "pɹˈɪvəsi", ["garage"] = "ɡˈaɹɑːʒ",
+        ["tomato"] = "təmˈɑːtQ", ["aluminium"] = "ˌaljʊmˈɪnɪəm", ["alpha"] = "ˈalfə", ["process"] = "pɹˈQsɛs", ["progress"] = "pɹˈQɡɹɛs", ["privacy"] = "pɹˈɪvəsi", ["garage"] = "ɡˈaɹɑːʒ",
     }.ToFrozenDictionary(StringComparer.Ordinal);
 
     // Letters as spelled in the British alphabet, primary stress each.
@@ -79,6 +79,7 @@ public sealed partial class EnglishG2p
             items[i] = ("ði", false);
         }
         var sb = new StringBuilder();
+        var quoteOpen = false;
         foreach (var (itemText, punct) in items)
         {
             // Skipping empty items stops them from adding a stray separating space.
@@ -87,17 +88,17 @@ public sealed partial class EnglishG2p
             {
                 // An opening bracket or quote gets a leading space and no
                 // trailing one; every other mark is followed by a space.
-                var openingPunct = itemText is "(" or "\"";
-                var closingPunct = itemText is "(" or "\"";
+                // Quotes alternate: the first opens, the next closes.
+                var openingPunct = itemText is "(" || (itemText is "\"" && (quoteOpen = !quoteOpen));
                 if (openingPunct && sb.Length > 0 && sb[^1] != ' ') sb.Append(' ');
                 sb.Append(itemText);
-                if (!closingPunct) sb.Append(' ');
+                if (!openingPunct) sb.Append(' ');
             }
             else
             {
                 // No space is added after an opening bracket or quote, so the next word attaches
                 // to it.
-                if (sb.Length > 0 && sb[^1] != ' ' && sb[^1] != '(' && sb[^1] != '"') sb.Append(' ');
+                if (sb.Length > 0 && sb[^1] != ' ' && sb[^1] != '(' && !(sb[^1] == '"' && quoteOpen)) sb.Append(' ');
                 sb.Append(itemText);
             }
         }
@@ -212,7 +213,7 @@ public sealed partial class EnglishG2p
         return Spell(token);
     }
 
-    private string Compound(string word)
+    private string? Compound(string word)
     {
         // Both halves keep at least three letters, and the longest head is tried first. For
         // "workflow" (8 letters) the loop tries "workf"+"low", then "work"+"flow", then
