@@ -265,7 +265,7 @@ public sealed class ExecutionDispatcher
         adapterActivity?.SetTag("privenex.capability", req.Capability);
         try
         {
-            var outcome = await adapter.ExecuteAsync(invocation, linked.Token).ConfigureAwait(false);
+            var outcome = await adapter.ExecuteAsync(invocation, linked.Token).WaitAsync(linked.Token).ConfigureAwait(false);
             adapterActivity?.SetStatus(ActivityStatusCode.Ok);
             // Stopped before the verification span starts so adapter time does not include
             // verification bookkeeping.

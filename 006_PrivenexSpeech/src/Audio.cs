@@ -40,7 +40,7 @@ public static class Audio
         for (int i = 0; i < samples.Length; i++)
         {
             BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 2),
-                (short)Math.Round(Math.Clamp(samples[i], -1f, 1f) * 32767f));
+                (short)Math.Clamp(Math.Round(samples[i] * 32768f), short.MinValue, short.MaxValue));
         }
         return pcm;
     }

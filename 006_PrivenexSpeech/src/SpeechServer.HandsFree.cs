@@ -1,3 +1,5 @@
+using Privenex.Broker.Sdk;
+
 namespace Privenex.Speech;
 
 /// <summary>
@@ -149,7 +151,7 @@ public sealed partial class SpeechServer
             {
                 frame = await SpeechWire.ReadAsync(pipe, cancellationToken).ConfigureAwait(false);
             }
-            catch (Broker.Sdk.FramingException)
+            catch (FramingException)
             {
                 _log.Warn("bad_frame", ("conn", connectionId));
                 await Send(new ErrorFrame(null, "PROTOCOL_ERROR", "Malformed or oversize frame.")).ConfigureAwait(false);

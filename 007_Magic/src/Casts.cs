@@ -76,19 +76,22 @@ internal static class Casts
         return spell.Fizzle switch
         {
             Fizzle.UnknownWord when role?.Id == SpellBook.Doom => "fizzle: doom has not been whispered this run",
-            Fizzle.UnknownWord => $"fizzle: \"{word}\" is not this run's word",
+            Fizzle.UnknownWord => $"fizzle: \"{word}\" is not this run's {role?.Name} word",
             Fizzle.NoShape => "fizzle: no shape word (the Writing Charm wrote it down)",
             Fizzle.TwoShapes => "fizzle: two shape words",
             _ => "fizzle",
         };
     }
 
-    /// <summary>The wand's next shot takes the plan's stats; Doom uses every bar the wand has.</summary>
+    /// <summary>
+    /// The wand's next shot takes the plan's stats, its blast no wider than the explosion can show
+    /// (Doom explodes its own way); Doom uses every bar the wand has.
+    /// </summary>
     static void Apply(EmberWand wand, Spell s)
     {
         wand.damage = s[Stat.Damage];
         wand.splashDamage = s[Stat.SplashDamage];
-        wand.splashRadius = s[Stat.SplashRadius];
+        wand.splashRadius = s.ShapeId == SpellBook.Doom ? s[Stat.SplashRadius] : Mathf.Min(SpellBook.MaxSplashRadius, s[Stat.SplashRadius]);
         wand.speed = s[Stat.Speed];
         wand.lifetime = s[Stat.Lifetime];
         wand.knockback = s[Stat.Knockback];

@@ -62,9 +62,10 @@ public class PlayerVoiceChat : MonoBehaviour
     internal AudioSource ttsAudioSource;
 
     /// <summary>Sets the voice chat up for a player; Photon calls PhotonVoiceCreated once the voice exists.</summary>
-    public void Setup(PhotonView view, TTSVoice tts, AudioSource ttsSource)
+    public void Setup(PlayerAvatar avatar, TTSVoice tts, AudioSource ttsSource)
     {
-        photonView = view;
+        avatar.voiceChat = this;
+        photonView = avatar.photonView;
         ttsVoice = tts;
         ttsAudioSource = ttsSource;
     }

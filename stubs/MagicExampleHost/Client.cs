@@ -54,8 +54,9 @@ public sealed class Client
             + $"within {ball.splashRadius:0.##} m, speed {ball.speed:0.##}, lifetime {ball.lifetime:0.##} s, knockback {ball.knockback:0.##}; "
             + $"charged {w.chargeSeconds:0.##} s, reload {w.reloadSeconds:0.##} s, {w.energy} energy bars left");
 
-        // BepInEx's folders, with the separate voice package among the plug-ins and a config that
-        // logs what voice hears.
+        // BepInEx's folders, with the separate voice package among the plug-ins, and the player's
+        // settings: voice logs what it hears, no whisper is doom until asked, no random carriers,
+        // and a short Doom.
         Paths.SetRoot(root);
         CopyFolder(Path.Combine(hostDir, "voice", "ember-words"), Path.Combine(Paths.PluginPath, "EmberWordsVoice"));
         File.WriteAllText(Path.Combine(Paths.ConfigPath, "cam.magic.cfg"), "[Voice]\nLog = true\n\n[Lore]\nDoomChance = 0\nRandomCarriersPerLevel = 0\n\n[Shape.Doom]\nChargeSeconds = 3\nLifetime = 2\n");
@@ -128,8 +129,7 @@ public sealed class Client
         tts.source = go.AddComponent<AudioSource>();
         go.AddComponent<AudioLowPassLogic>().AudioSource = tts.source;
         var chat = go.AddComponent<PlayerVoiceChat>();
-        chat.Setup(avatar.photonView, tts, tts.source);
-        typeof(PlayerAvatar).GetField("voiceChat", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(avatar, chat);
+        chat.Setup(avatar, tts, tts.source);
         return avatar;
     }
 

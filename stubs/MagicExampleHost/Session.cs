@@ -41,12 +41,18 @@ public sealed class Session : IDisposable
         }
     }
 
-    /// <summary>The player speaks: frames run until the microphone has played the words out and a while after.</summary>
+    /// <summary>
+    /// The player speaks: frames run until the microphone has played the words out, then 60 more,
+    /// with at least a second for the speech threads to hear them.
+    /// </summary>
     public void Say(Func<string, string> client, string words)
     {
         client("say " + words);
         while (client("mic") != "0") Frames(1);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         Frames(60);
+        Thread.Sleep(Math.Max(0, 1000 - (int)clock.ElapsedMilliseconds));
+        Frames(1);
     }
 
     /// <summary>Runs frames until the answer to a command is the one wanted (at most the given number of frames).</summary>

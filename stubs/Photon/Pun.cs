@@ -78,6 +78,7 @@ namespace Photon.Pun
         public static bool JoinRoom(string roomName)
         {
             string slot = "photon stand-in room " + roomName;
+            // typeof(object) is the same in every load context, so all clients take this one lock.
             lock (typeof(object))
             {
                 if (AppDomain.CurrentDomain.GetData(slot) is not object[] shared)

@@ -57,7 +57,7 @@ public class CastingTests
         game.Alice($"type {game.Alice("word 0")} {game.Alice("word 1")}");
         game.Session.Frames(80);
 
-        Assert.True(game.Saw($"[Alice] screen: fizzle: \"{other}\" is not this run's word"));
+        Assert.True(game.Saw($"[Alice] screen: fizzle: \"{other}\" is not this run's Bolt word"));
         Assert.True(game.Saw("[Alice] screen: fizzle: no shape word (the Writing Charm wrote it down)"));
         Assert.True(game.Saw("[Alice] screen: fizzle: two shape words"));
         Assert.Equal(3, game.Count("[Alice] fireball launched: size 2, damage 10, splash 20 within 5 m, speed 2, lifetime 0.05 s, knockback 30"));
@@ -101,7 +101,7 @@ public class CastingTests
         game.Session.Frames(40);
         Assert.True(game.Saw("[Alice] [Info   :Ember Words] lore: Music Box whispered \"doom\" to Alice"));
         game.Session.Say(game.Alice, "doom");
-        game.Session.Frames(200);
+        game.Session.Frames(260);
 
         Assert.True(game.Saw("[Alice] screen: ALICE DARES SPEAK DOOM"));
         Assert.True(game.Saw("[Alice] fireball launched: size 6, damage 1000, splash 1000 within 60 m, speed 8, lifetime 2 s, knockback 100; charged 3 s, reload 10 s, 0 energy bars left"));

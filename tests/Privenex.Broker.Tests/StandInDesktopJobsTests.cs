@@ -137,4 +137,18 @@ public class StandInDesktopJobsTests : IClassFixture<BrokerFixture>
         await Verified("window.close", """{"sessionKey":"w"}""");
         await Refused("window.close", """{"sessionKey":"w"}""", IpcErrorCode.OwnershipMismatch);
     }
+
+    // ---- office.excel, on InMemoryExcel ----
+
+    [Fact]
+    public async Task Excel_jobs_run_on_a_new_workbook_and_save_it()
+    {
+        await Verified("excel.new_workbook", """{"sessionKey":"book"}""");
+        await Verified("excel.write_cells", """{"cells":[{"ref":"A1","value":2},{"ref":"A2","value":3},{"ref":"A3","formula":"=A1*A2"}]}""");
+        var table = (await Verified("excel.read_range", """{"range":"A1:A3"}""")).LocalData!;
+        Assert.Equal("6 (=A1*A2)", table.Rows![2][1]);
+        await Verified("excel.format", """{"range":"A1:A3","bold":true,"numberFormat":"number_2dp"}""");
+        var saved = (await Verified("excel.save_as", """{"folder":"documents","fileName":"report.xlsx"}""")).LocalData!;
+        Assert.True(File.Exists(saved.Path));
+    }
 }

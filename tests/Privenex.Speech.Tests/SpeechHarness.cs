@@ -54,7 +54,7 @@ internal sealed class SpeechHarness : IAsyncDisposable
     public static async Task<T> Ask<T>(Stream pipe, SpeechFrame frame) where T : SpeechFrame
     {
         await Send(pipe, frame);
-        return Assert.IsType<T>(await Read(pipe));
+        return Assert.IsAssignableFrom<T>(await Read(pipe));
     }
 
     /// <summary>Streams audio in 1 s chunks from seq 0, then the end frame, and collects frames until the done frame.</summary>

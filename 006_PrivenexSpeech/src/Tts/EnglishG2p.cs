@@ -24,9 +24,9 @@ namespace Privenex.Speech.Tts;
 public sealed partial class EnglishG2p
 {
     private readonly CmuLexicon lexicon;
-    private readonly NeuralG2p neuralModel;
+    private readonly NeuralG2p? neuralModel;
 
-    public EnglishG2p(CmuLexicon dictionary, NeuralG2p neural)
+    public EnglishG2p(CmuLexicon dictionary, NeuralG2p? neural)
     {
         this.lexicon = dictionary;
         this.neuralModel = neural;

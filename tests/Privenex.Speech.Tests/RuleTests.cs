@@ -1,0 +1,95 @@
+using System.Security.Cryptography;
+using System.Text;
+using Privenex.Broker.Sdk;
+
+namespace Privenex.Speech.Tests;
+
+public class RuleTests
+{
+    [Theory]
+    [InlineData("ok", null)]
+    [InlineData("missing", "missing: a.bin")]
+    [InlineData("size", "size mismatch: a.bin")]
+    [InlineData("hash", "sha256 mismatch: a.bin")]
+    [InlineData("escape", "path escapes model dir: ../a.bin")]
+    public void Model_verification_checks_place_presence_size_and_hash(string fault, string? problem)
+    {
+        var dir = Directory.CreateTempSubdirectory("verify").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "m"));
+        byte[] content = "model bytes"u8.ToArray();
+        if (fault != "missing") File.WriteAllBytes(Path.Combine(dir, "m", "a.bin"), content);
+        string sha = Convert.ToHexString(SHA256.HashData(fault == "hash" ? "model bytez"u8.ToArray() : content));
+        var entry = new ModelEntry("m", "stt", "u", "l",
+            [new ModelFile(fault == "escape" ? "../a.bin" : "a.bin", content.Length + (fault == "size" ? 1 : 0), sha)]);
+
+        var result = ModelVerifier.Verify(dir, entry);
+
+        Assert.Equal(problem is null, result.Ok);
+        Assert.Equal(problem, result.Problem);
+        Assert.Equal(problem is null ? content.Length : 0, result.Bytes);
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Theory]
+    [InlineData("len:0", true)]
+    [InlineData("len:8388609", true)]
+    [InlineData("{\"type\":\"ping\",\"extra\":1}", true)]
+    [InlineData("{\"type\":\"shout\"}", true)]
+    [InlineData("{\"requestId\":\"r\"}", true)]
+    [InlineData("{\"type\":\"transcribe\",\"requestId\":\"r\",\"sampleRate\":16000}", true)]
+    [InlineData("truncated", true)]
+    [InlineData("{\"sampleRate\":16000,\"pcm16\":\"\",\"type\":\"transcribe\",\"requestId\":\"r\"}", false)]
+    public async Task Frames_are_length_prefixed_strict_json_within_the_size_limit(string body, bool bad)
+    {
+        var stream = new MemoryStream();
+        byte[] json = Encoding.UTF8.GetBytes(body);
+        int length = body.StartsWith("len:") ? int.Parse(body[4..]) : body == "truncated" ? 100 : json.Length;
+        stream.Write(BitConverter.GetBytes(length));
+        if (!body.StartsWith("len:")) stream.Write(json);
+        stream.Position = 0;
+
+        var read = SpeechWire.ReadAsync(stream, CancellationToken.None);
+
+        if (bad) await Assert.ThrowsAsync<FramingException>(() => read);
+        else Assert.Equal(new TranscribeFrame("r", 16000, ""), await read);
+    }
+
+    [Fact]
+    public async Task A_clean_end_of_stream_reads_as_null_and_written_frames_read_back()
+    {
+        var stream = new MemoryStream();
+        await SpeechWire.WriteAsync(stream, new KwsArmFrame("r", 500), CancellationToken.None);
+        stream.Position = 0;
+
+        Assert.Equal(new KwsArmFrame("r", 500), await SpeechWire.ReadAsync(stream, CancellationToken.None));
+        Assert.Null(await SpeechWire.ReadAsync(stream, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task The_server_handshake_times_out_on_a_silent_client()
+    {
+        var outcome = await SpeechWire.ServerHandshakeAsync(new SilentStream(), new byte[32], "0.1.0",
+            TimeSpan.FromMilliseconds(100), CancellationToken.None);
+
+        Assert.Equal(HandshakeOutcome.Timeout, outcome);
+    }
+
+    [Theory]
+    [InlineData(new float[] { 0, 1, 2, 3 }, 4, 2, new float[] { 0, 2 })]
+    [InlineData(new float[] { 0, 1 }, 1, 2, new float[] { 0, 0.5f, 1, 1 })]
+    [InlineData(new float[] { 0, 3, 6 }, 2, 3, new float[] { 0, 2, 4, 6 })]
+    [InlineData(new float[] { 5, 6 }, 16000, 16000, new float[] { 5, 6 })]
+    public void Resampling_interpolates_linearly_to_the_new_rate(float[] input, int from, int to, float[] expected)
+    {
+        Assert.Equal(expected, Audio.Resample(input, from, to), (a, b) => Math.Abs(a - b) < 1e-5);
+    }
+
+    private sealed class SilentStream : MemoryStream
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            return 0;
+        }
+    }
+}
