@@ -232,13 +232,15 @@ public static class CalculatorMath
 
     /// <summary>
     /// Whether a Calculator display (number plus the mode Calculator recognized it in) is this value.
-    /// An exact match always passes; beyond it, the display needs at least 15 significant digits and
-    /// must be, in exponent notation, within a relative 1e-14 of the value, or in fixed point, the value
-    /// rounded to the shown decimals or within one unit of the last shown digit.
+    /// An exact match always passes (up to decimal's rounding in the last of its 28 digits: "2/3*3" is
+    /// planned as 2.0000000000000000000000000001 and Calculator shows 2); beyond it, the display needs
+    /// at least 15 significant digits and must be, in exponent notation, within a relative 1e-14 of
+    /// the value, or in fixed point, the value rounded to the shown decimals or within one unit of
+    /// the last shown digit.
     /// </summary>
     public static bool Matches(decimal expected, DisplayNumber shown)
     {
-        if (shown.Value == expected)
+        if (Math.Abs(shown.Value - expected) <= Math.Max(Math.Abs(expected), 1m) / 1_000_000_000_000_000_000_000_000m)
         {
             return true;
         }

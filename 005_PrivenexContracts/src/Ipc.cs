@@ -18,11 +18,7 @@ public sealed record IpcRequest(
     string Capability,
     string? Grant,
     DateTimeOffset DeadlineUtc,
-    string? Traceparent = null)
-{
-    /// <summary>Keeps the grant token out of logs.</summary>
-    public override string ToString() => $"IpcRequest {{ RequestId = {RequestId}, Capability = {Capability} }}";
-}
+    string? Traceparent = null);
 
 /// <summary>The broker's answer to one execute request.</summary>
 public sealed record IpcResponse(
@@ -163,9 +159,6 @@ public sealed record LocalData(string Kind)
 
     public static LocalData FolderListing(IReadOnlyList<LocalEntry> entries, int total, bool truncated) =>
         new(FolderListingKind) { Entries = entries, Total = total, Truncated = truncated };
-
-    /// <summary>Logs the kind only, never names, paths or cell text.</summary>
-    public override string ToString() => "LocalData { Kind = " + Kind + " }";
 }
 
 /// <summary>One folder entry; Type is "folder" or "file", and folders carry no size.</summary>

@@ -71,7 +71,7 @@ internal static class Program
         {
             manifest = ModelManifest.LoadForThisBuild(manifestPath);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
         {
             Console.Error.WriteLine($"Cannot read the model manifest {manifestPath}: {ex.Message}\n{Usage}");
             return 2;

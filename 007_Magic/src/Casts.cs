@@ -57,10 +57,10 @@ internal static class Casts
         Receive(wand, spell);
     }
 
-    /// <summary>Keeps the plan; the client whose player holds the wand casts it.</summary>
+    /// <summary>Keeps the plan; the client whose player holds the wand casts it. A plan that comes while the wand charges is dropped, as heard words are.</summary>
     static void Receive(EmberWand wand, Spell spell)
     {
-        if (wand == null || spell == null) return;
+        if (wand == null || spell == null || R.IsCharging(wand)) return;
         Current[wand.GetInstanceID()] = spell;
         if (!R.IsInLocalHands(wand)) return;
         if (spell.Fizzle != Fizzle.None) Ui.Show(Why(spell));
@@ -83,15 +83,12 @@ internal static class Casts
         };
     }
 
-    /// <summary>
-    /// The wand's next shot takes the plan's stats, its blast no wider than the explosion can show
-    /// (Doom explodes its own way); Doom uses every bar the wand has.
-    /// </summary>
+    /// <summary>The wand's next shot takes the plan's stats; Doom uses every bar the wand has.</summary>
     static void Apply(EmberWand wand, Spell s)
     {
         wand.damage = s[Stat.Damage];
         wand.splashDamage = s[Stat.SplashDamage];
-        wand.splashRadius = s.ShapeId == SpellBook.Doom ? s[Stat.SplashRadius] : Mathf.Min(SpellBook.MaxSplashRadius, s[Stat.SplashRadius]);
+        wand.splashRadius = s[Stat.SplashRadius];
         wand.speed = s[Stat.Speed];
         wand.lifetime = s[Stat.Lifetime];
         wand.knockback = s[Stat.Knockback];
@@ -101,7 +98,7 @@ internal static class Casts
         wand.energyCost = s.ShapeId == SpellBook.Doom ? Mathf.Max(1, wand.energy) : Mathf.RoundToInt(s[Stat.EnergyCost]);
     }
 
-    /// <summary>A trigger pull: a plan's cast goes through; a plain pull casts a plain fireball only when TriggerCasts is on.</summary>
+    /// <summary>A trigger pull: a plan's cast goes through; a plain pull casts a plain fireball only when TriggerCasts is on and the wand is not charging.</summary>
     [HarmonyPatch(typeof(ChargedWand), "TriggerPull")]
     static class TriggerHook
     {
@@ -111,7 +108,7 @@ internal static class Casts
             if (__instance is not EmberWand wand) return true;
             if (!casting)
             {
-                if (!Plugin.TriggerCasts.Value) return false;
+                if (!Plugin.TriggerCasts.Value || __state) return false;
                 Current[wand.GetInstanceID()] = SpellBook.PlainFireball();
             }
             Apply(wand, Current[wand.GetInstanceID()]);

@@ -457,13 +457,15 @@ public static class SpellBook
     static void AdoptRoomWords(string text)
     {
         // Reuses SetActiveFromHost's parsing, keeps only words this host's config still lists,
-        // then clears the client-side state so it does not linger.
+        // then clears the client-side state so it does not linger. The room lists Doom only once
+        // it is unlocked, so it stays unlocked.
         SetActiveFromHost(text);
         foreach (var pair in hostActive)
         {
             var role = RoleById(pair.Key);
             if (role != null && Array.IndexOf(role.Words, pair.Value) >= 0) active[pair.Key] = pair.Value;
         }
+        if (hostActive.ContainsKey(Doom)) DoomUnlocked = true;
         hostActive = new Dictionary<int, string>();
         lastHostString = null;
     }

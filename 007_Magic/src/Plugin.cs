@@ -155,8 +155,9 @@ namespace Magic
             }
             Whisper.Tick();
 
-            //the host rolls the run's words once, at its first level
-            if (SemiFunc.IsMasterClientOrSingleplayer() && RunManager.instance != null)
+            //the host rolls the run's words once, at its first level; a client marks that level
+            // too, so if it becomes host there it keeps the room's words
+            if (RunManager.instance != null)
             {
                 // Any completed level clears the flag, so the next run's first level (completed
                 // count 0, inside a level) rolls again. Level 2 of run one clears it, and level 1
@@ -168,7 +169,7 @@ namespace Magic
                 else if (!rolledThisRun && SemiFunc.RunIsLevel())
                 {
                     rolledThisRun = true;
-                    SpellBook.RollWords();
+                    if (SemiFunc.IsMasterClientOrSingleplayer()) SpellBook.RollWords();
                 }
             }
 

@@ -15,7 +15,6 @@ public class PlayerAvatar : MonoBehaviour
 
     public PhotonView photonView;
     public string playerName = "";
-    public int health = 100;
     internal PlayerVoiceChat voiceChat;
 
     public void ChatMessageSend(string message) => photonView.RPC(nameof(ChatMessageSendRPC), RpcTarget.All, message);
@@ -49,9 +48,6 @@ public class PhysGrabObject : MonoBehaviour
         PhysGrabber grabber = PhotonView.Find(photonViewID)?.GetComponent<PhysGrabber>();
         if (grabber != null && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
     }
-
-    public void GrabPlayerRemoveRPC(int photonViewID) =>
-        playerGrabbing.RemoveAll(g => g == null || g.GetComponent<PhotonView>()?.ViewID == photonViewID);
 }
 
 public class PlayerVoiceChat : MonoBehaviour

@@ -32,14 +32,8 @@ public class AudioManager : MonoBehaviour
 
 public class CameraShake : MonoBehaviour
 {
-    /// <summary>The strongest shake asked for so far.</summary>
-    public float strongest;
-
     /// <summary>Shakes the camera, fading from full within distanceMin to none at distanceMax.</summary>
-    public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time)
-    {
-        strongest = Mathf.Max(strongest, strength);
-    }
+    public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time) { }
 }
 
 public class GameDirector : MonoBehaviour
@@ -86,10 +80,7 @@ public static class Explosions
         var hit = new List<string>();
         foreach (PlayerAvatar p in UnityEngine.Object.FindObjectsByType<PlayerAvatar>(FindObjectsSortMode.None))
             if (Vector3.Distance(p.transform.position, position) <= radius)
-            {
-                p.health -= damagePlayers;
                 hit.Add($"{p.playerName} -{damagePlayers}");
-            }
         Happened?.Invoke($"blast at {position}, radius {radius:0.##}, knockback {force:0.##}: " + (hit.Count > 0 ? string.Join(", ", hit) : "nobody hit"));
     }
 }

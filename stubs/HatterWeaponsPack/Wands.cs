@@ -81,7 +81,6 @@ public class EmberWand : ChargedWand
 public class EmberFireball : MonoBehaviour
 {
     internal float size;
-    public EmberWand wand;
     public float damage, splashDamage, splashRadius, speed, lifetime, knockback;
     bool flying;
     float launched;
@@ -90,8 +89,8 @@ public class EmberFireball : MonoBehaviour
 
     public void Launch(EmberWand from, float damage, float splashDamage, float splashRadius, float speed, float lifetime, float knockback)
     {
-        (wand, this.damage, this.splashDamage, this.splashRadius, this.speed, this.lifetime, this.knockback) =
-            (from, damage, splashDamage, splashRadius, speed, lifetime, knockback);
+        (this.damage, this.splashDamage, this.splashRadius, this.speed, this.lifetime, this.knockback) =
+            (damage, splashDamage, splashRadius, speed, lifetime, knockback);
         flying = true;
         launched = Time.time;
     }

@@ -12,8 +12,8 @@ public sealed record GrantSpec(Guid TaskId, Guid ActionId, Guid TenantId, Guid U
 
 public sealed class GrantSigner
 {
-    public const string DefaultIssuer = "grant-service";
-    public const string DefaultAudience = "broker";
+    public const string Issuer = "grant-service";
+    public const string Audience = "broker";
 
     private readonly RSA _rsa;
 
@@ -35,8 +35,6 @@ public sealed class GrantSigner
 
     public string KeyId { get; }
     public string JwksJson { get; }
-    public string Issuer { get; init; } = DefaultIssuer;
-    public string Audience { get; init; } = DefaultAudience;
 
     /// <summary>The key in a PEM file, made on first use (readable by this user alone).</summary>
     public static GrantSigner FromFile(string path)

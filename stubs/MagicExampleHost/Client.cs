@@ -61,9 +61,6 @@ public sealed class Client
         CopyFolder(Path.Combine(hostDir, "voice", "ember-words"), Path.Combine(Paths.PluginPath, "EmberWordsVoice"));
         File.WriteAllText(Path.Combine(Paths.ConfigPath, "cam.magic.cfg"), "[Voice]\nLog = true\n\n[Lore]\nDoomChance = 0\nRandomCarriersPerLevel = 0\n\n[Shape.Doom]\nChargeSeconds = 3\nLifetime = 2\n");
 
-        PhotonNetwork.JoinRoom(room);
-        BuildLevel(PhotonNetwork.LocalPlayer.ActorNumber);
-
         // The Chainloader finds the plug-in class and adds it to its manager object; Unity calls Awake.
         Type type = typeof(Magic.Plugin).Assembly.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
         plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type);
@@ -72,7 +69,9 @@ public sealed class Client
         Print("patched: " + string.Join(", ", Harmony.GetAllPatchedMethods()
             .Where(m => m.DeclaringType.Assembly == typeof(PlayerAvatar).Assembly || m.DeclaringType.Assembly == typeof(EmberWand).Assembly).Select(m => m.DeclaringType.Name + "." + m.Name)));
 
-        // Photon creates the local voice once the player is in the level.
+        // The player then joins the room and the run's first level, where Photon creates the local voice.
+        PhotonNetwork.JoinRoom(room);
+        BuildLevel(PhotonNetwork.LocalPlayer.ActorNumber);
         voice = new LocalVoiceFramed<float>(new VoiceInfo { SamplingRate = MicRate, Channels = 1 });
         me.GetComponent<PlayerVoiceChat>().PhotonVoiceCreated(voice);
     }
@@ -158,19 +157,11 @@ public sealed class Client
                 Print("pulls the trigger");
                 wand.TriggerPull();
                 return "";
-            case "drop":
-                Print("drops the wand");
-                wand.GetComponent<PhysGrabObject>().GrabPlayerRemoveRPC(me.photonView.ViewID);
-                return "";
             case "sparks":
                 ParticleSystem sparks = UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).FirstOrDefault();
                 return sparks == null ? "none" : sparks.isEmitting ? "emitting" : "stopped";
             case "volume":
                 return me.GetComponent<AudioSource>().volume.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            case "next-level":
-                RunManager.instance.levelsCompleted++;
-                RunManager.instance.levelCurrent = new Level { name = "Level - Arctic", isRunLevel = true };
-                return "";
             case "leave":
                 Print("leaves the room");
                 PhotonNetwork.LeaveRoom();

@@ -9,12 +9,10 @@ public class EventData
 {
     public byte Code;
     public object CustomData;
-    public int Sender;
 }
 
 public struct SendOptions
 {
     public bool Reliable;
     public static readonly SendOptions SendReliable = new() { Reliable = true };
-    public static readonly SendOptions SendUnreliable = new() { Reliable = false };
 }

@@ -49,7 +49,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All }
 
     public static class PhotonNetwork
     {
@@ -109,7 +109,7 @@ namespace Photon.Pun
         {
             var plain = new Dictionary<object, object>(changes);
             foreach (var pair in plain) server.Props[pair.Key] = pair.Value;
-            foreach (var box in server.Mail.Values) box.Enqueue(new object[] { PropertiesChanged, plain, 0 });
+            foreach (var box in server.Mail.Values) box.Enqueue(new object[] { PropertiesChanged, plain });
         }
 
         /// <summary>Leaves the room; if this was the master client, the next actor in join order takes over.</summary>
@@ -133,7 +133,7 @@ namespace Photon.Pun
             foreach (int actor in targets)
             {
                 Trace?.Invoke($"photon: actor {LocalPlayer.ActorNumber} -> actor {actor}: event {eventCode} {Show(eventContent)}");
-                if (Server.Mail.TryGetValue(actor, out var box)) box.Enqueue(new object[] { eventCode, eventContent, LocalPlayer.ActorNumber });
+                if (Server.Mail.TryGetValue(actor, out var box)) box.Enqueue(new object[] { eventCode, eventContent });
             }
             return true;
         }
@@ -152,7 +152,7 @@ namespace Photon.Pun
             if (!InRoom || !Server.Mail.TryGetValue(LocalPlayer.ActorNumber, out var box)) return;
             while (box.TryDequeue(out object[] message))
             {
-                var data = new EventData { Code = (byte)message[0], CustomData = message[1], Sender = (int)message[2] };
+                var data = new EventData { Code = (byte)message[0], CustomData = message[1] };
                 if (data.Code == PhotonView.RpcEvent) PhotonView.RunRpc((object[])data.CustomData);
                 if (data.Code == PropertiesChanged)
                     foreach (var pair in (Dictionary<object, object>)data.CustomData) CurrentRoom.CustomProperties[pair.Key] = pair.Value;
@@ -178,16 +178,12 @@ namespace Photon.Pun
 
         public static PhotonView Find(int viewID) => Views.TryGetValue(viewID, out var view) && view != null ? view : null;
 
-        /// <summary>Runs the named method on this view's components here and/or on the other clients.</summary>
+        /// <summary>Runs the named method on this view's components here and on the other clients.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             var call = new object[] { ViewID, methodName, parameters };
-            bool here = target == RpcTarget.All || (target == RpcTarget.MasterClient && (PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom));
-            if (PhotonNetwork.InRoom && target != RpcTarget.MasterClient)
-                PhotonNetwork.RaiseEvent(RpcEvent, call, null, SendOptions.SendReliable);
-            else if (PhotonNetwork.InRoom && !here)
-                PhotonNetwork.RaiseEvent(RpcEvent, call, new RaiseEventOptions { TargetActors = new[] { PhotonNetwork.Server.Actors[0] } }, SendOptions.SendReliable);
-            if (here) RunRpc(call);
+            if (PhotonNetwork.InRoom) PhotonNetwork.RaiseEvent(RpcEvent, call, null, SendOptions.SendReliable);
+            RunRpc(call);
         }
 
         internal static void RunRpc(object[] call)

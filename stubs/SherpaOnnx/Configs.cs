@@ -28,9 +28,7 @@ public struct OnlineModelConfig
 public struct OnlineRecognizerConfig
 {
     public OnlineRecognizerConfig() { }
-    public FeatureConfig FeatConfig = new();
     public OnlineModelConfig ModelConfig = new();
-    public string DecodingMethod = "greedy_search";
 }
 
 public struct KeywordSpotterConfig
@@ -59,16 +57,13 @@ public struct OfflineModelConfig
     public OfflineTransducerModelConfig Transducer = new();
     public string Tokens = "";
     public int NumThreads = 1;
-    public string Provider = "cpu";
     public string ModelType = "";
 }
 
 public struct OfflineRecognizerConfig
 {
     public OfflineRecognizerConfig() { }
-    public FeatureConfig FeatConfig = new();
     public OfflineModelConfig ModelConfig = new();
-    public string DecodingMethod = "greedy_search";
 }
 
 public struct SileroVadModelConfig
@@ -76,14 +71,12 @@ public struct SileroVadModelConfig
     public SileroVadModelConfig() { }
     public string Model = "";
     public float Threshold = 0.5f;
-    public int WindowSize = 512;
 }
 
 public struct VadModelConfig
 {
     public VadModelConfig() { }
     public SileroVadModelConfig SileroVad = new();
-    public int SampleRate = 16000;
     public int NumThreads = 1;
 }
 
@@ -94,7 +87,6 @@ public struct OfflineTtsKokoroModelConfig
     public string Voices = "";
     public string Tokens = "";
     public string DataDir = "";
-    public string Lexicon = "";
 }
 
 public struct OfflineTtsModelConfig
@@ -102,7 +94,6 @@ public struct OfflineTtsModelConfig
     public OfflineTtsModelConfig() { }
     public OfflineTtsKokoroModelConfig Kokoro = new();
     public int NumThreads = 1;
-    public string Provider = "cpu";
 }
 
 public struct OfflineTtsConfig

@@ -15,8 +15,6 @@ public class OnlineStream : IDisposable
 
     public void AcceptWaveform(int sampleRate, float[] samples) => Reader.Accept(ToneCode.To16k(sampleRate, samples));
 
-    public void InputFinished() => Reader.Finish();
-
     public void Dispose() { }
 }
 

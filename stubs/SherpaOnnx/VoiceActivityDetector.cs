@@ -22,7 +22,5 @@ public class VoiceActivityDetector : IDisposable
 
     public bool IsSpeechDetected() => _speech;
 
-    public void Reset() => _speech = false;
-
     public void Dispose() { }
 }

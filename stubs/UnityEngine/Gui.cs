@@ -5,8 +5,8 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+public enum TextAnchor { MiddleCenter }
+public enum FontStyle { Normal, Bold }
 
 public class Font : Object { }
 

@@ -32,8 +32,8 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
@@ -61,7 +61,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Linear }
 
     public class AudioSource : Behaviour
     {
@@ -88,9 +88,7 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; }
-        public GradientAlphaKey[] alphaKeys { get; private set; }
-        public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas) { colorKeys = colors; alphaKeys = alphas; }
+        public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas) { }
     }
 
     public struct GradientColorKey
@@ -108,8 +106,8 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box }
+    public enum ParticleSystemSimulationSpace { World }
+    public enum ParticleSystemShapeType { Sphere }
 
     public class ParticleSystemRenderer : Renderer { }
 

@@ -7,9 +7,9 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 public enum FindObjectsInactive { Exclude, Include }
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Sphere }
 
 public class Object
 {
@@ -32,10 +32,8 @@ public class Object
         return an || bn ? an && bn : ReferenceEquals(a, b);
     }
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => o != null;
     public override bool Equals(object o) => o is Object other ? this == other : o is null && this == null;
     public override int GetHashCode() => id;
-    public override string ToString() => name;
 
     public static void Destroy(Object o) => Destroy(o, 0f);
 
@@ -68,8 +66,6 @@ public class GameObject : Object
         this.name = name;
         AddComponent<Transform>();
     }
-
-    public GameObject() : this("New Game Object") { }
 
     public Transform transform => (Transform)components[0];
     public GameObject gameObject => this;

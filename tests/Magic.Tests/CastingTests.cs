@@ -89,7 +89,7 @@ public class CastingTests
     }
 
     [Fact]
-    public void DoomFizzlesUntilWhisperedThenChargesWarnsAndExplodesAtItsRadius()
+    public void DoomFizzlesUntilWhisperedThenChargesWarnsAndExplodesAtItsRadiusWhateverIsTypedMeanwhile()
     {
         using var game = Holding();
         game.Alice("type doom");
@@ -101,11 +101,13 @@ public class CastingTests
         game.Session.Frames(40);
         Assert.True(game.Saw("[Alice] [Info   :Ember Words] lore: Music Box whispered \"doom\" to Alice"));
         game.Session.Say(game.Alice, "doom");
+        game.Alice("type " + game.Alice("word 0"));
         game.Session.Frames(260);
 
         Assert.True(game.Saw("[Alice] screen: ALICE DARES SPEAK DOOM"));
         Assert.True(game.Saw("[Alice] fireball launched: size 6, damage 1000, splash 1000 within 60 m, speed 8, lifetime 2 s, knockback 100; charged 3 s, reload 10 s, 0 energy bars left"));
         Assert.True(game.Saw("radius 60, knockback 100: Alice -1000, Bob -1000"));
         Assert.True(game.Saw("[Alice] [Info   :Ember Words] doom exploded: 60 m radius, 1000 damage"));
+        Assert.False(game.Saw("[Alice] fireball launched: size 1,"));
     }
 }

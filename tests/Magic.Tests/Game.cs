@@ -13,7 +13,7 @@ public sealed class Game : System.IDisposable
     public readonly Session Session;
     public readonly System.Func<string, string> Alice, Bob;
 
-    public Game(string aliceConfig = "")
+    public Game()
     {
         Session = new Session(line => { lock (lines) lines.Add(line); });
         Alice = Session.Join("Alice");

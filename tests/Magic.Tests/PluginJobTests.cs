@@ -26,13 +26,14 @@ public class PluginJobTests
     }
 
     [Fact]
-    public void ANewHostInALaterLevelKeepsTheRoomWords()
+    public void ANewHostAtTheFirstLevelKeepsTheRoomWordsAndDoom()
     {
         using var game = new Game();
+        game.Alice("set Lore DoomChance 1");
+        game.Alice("grab Music Box");
+        game.Session.Frames(40);
         string room = game.Alice("room");
-        game.Alice("next-level");
-        game.Bob("next-level");
-        game.Session.Frames(5);
+        Assert.Contains("8:doom", room);
         game.Alice("leave");
         game.Session.Frames(40);
         Assert.Equal(room, game.Bob("room"));

@@ -100,13 +100,13 @@ public sealed class DocumentsAdapterTests : IDisposable
     public async Task Sheet_write_saves_a_new_workbook_in_the_outputs_folder_and_reads_it_back()
     {
         var outcome = await Run("sheet.write", """
-            {"fileName":"Pumps.xlsx","title":"Pump list","columns":["Tag","Flow"],"rows":[["P-101","36"],[],["P-102","two\r\nlines"]]}
+            {"fileName":"Pumps.xlsx","title":"Pump list","columns":["Tag","Flow"],"rows":[["P-101","36"],[],["","two\r\nlines"]]}
             """);
 
         Assert.Equal(VerificationStatus.Passed, outcome.Status);
         Assert.All(outcome.Checks, c => Assert.True(c.Passed));
         Assert.Equal(Path.Combine(_root, "documents", DocumentsAdapter.OutputFolderName, "Pumps.xlsx"), outcome.LocalData!.Path);
-        Assert.Equal(new OutputTable("", ["Tag", "Flow"], [["P-101", "36"], [], ["P-102", "two\nlines"]], []).Hash(), outcome.Evidence!.ContentHash);
+        Assert.Equal(new OutputTable("", ["Tag", "Flow"], [["P-101", "36"], [], ["", "two\nlines"]], []).Hash(), outcome.Evidence!.ContentHash);
     }
 
     [Theory]

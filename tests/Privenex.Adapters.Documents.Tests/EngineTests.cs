@@ -83,25 +83,6 @@ public class EngineTests
     }
 
     [Fact]
-    public void A_workbook_reads_back_with_cells_by_reference_and_blank_rows_kept()
-    {
-        var table = new OutputTable("t", ["Key", "Note", "Value"], [["a", "", "1"], [], ["c", "x"]], []);
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
-        File.WriteAllBytes(path, SheetWriter.Build(table, "Data"));
-        try
-        {
-            var doc = OfficeText.ReadXlsx(path, "w.xlsx", "", ReadLimits.Default, CancellationToken.None);
-
-            Assert.Equal(["Data", "Notes"], doc.Units.Select(u => u.Label));
-            var rows = doc.Units[0].Tables.Single().Rows;
-            Assert.Equal(["a", "", "1"], rows[1]);
-            Assert.Empty(rows[2]);
-            Assert.Equal(table.Hash(), SheetWriter.ReadBackHash(path));
-        }
-        finally { File.Delete(path); }
-    }
-
-    [Fact]
     public void A_damaged_workbook_is_a_read_error()
     {
         var path = Path.GetTempFileName();

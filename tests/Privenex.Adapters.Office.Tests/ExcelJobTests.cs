@@ -117,6 +117,7 @@ public sealed class ExcelJobTests : IDisposable
     [InlineData("", "excel.read_range", """{"sessionKey": "gone", "range": "A1"}""", IpcErrorCode.OwnershipMismatch)]
     [InlineData("protected", "excel.format", """{"range": "A1", "bold": true}""", IpcErrorCode.ArgsInvalid)]
     [InlineData("", "excel.save_as", """{"folder": "downloads", "fileName": "Data.xlsx"}""", IpcErrorCode.ActionFailed)]
+    [InlineData("save_busy", "excel.save_as", """{"folder": "documents", "fileName": "Data.xlsx"}""", IpcErrorCode.Uncertain)]
     public async Task Refusals_change_nothing_and_carry_their_code(string setup, string capability, string args, IpcErrorCode code)
     {
         var sheet = _excel.AddBook("Data.xlsx").Sheets[0];
@@ -124,13 +125,15 @@ public sealed class ExcelJobTests : IDisposable
         _excel.IsInstalled = setup != "not_installed";
         _excel.Busy = setup == "busy";
         sheet.Protected = setup == "protected";
+        if (setup == "save_busy") _excel.SaveWriter = _ => throw new ExcelBusyException();
 
         var e = await Assert.ThrowsAsync<AdapterException>(() => Run(capability, args));
 
         Assert.Equal(code, e.Code);
-        Assert.Equal(setup == "busy", e.Retryable);
+        Assert.Equal(setup.EndsWith("busy"), e.Retryable);
         Assert.Equal(ExcelValue.Of(1), sheet.Cells[new CellAddress(1, 1)].Value);
         Assert.Empty(sheet.Bold);
+        Assert.Empty(Directory.EnumerateFiles(_documents, "*", SearchOption.AllDirectories));   // no file left behind
     }
 
     [Theory]

@@ -48,6 +48,7 @@ public class CalculatorMathTests
     [InlineData("Display is 1.234,5", "de-DE", "1234.5", true)]
     [InlineData("Display is 0.3333333333333333", "en-US", "0.3333333333333333333333333333", true)]
     [InlineData("Display is 1.219326311126353e+17", "en-US", "121932631112635269", true)]
+    [InlineData("Display is 2", "en-US", "2.0000000000000000000000000001", true)]     // 2/3*3 as decimal plans it
     [InlineData("Display is 0.33", "en-US", "0.3333333333333333333333333333", false)]   // too few digits to stand for it
     [InlineData("Display is 15", "en-US", "14", false)]
     public void Display_matches_only_the_same_number(string display, string culture, string expected, bool matches)

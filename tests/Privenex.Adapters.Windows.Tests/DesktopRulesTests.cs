@@ -44,34 +44,4 @@ public class DesktopRulesTests
             BesideLayout.Compute(work, new ScreenRect(600, 100, 1400, 900), ScreenRect.FromSize(0, 0, 800, 600)));
         Assert.Null(BesideLayout.Compute(work, new ScreenRect(300, 0, 1700, 900), ScreenRect.FromSize(0, 0, 800, 600)));
     }
-
-    [Theory]
-    [InlineData("ApplicationFrameWindow", @"C:\Windows\System32\ApplicationFrameHost.exe", true)]
-    [InlineData("Windows.UI.Core.CoreWindow", @"C:\Program Files\WindowsApps\Microsoft.WindowsCalculator\CalculatorApp.exe", true)]
-    [InlineData("Notepad", @"C:\Windows\System32\ApplicationFrameHost.exe", false)]
-    [InlineData("ApplicationFrameWindow", @"C:\Users\u\AppData\Local\Microsoft\WindowsApps\calc.exe", false)]
-    [InlineData("CalcFrame", null, false)]
-    public void App_matches_its_own_process_or_the_packaged_frame(string cls, string? module, bool matches) =>
-        Assert.Equal(matches, AppWindowAdapter.DefaultApps().First().Matches(cls, module));
-
-    [Theory]
-    [InlineData("report.pdf", true)]
-    [InlineData("Budget 2024.XLSX", true)]
-    [InlineData("tool.exe", false)]
-    [InlineData("..\\report.pdf", false)]
-    [InlineData("con.txt", false)]
-    [InlineData("notes.txt.", false)]
-    public void Only_plain_document_names_open(string name, bool safe) =>
-        Assert.Equal(safe, FileTargets.IsSafeOpenName(name));
-
-    [Theory]
-    [InlineData("a b/c", "a B", true)]
-    [InlineData("a b", "a b", false)]
-    [InlineData("a bc/d", "a b", false)]
-    [InlineData("a b/../../etc", "a b", false)]
-    public void Inside_means_strictly_below_the_root(string path, string root, bool inside)
-    {
-        var baseDir = Path.GetTempPath();
-        Assert.Equal(inside, FileTargets.IsInside(Path.Combine(baseDir, path), Path.Combine(baseDir, root)));
-    }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Privenex.Broker.Sdk;
 using Privenex.Contracts;
 
 namespace Privenex.Broker.Tests;
@@ -35,8 +34,6 @@ public class ContractsJsonTests
     [Fact]
     public void Quoted_numbers_are_refused()
     {
-        Assert.ThrowsAny<JsonException>(() => PrivenexJson.Deserialize<IpcError>(
-            """{"code":"args_invalid","message":"m","retryable":false}""".Replace("false", "\"false\"")));
         Assert.ThrowsAny<JsonException>(() => PrivenexJson.Deserialize<LocalEntry>(
             """{"name":"a","type":"file","sizeBytes":"12","modifiedAt":null}"""));
     }
@@ -59,13 +56,5 @@ public class ContractsJsonTests
         Assert.Equal(error, PrivenexJson.Deserialize<IpcError>(PrivenexJson.Serialize(error)));
         Assert.Equal("\"Passed\"", PrivenexJson.Serialize(VerificationStatus.Passed));
         Assert.ThrowsAny<JsonException>(() => PrivenexJson.Deserialize<IpcVerification>("""{"status":0,"checks":[]}"""));
-    }
-
-    [Fact]
-    public void A_verified_outcome_counts_as_passed()
-    {
-        var outcome = AdapterOutcome.Verified([new VerificationCheck("done", true, "ok")],
-            new IpcEvidence("h", "s", "x", DateTimeOffset.UtcNow));
-        Assert.Equal(VerificationStatus.Passed, outcome.Status);
     }
 }

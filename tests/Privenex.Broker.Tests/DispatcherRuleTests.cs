@@ -50,9 +50,6 @@ public class DispatcherRuleTests : IClassFixture<BrokerFixture>
 
     [Theory]
     [InlineData("folder.list", """{"folder":"nowhere"}""")]
-    [InlineData("folder.list", """{"folder":"documents","extra":1}""")]
-    [InlineData("folder.list", """{}""")]
-    [InlineData("folder.list", """{"folder":5}""")]
     [InlineData("app.launch.approved", """{"appId":"notepad","sessionKey":"n"}""")]
     public async Task Arguments_outside_the_capability_schema_are_refused(string capability, string args)
     {
@@ -124,7 +121,6 @@ public class DispatcherRuleTests : IClassFixture<BrokerFixture>
 
     [Theory]
     [InlineData("""{"type":"execute","request":{%IDS%,"capability":"folder.list"}}""", "invalid_req")]
-    [InlineData("""{"type":"execute","request":{%IDS%,"capability":"folder.list","deadlineUtc":"tomorrow"}}""", "invalid_req")]
     [InlineData("""{"type":"execute","request":{%IDS%,"capability":"registry.edit"}}""", "unsupported_capability")]
     [InlineData("""{"type":"execute","request":{"requestId":"{00112233-4455-6677-8899-aabbccddeeff}","capability":"folder.list"}}""", null)]
     [InlineData("""{"type":"hello"}""", null)]

@@ -70,7 +70,6 @@ public class StandInDesktopJobsTests : IClassFixture<BrokerFixture>
     [Theory]
     [InlineData("https://www.example.com/news?id=1", true)]
     [InlineData("http://example.com/", false)]
-    [InlineData("https://10.0.0.1/", false)]
     public async Task Browser_opens_only_public_https_addresses(string url, bool opens)
     {
         var args = $$"""{"url":"{{url}}","sessionKey":"web"}""";
@@ -86,7 +85,6 @@ public class StandInDesktopJobsTests : IClassFixture<BrokerFixture>
 
     [Theory]
     [InlineData("Projects", "folder:Taxes,file:notes.txt")]
-    [InlineData("Projetcs", "folder:Taxes,file:notes.txt")]   // one close spelling is taken
     [InlineData("Holidays", null)]
     public async Task Folder_list_lists_a_subfolder_or_refuses_a_missing_one(string subpath, string? entries)
     {

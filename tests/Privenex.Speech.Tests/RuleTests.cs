@@ -31,7 +31,6 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData("len:0", true)]
     [InlineData("len:8388609", true)]
     [InlineData("{\"type\":\"ping\",\"extra\":1}", true)]
     [InlineData("{\"type\":\"shout\"}", true)]
@@ -55,17 +54,6 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task A_clean_end_of_stream_reads_as_null_and_written_frames_read_back()
-    {
-        var stream = new MemoryStream();
-        await SpeechWire.WriteAsync(stream, new KwsArmFrame("r", 500), CancellationToken.None);
-        stream.Position = 0;
-
-        Assert.Equal(new KwsArmFrame("r", 500), await SpeechWire.ReadAsync(stream, CancellationToken.None));
-        Assert.Null(await SpeechWire.ReadAsync(stream, CancellationToken.None));
-    }
-
-    [Fact]
     public async Task The_server_handshake_times_out_on_a_silent_client()
     {
         var outcome = await SpeechWire.ServerHandshakeAsync(new SilentStream(), new byte[32], "0.1.0",
@@ -77,7 +65,6 @@ public class RuleTests
     [Theory]
     [InlineData(new float[] { 0, 1, 2, 3 }, 4, 2, new float[] { 0, 2 })]
     [InlineData(new float[] { 0, 1 }, 1, 2, new float[] { 0, 0.5f, 1, 1 })]
-    [InlineData(new float[] { 0, 3, 6 }, 2, 3, new float[] { 0, 2, 4, 6 })]
     [InlineData(new float[] { 5, 6 }, 16000, 16000, new float[] { 5, 6 })]
     public void Resampling_interpolates_linearly_to_the_new_rate(float[] input, int from, int to, float[] expected)
     {

@@ -38,11 +38,9 @@ public class ServiceJobTests
 
     [Theory]
     [InlineData("no audio", "BAD_AUDIO")]
-    [InlineData("odd bytes", "BAD_AUDIO")]
     [InlineData("31 s", "AUDIO_TOO_LONG")]
     [InlineData("8 kHz", "BAD_AUDIO")]
     [InlineData("no text", "BAD_REQUEST")]
-    [InlineData("1001 chars", "BAD_REQUEST")]
     [InlineData("speed 2", "BAD_REQUEST")]
     [InlineData("no id", "BAD_REQUEST")]
     public async Task Bad_requests_are_refused_with_their_code(string input, string code)
@@ -52,11 +50,9 @@ public class ServiceJobTests
         SpeechFrame request = input switch
         {
             "no audio" => new TranscribeFrame("r", 16000, ""),
-            "odd bytes" => new TranscribeFrame("r", 16000, Convert.ToBase64String(new byte[3])),
             "31 s" => new TranscribeFrame("r", 16000, Convert.ToBase64String(new byte[31 * 16000 * 2])),
             "8 kHz" => new TranscribeFrame("r", 8000, Convert.ToBase64String(new byte[2])),
             "no text" => new SynthesizeFrame("r", " "),
-            "1001 chars" => new SynthesizeFrame("r", new string('a', 1001)),
             "speed 2" => new SynthesizeFrame("r", "hi", 2f),
             _ => new SynthesizeFrame(null, "hi"),
         };

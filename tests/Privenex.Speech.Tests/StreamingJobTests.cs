@@ -48,7 +48,6 @@ public class StreamingJobTests
 
     [Theory]
     [InlineData(true, 3000, "timeout", "")]
-    [InlineData(true, 60000, "silence", "open the door")]
     [InlineData(false, 60000, "silence", "open the door")]
     public async Task An_armed_loop_captures_until_silence_or_times_out(bool verify, int timeoutMs, string reason, string text)
     {

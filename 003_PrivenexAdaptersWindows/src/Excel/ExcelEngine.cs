@@ -993,11 +993,12 @@ public sealed class ExcelEngine
         {
             workbook.SaveAsXlsx(savedPath);
         }
-        catch (ExcelCallException)
+        catch (Exception e) when (e is ExcelCallException or ExcelBusyException)
         {
-            // The reservation is released only when Excel's save call fails; after a successful
-            // save the file itself holds the name.
+            // The reservation is released only when Excel's save call fails (or Excel is busy);
+            // after a successful save the file itself holds the name.
             _files.ReleaseReservation(savedPath);
+            if (e is ExcelBusyException) throw;
             throw new AdapterException(IpcErrorCode.ActionFailed,
                 "Excel couldn't save the workbook there. Nothing was overwritten.", retryable: false);
         }

@@ -19,6 +19,4 @@ public sealed record GrantClaims(
     /// <summary>Claim names in the signed token.</summary>
     public const string TaskIdClaim = "taskId", ActionIdClaim = "actionId", TenantIdClaim = "tenantId",
         UserIdClaim = "userId", CapabilityClaim = "capability", ArgsClaim = "args";
-
-    public override string ToString() => $"GrantClaims {{ Jti = {Jti}, Capability = {Capability} }}";
 }

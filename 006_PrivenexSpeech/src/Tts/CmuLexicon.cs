@@ -18,7 +18,5 @@ public sealed class CmuLexicon
         }
     }
 
-    public static CmuLexicon Load(string path) => new(File.ReadLines(path));
-
     public bool TryGet(string word, out string phones) => _entries.TryGetValue(word, out phones!);
 }
