@@ -30,8 +30,6 @@ public sealed class BrokerServer : IAsyncDisposable
     private readonly BrokerApp _app;
     private readonly ILogger _log;
     private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
-    private readonly List<Task> _connections = [];
-    private readonly Lock _connectionsLock = new();
     private NamedPipeServerStream? _firstInstance;
     private bool _disposed;
 
@@ -65,54 +63,10 @@ public sealed class BrokerServer : IAsyncDisposable
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         if (_firstInstance is null) Start();
-        using var slots = new SemaphoreSlim(_app.Options.MaxInstances, _app.Options.MaxInstances);
-        var next = _firstInstance;
+        var first = _firstInstance;
         _firstInstance = null;
-        try
-        {
-            while (!cancellationToken.IsCancellationRequested)
-            {
-                await slots.WaitAsync(cancellationToken).ConfigureAwait(false);
-                var pipe = next ?? CreatePipe(firstInstance: false);
-                next = null;
-                try
-                {
-                    await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
-                }
-                catch
-                {
-                    await pipe.DisposeAsync().ConfigureAwait(false);
-                    slots.Release();
-                    throw;
-                }
-                var task = Task.Run(async () =>
-                {
-                    try
-                    {
-                        await HandleConnectionAsync(pipe, cancellationToken).ConfigureAwait(false);
-                    }
-                    finally
-                    {
-                        slots.Release();
-                    }
-                }, CancellationToken.None);
-                lock (_connectionsLock)
-                {
-                    _connections.RemoveAll(c => c.IsCompleted);
-                    _connections.Add(task);
-                }
-            }
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-        }
-        finally
-        {
-            if (next is not null) await next.DisposeAsync().ConfigureAwait(false);
-            Task[] open;
-            lock (_connectionsLock) open = [.. _connections];
-            await Task.WhenAll(open).ConfigureAwait(false);
-        }
+        await PipeKit.ServeAsync(first, () => CreatePipe(firstInstance: false), _app.Options.MaxInstances,
+            HandleConnectionAsync, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task HandleConnectionAsync(Stream pipe, CancellationToken cancellationToken)

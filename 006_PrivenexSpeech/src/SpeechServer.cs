@@ -21,8 +21,6 @@ public sealed partial class SpeechServer : IAsyncDisposable
     private readonly SpeechLog _log;
     private readonly byte[] _key;
     private NamedPipeServerStream? _firstInstance;
-    private readonly List<Task> _connections = new();
-    private readonly Lock _connectionsLock = new();
 
     public SpeechServer(SpeechServerOptions options, ISpeechEngine engine, SpeechLog log)
     {
@@ -59,90 +57,14 @@ public sealed partial class SpeechServer : IAsyncDisposable
             Start();
         }
 
-        using var slots = new SemaphoreSlim(_options.MaxInstances, _options.MaxInstances);
         // The first pipe instance was created in Start so that the session file names a pipe that
         // already exists. Ownership passes to the loop here, which is why the field is cleared and
         // DisposeAsync will not touch it.
-        NamedPipeServerStream? next = _firstInstance;
+        var first = _firstInstance;
         _firstInstance = null;
-        try
-        {
-            while (!cancellationToken.IsCancellationRequested)
-            {
-                // One slot is taken per pipe instance, whether it is waiting or connected. The
-                // total therefore never exceeds MaxInstances, which the pipe also enforces when it
-                // is created.
-                await slots.WaitAsync(cancellationToken).ConfigureAwait(false);
-                var pipe = next;
-                next = null;
-                if (pipe is null)
-                {
-                    try
-                    {
-                        pipe = SpeechSecurity.CreatePipeInstance(PipeName, _options.MaxInstances, firstInstance: false);
-                    }
-                    catch (IOException)
-                    {
-                        slots.Release();
-                        await Task.Delay(200, cancellationToken).ConfigureAwait(false);
-                        continue;
-                    }
-                }
-
-                try
-                {
-                    await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
-                }
-                catch
-                {
-                    // A pipe that never connected is disposed here and its slot returned. A
-                    // cancelled wait is rethrown and then swallowed by the filter below.
-                    await pipe.DisposeAsync().ConfigureAwait(false);
-                    slots.Release();
-                    throw;
-                }
-
-                var task = Task.Run(async () =>
-                {
-                    try
-                    {
-                        await HandleConnectionAsync(pipe, cancellationToken).ConfigureAwait(false);
-                    }
-                    finally
-                    {
-                        // The slot is released only when the connection task finishes, so a slow
-                        // transcription holds its slot and no other one.
-                        slots.Release();
-                    }
-                }, CancellationToken.None);
-                lock (_connectionsLock)
-                {
-                    // Completed tasks are pruned on each accept so the list tracks only live
-                    // connections and does not grow over a long run.
-                    _connections.RemoveAll(c => c.IsCompleted);
-                    _connections.Add(task);
-                }
-            }
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-        }
-        finally
-        {
-            if (next is not null)
-            {
-                await next.DisposeAsync().ConfigureAwait(false);
-            }
-
-            Task[] snapshot;
-            lock (_connectionsLock)
-            {
-                snapshot = _connections.ToArray();
-            }
-            // Shutdown waits for every in-flight connection. They see the same token, so their
-            // reads and writes end with cancellation.
-            await Task.WhenAll(snapshot).ConfigureAwait(false);
-        }
+        await PipeKit.ServeAsync(first,
+            () => SpeechSecurity.CreatePipeInstance(PipeName, _options.MaxInstances, firstInstance: false),
+            _options.MaxInstances, HandleConnectionAsync, cancellationToken).ConfigureAwait(false);
     }
 
     internal async Task HandleConnectionAsync(Stream pipe, CancellationToken cancellationToken)
