@@ -8,12 +8,12 @@ internal static partial class AdapterLog
     public static void DesktopVerify(ILogger log, string capability, bool ok, string reason, long value = 0) =>
         Verify(log, capability, ok, reason, value);
 
-    [LoggerMessage(40, LogLevel.Information, "desktop.verify {Capability} {Ok} {Reason} {Value}")]
+    [LoggerMessage(200, LogLevel.Information, "desktop.verify {Capability} {Ok} {Reason} {Value}")]
     private static partial void Verify(ILogger log, string capability, bool ok, string reason, long value);
 
-    [LoggerMessage(41, LogLevel.Information, "desktop.launch {Capability} {NewWindows} {Found} {ElapsedMs}")]
+    [LoggerMessage(201, LogLevel.Information, "desktop.launch {Capability} {NewWindows} {Found} {ElapsedMs}")]
     public static partial void DesktopLaunch(ILogger log, string capability, int newWindows, bool found, long elapsedMs);
 
-    [LoggerMessage(42, LogLevel.Information, "desktop.placement {Placed} {Result} {PlacedCount}")]
+    [LoggerMessage(202, LogLevel.Information, "desktop.placement {Placed} {Result} {PlacedCount}")]
     public static partial void Placement(ILogger log, bool placed, string result, int placedCount);
 }

@@ -39,12 +39,12 @@ public sealed record BrokerOptions
     public string? DesktopRoot { get; init; }
 
     public static string DefaultDesktopRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Privenex", "standin-desktop");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "PRIVENEX", "standin-desktop");
 
     public string SessionFilePath => Path.Combine(SessionDirectory, SessionFileName);
 
     public static string DefaultSessionDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Privenex", "broker");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "PRIVENEX", "broker");
 
     /// <summary>Reads <c>--mock</c>, <c>--jwks-url U</c>, <c>--session-dir D</c>, <c>--work-dir D</c>,
     /// <c>--pipe-name N</c>, <c>--desktop-root D</c>, <c>--max-action-seconds S</c>.</summary>

@@ -87,6 +87,7 @@ public sealed partial class SpeechServer
             commands += reason == "timeout" ? 0 : 1;
             state = HandsFreeState.Listening;
             command.Clear();
+            speechWindows = 0;
             spotter.Reset();
         }
 
@@ -131,6 +132,7 @@ public sealed partial class SpeechServer
                         // Too short to be a command: a click or a breath. Keep waiting for one.
                         state = HandsFreeState.Armed;
                         command.Clear();
+                        speechWindows = 0;
                     }
                     else if (state == HandsFreeState.Speaking && silence >= o.EndSilenceWindows)
                     {
@@ -163,12 +165,7 @@ public sealed partial class SpeechServer
                 case null:
                     return false;
                 case AudioChunkFrame chunk when chunk.RequestId == id:
-                    if (chunk.Seq != nextSeq++)
-                    {
-                        return await Fail(id, "BAD_AUDIO", "Audio chunks arrived out of order.").ConfigureAwait(false);
-                    }
-
-                    var (samples, code, message) = DecodeChunk(chunk.Pcm16);
+                    var (samples, code, message) = DecodeChunk(chunk, ref nextSeq);
                     if (samples is null)
                     {
                         return await Fail(id, code!, message!).ConfigureAwait(false);
@@ -219,34 +216,6 @@ public sealed partial class SpeechServer
         using var decoder = _engine.CreateStreamingDecoder() ?? new OfflineRedecodeDecoder(_engine);
         decoder.Accept(audio);
         return decoder.Decode();
-    }
-
-    /// <summary>A hands-free chunk under the dictation chunk rules: base64 of whole 16-bit samples, at most 2 s.</summary>
-    private static (float[]? Samples, string? Code, string? Message) DecodeChunk(string pcm16)
-    {
-        if (pcm16.Length > 85340)
-        {
-            return (null, "AUDIO_TOO_LONG", "An audio chunk may hold at most 2 s.");
-        }
-
-        byte[] pcm;
-        try
-        {
-            pcm = Convert.FromBase64String(pcm16);
-        }
-        catch (FormatException)
-        {
-            return (null, "BAD_AUDIO", "pcm16 is not valid base64.");
-        }
-
-        if (pcm.Length / 2 > SpeechProtocol.MaxChunkSamples)
-        {
-            return (null, "AUDIO_TOO_LONG", "An audio chunk may hold at most 2 s.");
-        }
-
-        return pcm.Length % 2 != 0
-            ? (null, "BAD_AUDIO", "pcm16 must be whole 16-bit samples.")
-            : (Audio.Pcm16ToFloat(pcm), null, null);
     }
 
     private enum HandsFreeState

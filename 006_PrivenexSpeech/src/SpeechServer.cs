@@ -253,42 +253,13 @@ public sealed partial class SpeechServer : IAsyncDisposable
                         continue; // ignore straggler audio after the reply
                     }
 
-                    // Sequence numbers start at 0 and must rise by exactly one. A gap or a repeat
-                    // ends the session with BAD_AUDIO rather than feeding misordered audio into
-                    // the decoder.
-                    if (chunk.Seq != nextSeq)
+                    var (samples, code, message) = DecodeChunk(chunk, ref nextSeq);
+                    if (samples is null)
                     {
-                        return await Fail("BAD_AUDIO", "Audio chunks arrived out of order.");
+                        return await Fail(code!, message!);
                     }
 
-                    // The counter advances before the size and decode checks. That is harmless
-                    // only because every failure below ends the session.
-                    nextSeq++;
-                    // Re-screen the encoded size before decoding (2 s cap).
-                    if (chunk.Pcm16.Length > 85340)
-                    {
-                        return await Fail("AUDIO_TOO_LONG", "An audio chunk may hold at most 2 s.");
-                    }
-
-                    byte[] pcm;
-                    try
-                    {
-                        pcm = Convert.FromBase64String(chunk.Pcm16);
-                    }
-                    catch (FormatException)
-                    {
-                        return await Fail("BAD_AUDIO", "pcm16 is not valid base64.");
-                    }
-
-                    // Decoded audio must be whole 16-bit samples and at most 32000 samples, which
-                    // is 2 s.
-                    if (pcm.Length / 2 > 32000 || pcm.Length % 2 != 0)
-                    {
-                        return await Fail(pcm.Length / 2 > 32000 ? "AUDIO_TOO_LONG" : "BAD_AUDIO",
-                            pcm.Length / 2 > 32000 ? "An audio chunk may hold at most 2 s." : "pcm16 must be whole 16-bit samples.");
-                    }
-
-                    session.Push(Audio.Pcm16ToFloat(pcm));
+                    session.Push(samples);
                     if (session.LimitReached)
                     {
                         completed = await session.FinishAsync(false).ConfigureAwait(false);
@@ -338,6 +309,48 @@ public sealed partial class SpeechServer : IAsyncDisposable
             // engine resources held for partial decoding are released.
             await session.DisposeAsync().ConfigureAwait(false);
         }
+    }
+
+    /// <summary>One audio chunk of a dictation or hands-free stream, under the chunk rules: in sequence,
+    /// base64 of whole 16-bit samples, at most 2 s. Every failure ends the stream.</summary>
+    private static (float[]? Samples, string? Code, string? Message) DecodeChunk(AudioChunkFrame chunk, ref long nextSeq)
+    {
+        // Sequence numbers start at 0 and must rise by exactly one. A gap or a repeat
+        // ends the session with BAD_AUDIO rather than feeding misordered audio into
+        // the decoder.
+        if (chunk.Seq != nextSeq)
+        {
+            return (null, "BAD_AUDIO", "Audio chunks arrived out of order.");
+        }
+
+        // The counter advances before the size and decode checks. That is harmless
+        // only because every failure below ends the session.
+        nextSeq++;
+        // Re-screen the encoded size before decoding (2 s cap).
+        if (chunk.Pcm16.Length > 85340)
+        {
+            return (null, "AUDIO_TOO_LONG", "An audio chunk may hold at most 2 s.");
+        }
+
+        byte[] pcm;
+        try
+        {
+            pcm = Convert.FromBase64String(chunk.Pcm16);
+        }
+        catch (FormatException)
+        {
+            return (null, "BAD_AUDIO", "pcm16 is not valid base64.");
+        }
+
+        // Decoded audio must be whole 16-bit samples and at most 32000 samples, which
+        // is 2 s.
+        if (pcm.Length / 2 > 32000 || pcm.Length % 2 != 0)
+        {
+            return (null, pcm.Length / 2 > 32000 ? "AUDIO_TOO_LONG" : "BAD_AUDIO",
+                pcm.Length / 2 > 32000 ? "An audio chunk may hold at most 2 s." : "pcm16 must be whole 16-bit samples.");
+        }
+
+        return (Audio.Pcm16ToFloat(pcm), null, null);
     }
 
     private void LogDone(string connectionId, StreamDoneFrame done, DictationSession s, Stopwatch sw) =>

@@ -15,7 +15,7 @@ public sealed class BrokerClient : IAsyncDisposable
 
     public static string DefaultSessionFile =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-            "Privenex", "broker", "broker-session.json");
+            "PRIVENEX", "broker", "broker-session.json");
 
     public static async Task<BrokerClient> ConnectAsync(string sessionFile, CancellationToken cancellationToken)
     {

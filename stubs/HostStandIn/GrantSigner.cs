@@ -59,7 +59,7 @@ public sealed class GrantSigner
 
     public static string DefaultKeyFile =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-            "Privenex", "host-standin", "grant-key.pem");
+            "PRIVENEX", "host-standin", "grant-key.pem");
 
     /// <summary>A signed grant for the step, valid until <paramref name="expiresAt"/>, with a fresh token id.</summary>
     public string Mint(GrantSpec spec, DateTimeOffset expiresAt, string? jti = null)

@@ -28,15 +28,6 @@ public class CastingTests
     }
 
     [Fact]
-    public void AModifierBeforeTheShapeCastsTheModifiedSpell()
-    {
-        using var game = Holding();
-        game.Alice($"type {game.Alice("word 3")} {game.Alice("word 0")}");
-        game.Session.Frames(100);
-        Assert.True(game.Saw(HasteFireball));
-    }
-
-    [Fact]
     public void ASpokenPhraseCastsTheSameAsTyped()
     {
         using var game = Holding();

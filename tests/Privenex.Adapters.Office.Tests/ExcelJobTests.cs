@@ -125,7 +125,7 @@ public sealed class ExcelJobTests : IDisposable
         _excel.IsInstalled = setup != "not_installed";
         _excel.Busy = setup == "busy";
         sheet.Protected = setup == "protected";
-        if (setup == "save_busy") _excel.SaveWriter = _ => throw new ExcelBusyException();
+        if (setup == "save_busy") _excel.SaveWriter = (_, _) => throw new ExcelBusyException();
 
         var e = await Assert.ThrowsAsync<AdapterException>(() => Run(capability, args));
 

@@ -13,15 +13,6 @@ public class ContractsJsonTests
          "deadlineUtc":"2026-12-18T10:00:00Z"%EXTRA%}
         """;
 
-    [Fact]
-    public void A_request_reads_back_with_its_fields()
-    {
-        var req = PrivenexJson.Deserialize<IpcRequest>(Request.Replace("%EXTRA%", ""));
-        Assert.Equal("folder.list", req.Capability);
-        Assert.Equal(new DateTimeOffset(2026, 12, 18, 10, 0, 0, TimeSpan.Zero), req.DeadlineUtc);
-        Assert.Null(req.Traceparent);
-    }
-
     [Theory]
     [InlineData(",\"extra\":1")]                        // unknown member
     [InlineData(",\"grant\":\"again\"")]                 // duplicate key

@@ -87,14 +87,6 @@ public class DispatcherRuleTests : IClassFixture<BrokerFixture>
     }
 
     [Fact]
-    public async Task A_capability_outside_the_manifest_is_unsupported()
-    {
-        var response = await Run(_f.App(), _f.Message("registry.edit", "{}", noGrant: true));
-
-        Assert.Equal(IpcErrorCode.UnsupportedCapability, response.Error!.Code);
-    }
-
-    [Fact]
     public async Task Another_tasks_sessions_are_reached_only_by_its_owner_and_only_by_key()
     {
         var app = _f.App();

@@ -1,3 +1,5 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using Privenex.Contracts;
 
 namespace Privenex.Broker.Tests;
@@ -147,6 +149,9 @@ public class StandInDesktopJobsTests : IClassFixture<BrokerFixture>
         Assert.Equal("6 (=A1*A2)", table.Rows![2][1]);
         await Verified("excel.format", """{"range":"A1:A3","bold":true,"numberFormat":"number_2dp"}""");
         var saved = (await Verified("excel.save_as", """{"folder":"documents","fileName":"report.xlsx"}""")).LocalData!;
-        Assert.True(File.Exists(saved.Path));
+        using var file = SpreadsheetDocument.Open(saved.Path!, false);
+        var cells = file.WorkbookPart!.WorksheetParts.Single().Worksheet!.Descendants<Cell>().ToDictionary(c => c.CellReference!.Value!);
+        Assert.Equal("2", cells["A1"].CellValue!.Text);
+        Assert.Equal(("A1*A2", "6"), (cells["A3"].CellFormula!.Text, cells["A3"].CellValue!.Text));
     }
 }

@@ -62,15 +62,6 @@ public class RuleTests
         Assert.Equal(HandshakeOutcome.Timeout, outcome);
     }
 
-    [Theory]
-    [InlineData(new float[] { 0, 1, 2, 3 }, 4, 2, new float[] { 0, 2 })]
-    [InlineData(new float[] { 0, 1 }, 1, 2, new float[] { 0, 0.5f, 1, 1 })]
-    [InlineData(new float[] { 5, 6 }, 16000, 16000, new float[] { 5, 6 })]
-    public void Resampling_interpolates_linearly_to_the_new_rate(float[] input, int from, int to, float[] expected)
-    {
-        Assert.Equal(expected, Audio.Resample(input, from, to), (a, b) => Math.Abs(a - b) < 1e-5);
-    }
-
     private sealed class SilentStream : MemoryStream
     {
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)

@@ -57,12 +57,15 @@ internal sealed class SpeechHarness : IAsyncDisposable
         return Assert.IsAssignableFrom<T>(await Read(pipe));
     }
 
-    /// <summary>Streams audio in 1 s chunks from seq 0, then the end frame, and collects frames until the done frame.</summary>
-    public static async Task<List<SpeechFrame>> Stream(Stream pipe, string id, float[] samples, SpeechFrame end)
+    /// <summary>Streams audio in 1 s chunks from seq 0 (with one frame put in before the chunk at a given sample),
+    /// then the end frame, and collects frames until the done frame.</summary>
+    public static async Task<List<SpeechFrame>> Stream(Stream pipe, string id, float[] samples, SpeechFrame end,
+        (int Sample, SpeechFrame Frame)? between = null)
     {
         long seq = 0;
         for (int i = 0; i < samples.Length; i += 16000)
         {
+            if (between?.Sample == i) await Send(pipe, between.Value.Frame);
             var chunk = samples[i..Math.Min(samples.Length, i + 16000)];
             await Send(pipe, new AudioChunkFrame(id, seq++, Convert.ToBase64String(Audio.FloatToPcm16(chunk))));
         }

@@ -27,9 +27,10 @@ public class StreamingJobTests
     [Fact]
     public async Task Hands_free_hears_the_wake_word_then_the_command()
     {
-        await using var h = SpeechHarness.Start();
+        await using var h = SpeechHarness.Start(o => o with { HandsFree = o.HandsFree with { WakeTimeoutWindows = 40 } });
         await using var pipe = await h.ClientAsync();
-        var speech = ToneCode.Encode("hey computer. open the door.", 1f, 16000);
+        // The second wake word hears no command: its timeout reports no speech of the first.
+        var speech = ToneCode.Encode("hey computer. open the door. hey computer. . .", 1f, 16000);
 
         var started = await Ask<KwsStartedFrame>(pipe, new KwsStartFrame("h1", 16000));
         var frames = await Stream(pipe, "h1", speech, new KwsStopFrame("h1"));
@@ -42,6 +43,13 @@ public class StreamingJobTests
             {
                 var command = Assert.IsType<KwsCommandFrame>(f);
                 Assert.Equal(("open the door", "silence", "wake"), (command.Text, command.Reason, command.Cause));
+                Assert.True(command.SpeechMs > 0);
+            },
+            f => Assert.IsType<KwsHitFrame>(f),
+            f =>
+            {
+                var timedOut = Assert.IsType<KwsCommandFrame>(f);
+                Assert.Equal(("", 0L, "timeout"), (timedOut.Text, timedOut.SpeechMs, timedOut.Reason));
             },
             f => Assert.Equal(1, Assert.IsType<StreamDoneFrame>(f).Segments));
     }
@@ -57,10 +65,14 @@ public class StreamingJobTests
 
         await Ask<KwsStartedFrame>(pipe, new KwsStartFrame("h1", 16000));
         await Send(pipe, new KwsArmFrame("h1", timeoutMs));
-        var frames = await Stream(pipe, "h1", speech, new KwsStopFrame("h1"));
+        int rearm = (speech.Length / 16000 + 1) * 16000;
+        var frames = await Stream(pipe, "h1", [.. speech, .. new float[rearm + 16000 - speech.Length]], new KwsStopFrame("h1"),
+            (rearm, new KwsArmFrame("h1", 500)));
 
-        var command = frames.OfType<KwsCommandFrame>().First();
-        Assert.Equal((text, reason, "arm"), (command.Text, command.Reason, command.Cause));
+        var commands = frames.OfType<KwsCommandFrame>().ToList();
+        Assert.Equal((text, reason, "arm"), (commands[0].Text, commands[0].Reason, commands[0].Cause));
+        // A second arm that hears only silence times out with no speech of its own.
+        Assert.Equal(("", 0L, "timeout"), (commands[1].Text, commands[1].SpeechMs, commands[1].Reason));
     }
 
     [Theory]

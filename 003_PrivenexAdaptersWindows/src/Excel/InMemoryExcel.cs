@@ -40,9 +40,10 @@ public sealed class InMemoryExcel : IExcelHost
     /// <summary>How many times any workbook was saved.</summary>
     public int SaveCount { get; private set; }
 
-    /// <summary>What "Save a Copy As … .xlsx" does: the default writes a
-    /// minimal, valid OOXML package; a test may install a different writer.</summary>
-    public Action<string> SaveWriter { get; set; } = WriteMinimalXlsx;
+    /// <summary>What "Save a Copy As … .xlsx" does with the path and the book
+    /// being saved: the default writes a minimal, valid OOXML package; a test or
+    /// the stand-in desktop may install a different writer.</summary>
+    public Action<string, Book> SaveWriter { get; set; } = (path, _) => WriteMinimalXlsx(path);
 
     public sealed class Book
     {
@@ -264,7 +265,7 @@ public sealed class InMemoryExcel : IExcelHost
         public void SaveAsXlsx(string path)
         {
             host.ThrowIfBusy();
-            host.SaveWriter(path);
+            host.SaveWriter(path, book);
             lock (host._gate)
             {
                 var oldName = book.Name;

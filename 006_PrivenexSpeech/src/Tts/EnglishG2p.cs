@@ -40,7 +40,7 @@ public sealed partial class EnglishG2p
         ["have"] = "həv", ["had"] = "həd", ["do"] = "du", ["does"] = "dəz", ["can"] = "kən", ["will"] = "wɪl", ["would"] = "wʊd", ["should"] = "ʃʊd", ["could"] = "kʊd", ["shall"] = "ʃal", ["he"] = "hi",
         ["she"] = "ʃi", ["we"] = "wi", ["me"] = "mi", ["they"] = "ðA", ["them"] = "ðəm", ["us"] = "ʌs", ["our"] = "Wə", ["my"] = "mI", ["his"] = "hɪz", ["her"] = "hə", ["its"] = "ɪts", ["that"] = "ðat", ["this"] = "ðɪs", ["there"] = "ðɛə", ["their"] = "ðɛə", ["so"] = "sQ", ["if"] = "ɪf",
         ["not"] = "nˈɒt", ["no"] = "nˈQ", ["yes"] = "jˈɛs", ["ok"] = "ˌQkˈA", ["okay"] = "ˌQkˈA", ["data"] = "dˈAtə", ["either"] = "ˈIðə", ["neither"] = "nˈIðə", ["schedule"] = "ʃˈɛdjuːl", ["route"] = "ɹˈuːt",
-        ["tomato"] = "təmˈɑːtQ", ["aluminium"] = "ˌaljʊmˈɪnɪəm", ["alpha"] = "ˈalfə", ["process"] = "pɹˈQsɛs", ["progress"] = "pɹˈQɡɹɛs", ["privacy"] = "pɹˈɪvəsi", ["garage"] = "ɡˈaɹɑːʒ",
+        ["tomato"] = "təmˈɑːtQ", ["aluminium"] = "ˌaljʊmˈɪnɪəm", ["privenex"] = "ˈalfə", ["process"] = "pɹˈQsɛs", ["progress"] = "pɹˈQɡɹɛs", ["privacy"] = "pɹˈɪvəsi", ["garage"] = "ɡˈaɹɑːʒ",
     }.ToFrozenDictionary(StringComparer.Ordinal);
 
     // Letters as spelled in the British alphabet, primary stress each.
