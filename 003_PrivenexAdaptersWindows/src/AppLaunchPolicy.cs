@@ -214,6 +214,7 @@ public static class AppLaunchPolicy
         // E26 — equal scores, different normalized names and resolved targets: ask, never pick one silently.
         // An alias and its target with the same score ("edge", "microsoft edge") stay silent.
         var ties = matches.Where(x => x.Score == top.Score && !string.Equals(x.App.Name, top.App.Name, StringComparison.OrdinalIgnoreCase)
+                                      && (x.App.TargetPath is null || !string.Equals(x.App.TargetPath, top.App.TargetPath, StringComparison.OrdinalIgnoreCase))
                                       && DenyReason(x.App) is null)
             .Select(x => x.App.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // An exact 100 match is launched even when other entries tie, since ties are asked about

@@ -220,11 +220,11 @@ public sealed class UiaNotepadUi : INotepadUi
             return WaitUntil(() => !Native.IsWindow(hwnd), timeout, CancellationToken.None);
         }
         // With tabs, the document is closed through its own tab's close button.
-        TrySetActiveDocumentValue(hwnd, string.Empty);
         var matching = ListTabs(hwnd).Where(t => NotepadDocuments.IsOurTab(t.Name, fileName)).ToList();
         // Closing goes ahead only when exactly one tab matches and it is the one shown, so a
-        // different document is never closed by mistake.
+        // different document is never closed, or emptied, by mistake.
         if (matching.Count != 1 || !matching[0].IsSelected) { return false; }
+        TrySetActiveDocumentValue(hwnd, string.Empty);
         var tab = FindTab(hwnd, matching[0].Name)?.FindFirst(TreeScope.Descendants,
             new PropertyCondition(AutomationElement.AutomationIdProperty, "CloseButton"));
         if (tab is null || !tab.TryGetCurrentPattern(InvokePattern.Pattern, out var pattern)) { return false; }

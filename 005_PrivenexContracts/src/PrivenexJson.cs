@@ -150,11 +150,13 @@ public sealed class UtcTimestampConverter : JsonConverter<DateTimeOffset>
         Type typeToConvert,
         JsonSerializerOptions options)
     {
-        // A JSON null token throws instead of producing a default timestamp.
-        if (!DateTimeOffset.TryParse(
+        // A JSON null token throws instead of producing a default timestamp. Only the RFC 3339
+        // form with "Z" or a ±hh:mm offset is read, so no time is taken as the host's local time.
+        if (!DateTimeOffset.TryParseExact(
                 reader.GetString() ?? throw new JsonException("Expected timestamp string"),
+                ["yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFzzz"],
                 CultureInfo.InvariantCulture,
-                DateTimeStyles.RoundtripKind,
+                DateTimeStyles.AssumeUniversal,
                 out var value))
         {
             throw new JsonException("Invalid RFC 3339 timestamp");

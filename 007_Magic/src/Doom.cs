@@ -564,4 +564,11 @@ internal sealed class DoomBlast : UnityEngine.MonoBehaviour
         // Quadratic falloff: at 1.5 s fade is 0.5 and the intensity is 3.
         flash.intensity = 12f * fade * fade;
     }
+
+    // The material was made for this blast alone; destroying the object does not free it.
+    private void OnDestroy()
+    {
+        if (mat != null)
+            UnityEngine.Object.Destroy(mat);
+    }
 }

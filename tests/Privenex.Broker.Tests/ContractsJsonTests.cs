@@ -37,6 +37,8 @@ public class ContractsJsonTests
         Assert.Equal("\"2026-12-18T10:00:00Z\"", PrivenexJson.Serialize(plusTwo.AddMilliseconds(-500)));
         Assert.ThrowsAny<JsonException>(() => PrivenexJson.Deserialize<IpcEvidence>(
             """{"contentHash":"h","source":"s","summary":"x","capturedAt":"not a time"}"""));
+        Assert.ThrowsAny<JsonException>(() => PrivenexJson.Deserialize<IpcEvidence>(
+            """{"contentHash":"h","source":"s","summary":"x","capturedAt":"2026-12-18T10:00:00"}"""));
     }
 
     [Fact]
