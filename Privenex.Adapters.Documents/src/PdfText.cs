@@ -54,15 +54,15 @@ public static class PdfText
                     units.Add(new DocUnit(p, $"page {p}", Array.Empty<string>(), Array.Empty<DocTable>()) { Unreadable = true });
                     continue;
                 }
-                var kept2 = new List<string>();
+                var keptLines = new List<string>();
                 foreach (var line in lines)
                 {
                     // The +1 charges each line's separator. The first line that doesn't fit is
                     // dropped along with the rest of this page.
                     if (!budget.Take(line.Length + 1)) { truncated = true; break; }
-                    kept2.Add(line);
+                    keptLines.Add(line);
                 }
-                units.Add(new DocUnit(p, $"page {p}", kept2, Array.Empty<DocTable>()));
+                units.Add(new DocUnit(p, $"page {p}", keptLines, Array.Empty<DocTable>()));
             }
         }
         catch (UglyToad.PdfPig.Exceptions.PdfDocumentEncryptedException ex)
