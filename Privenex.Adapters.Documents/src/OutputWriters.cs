@@ -131,12 +131,12 @@ public static class SheetWriter
     /// Reads the first sheet back with our own reader and hashes it.
     public static string ReadBackHash(string path)
     {
-        var rows = OfficeText.ReadXlsx(path, Path.GetFileName(path), string.Empty,
+        var workbook = OfficeText.ReadXlsx(path, Path.GetFileName(path), string.Empty,
             ReadLimits.Default with { MaxRowsPerSheet = 100_000 }, CancellationToken.None);
         // Only the first sheet is hashed, with its first row as the header. A file with no rows
         // gives an empty string.
-        var table = rows.Units.Count > 0
-            ? rows.Units[0].Tables.SelectMany(t => t.Rows).ToList()
+        var table = workbook.Units.Count > 0
+            ? workbook.Units[0].Tables.SelectMany(t => t.Rows).ToList()
             : new List<IReadOnlyList<string>>();
         return table.Count == 0 ? string.Empty
             : Hashing.Table(table[0], table.Skip(1).ToList());
