@@ -6,7 +6,7 @@ namespace Privenex.Adapters.Documents;
 public sealed record OutputTable(string Title, IReadOnlyList<string> Columns, IReadOnlyList<IReadOnlyList<string>> Rows, IReadOnlyList<string> Notes)
 {
     /// <summary>The table hash over columns and rows.</summary>
-    public string Hash() => Privenex.Adapters.Documents.Hashing.Table(Columns, Rows);
+    public string Hash() => Hashing.Table(Columns, Rows);
 }
 
 /// <summary>A note model.</summary>
