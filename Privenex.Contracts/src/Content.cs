@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Privenex.Contracts;
 
 /// <summary>
-/// A calculated value returned by the read-only calculator adapter (contracts.md §9).
+/// A calculated value returned by the read-only calculator adapter.
 /// </summary>
 public sealed record CalcValue(string Name, string Value, string Unit);
 
@@ -37,7 +37,7 @@ public sealed record SharedContent(string Kind)
     public override string ToString() => "SharedContent { Kind = " + Kind + " }";
 }
 
-/// <summary>One shared file, ready to be used as model input (contracts.md §12).</summary>
+/// <summary>One shared file, ready to be used as model input.</summary>
 public sealed record SharedDocument(
     string Ref,
     string FileName,
@@ -69,7 +69,7 @@ public sealed record DocumentExcerpt(string Location, string Text)
 public sealed record SharedFileName(string Name, string Location, DateTimeOffset? ModifiedAt);
 
 /// <summary>The shell's local-model context can include app/title/state descriptions, never raw
-/// screen images (contracts.md §15.1).</summary>
+/// screen images.</summary>
 public sealed record LocalWindow(string App, string Title, string State, bool Focused)
 {
     /// <summary>
