@@ -97,7 +97,7 @@ internal static partial class Log
     [LoggerMessage(52, LogLevel.Warning, "jwks.unavailable_at_startup")]
     public static partial void JwksUnavailableAtStartup(ILogger log);
 
-    // ---- Telemetry v1: span lifecycle. ----
+    // ---- Span lifecycle. ----
 
     [LoggerMessage(60, LogLevel.Information,
         "span.ended {SpanName} {TraceId} {SpanId} {ParentSpanId} {DurationMs} {SpanStatus} {Tags}")]
