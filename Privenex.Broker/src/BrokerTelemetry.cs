@@ -18,7 +18,7 @@ public static class BrokerTelemetry
     public const string SourceName = "Privenex.Broker";
 
     /// <summary>One handler span.</summary>
-    public static readonly ActivitySource Source = new(SourceName, "0.1.0");
+    public static readonly ActivitySource Source = new(SourceName, BrokerApp.Version);
 
     /// <summary>The only tags a span may carry. Any other tag on an activity is dropped from the
     /// logged span.</summary>
