@@ -85,7 +85,7 @@ public sealed class CapabilityRegistry
     /// <summary>
     /// Null for any capability outside CapabilityRouted, even when an adapter declares it.
     /// </summary>
-    public IAdapter? AdapterForOpener(string capability) => _byOpener.GetValueOrDefault(capability, null!);
+    public IAdapter? AdapterForOpener(string capability) => _byOpener.GetValueOrDefault(capability);
     public IAdapter? AdapterById(string id) => _byId.GetValueOrDefault(id);
 
     /// <summary>
