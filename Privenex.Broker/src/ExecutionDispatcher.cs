@@ -326,7 +326,7 @@ public sealed class ExecutionDispatcher
 
     /// <summary>
     /// A request whose inbound validation (schema-level id patterns, full request shape)
-    /// failed, but whose routable identity fields are intact and which names capability
+    /// failed, but whose routable identity fields are intact and whose message type is
     /// <c>execute</c>. Returns a correctly addressed, contract-valid rejection, or null
     /// when the payload has no recoverable routing identity.
     /// </summary>
