@@ -8,7 +8,7 @@ namespace Privenex.Speech;
 /// decode (worker) + optional latest-wins partial decode (pump) → text frames
 /// out.
 ///
-/// Threading & ordering (review findings F4/F5): every frame for a stream is
+/// Threading & ordering: every frame for a stream is
 /// serialised through one gate, so on-wire order is: a segment's partial(s)
 /// only while it is open, then its final — and the <c>done</c> marker after
 /// everything. The segmenter, VAD model and decoders are touched ONLY by the
@@ -62,7 +62,7 @@ public sealed class DictationSession : IAsyncDisposable
         _detector = engine.CreateSpeechDetector();
         // Pause the partial pump FIRST at finish: a decode call cannot be
         // aborted, but the pump re-checks cancellation between partials while
-        // finals only start once it has drained (review finding F4).
+        // finals only start once it has drained.
         _pumpCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
         if (partials)
         {
@@ -174,7 +174,7 @@ public sealed class DictationSession : IAsyncDisposable
             }
             // The count goes up before the event reaches the channel. That way the pump sees a
             // pending final at least as soon as the worker can start it.
-            Interlocked.Increment(ref _pendingFinals);     // …before its final is queued (finding F4)
+            Interlocked.Increment(ref _pendingFinals);     // …before its final is queued
             _finals.Writer.TryWrite(ev);
         }
     }
@@ -196,7 +196,7 @@ public sealed class DictationSession : IAsyncDisposable
             await _pumpCts.CancelAsync().ConfigureAwait(false);
             if (discard)
             {
-                _discard = true;                           // worker drains unprocessed (review F2)
+                _discard = true;                           // worker drains unprocessed
             }
             else
             {
@@ -249,7 +249,7 @@ public sealed class DictationSession : IAsyncDisposable
             }
             catch (Exception e) when (e is not OperationCanceledException and not OutOfMemoryException)
             {
-                // Final decode failed: fall back to the last partial (review F9).
+                // Final decode failed: fall back to the last partial.
                 // Reading a caption beats hearing a stall or an "unavailable".
                 // The fallback text is a decoder partial of the same audio and
                 // the frame is marked approximate.
@@ -310,7 +310,7 @@ public sealed class DictationSession : IAsyncDisposable
             // On cancellation this throws OperationCanceledException and ends the loop.
             // AwaitQuietly absorbs it.
             await Task.Delay(interval, ct).ConfigureAwait(false);
-            // Priority rules (review F2): finals come first. Streaming partials
+            // Priority rules: finals come first. Streaming partials
             // tolerate one pending final (the producer may have just queued
             // it); redecode partials compete with finals for the same engine,
             // so they run only when no final is queued or decoding.
