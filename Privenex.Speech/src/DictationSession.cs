@@ -223,7 +223,7 @@ public sealed class DictationSession : IAsyncDisposable
         await AwaitQuietly(_finalWorker).ConfigureAwait(false);
         var reason = discard ? "discarded" : LimitReached ? "limit" : "ended";
         // Elapsed milliseconds at 16 kHz. For example, 48000 samples gives 3000 ms.
-        return new StreamDoneFrame(_requestId, reason, _segmenter.ClosedCount, Samples * 1000 / 16000);
+        return new StreamDoneFrame(_requestId, reason, _segmenter.ClosedCount, Samples * 1000 / SpeechProtocol.SampleRate);
     }
 
     // ---- worker & pump --------------------------------------------------
@@ -271,8 +271,8 @@ public sealed class DictationSession : IAsyncDisposable
                 {
                     await _send(new SegmentFinalFrame(
                         _requestId, seg.Index, text,
-                        seg.StartSample * 1000 / 16000,
-                        seg.EndSample * 1000 / 16000,
+                        seg.StartSample * 1000 / SpeechProtocol.SampleRate,
+                        seg.EndSample * 1000 / SpeechProtocol.SampleRate,
                         approximate), ct).ConfigureAwait(false);
                     FinalsSent++;
                 }

@@ -29,7 +29,7 @@ internal sealed class OnlineStreamingDecoder : IStreamingDecoder {
             if (_disposed) return;
             // The rate is fixed at 16000, so callers must resample first; other rates are not
             // converted here.
-            _stream.AcceptWaveform(16_000, samples16k);
+            _stream.AcceptWaveform(SpeechProtocol.SampleRate, samples16k);
         }
     }
 

@@ -127,12 +127,12 @@ internal static class Program
                 SynthesisResult warmTone = engine.Synthesize("Ready.", speed: 1.0f);
                 // STT reads 16 kHz input, so synthesized speech at whatever rate the TTS engine
                 // produced is converted first.
-                noise = Audio.Resample(warmTone.Samples, warmTone.SampleRate, 16000);
+                noise = Audio.Resample(warmTone.Samples, warmTone.SampleRate, SpeechProtocol.SampleRate);
             }
             else
             {
                 // 16000 samples at 16 kHz is one second.
-                noise = new float[16000]; // 1 s of silence — exercises the ORT graph without the TTS engine
+                noise = new float[SpeechProtocol.SampleRate]; // 1 s of silence — exercises the ORT graph without the TTS engine
             }
             if (engine.SttReady)
             {

@@ -32,7 +32,7 @@ public sealed partial class SpeechServer : IAsyncDisposable
         _key = RandomNumberGenerator.GetBytes(32);
         // Four random bytes give the pipe an eight-hex-digit suffix, so each run listens on a
         // fresh name.
-        PipeName = "privenex-speech-v1-" +
+        PipeName = SpeechProtocol.PipeNamePrefix + "-" +
                    Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4));
         Session = new SpeechSessionInfo(PipeName, Base64Url.EncodeToString(_key),
             Environment.ProcessId, DateTimeOffset.UtcNow);
@@ -207,7 +207,7 @@ public sealed partial class SpeechServer : IAsyncDisposable
 
         // Only 16 kHz input is accepted. Every size limit in this file assumes 16000 samples per
         // second.
-        if (start.SampleRate != 16000)
+        if (start.SampleRate != SpeechProtocol.SampleRate)
         {
             await SpeechWire.WriteAsync(pipe, new ErrorFrame(id, "BAD_AUDIO", "sampleRate must be 16000."),
                 cancellationToken).ConfigureAwait(false);
@@ -219,7 +219,7 @@ public sealed partial class SpeechServer : IAsyncDisposable
         try
         {
             _log.Info("stream_start", ("conn", connectionId), ("requestId", id), ("partials", session.PartialEngine));
-            await Send(new StreamStartedFrame(id, session.PartialEngine, 1200), cancellationToken).ConfigureAwait(false);
+            await Send(new StreamStartedFrame(id, session.PartialEngine, SpeechProtocol.MaxStreamSeconds), cancellationToken).ConfigureAwait(false);
 
             long nextSeq = 0;
             StreamDoneFrame? completed = null;
@@ -344,10 +344,10 @@ public sealed partial class SpeechServer : IAsyncDisposable
 
         // Decoded audio must be whole 16-bit samples and at most 32000 samples, which
         // is 2 s.
-        if (pcm.Length / 2 > 32000 || pcm.Length % 2 != 0)
+        if (pcm.Length / 2 > SpeechProtocol.MaxChunkSamples || pcm.Length % 2 != 0)
         {
-            return (null, pcm.Length / 2 > 32000 ? "AUDIO_TOO_LONG" : "BAD_AUDIO",
-                pcm.Length / 2 > 32000 ? "An audio chunk may hold at most 2 s." : "pcm16 must be whole 16-bit samples.");
+            return (null, pcm.Length / 2 > SpeechProtocol.MaxChunkSamples ? "AUDIO_TOO_LONG" : "BAD_AUDIO",
+                pcm.Length / 2 > SpeechProtocol.MaxChunkSamples ? "An audio chunk may hold at most 2 s." : "pcm16 must be whole 16-bit samples.");
         }
 
         return (Audio.Pcm16ToFloat(pcm), null, null);
@@ -397,16 +397,16 @@ public sealed partial class SpeechServer : IAsyncDisposable
             throw new ModelMissingException("stt");
         }
 
-        if (t.SampleRate != 16000)
+        if (t.SampleRate != SpeechProtocol.SampleRate)
         {
             return new ErrorFrame(t.RequestId, "BAD_AUDIO", "sampleRate must be 16000.");
         }
 
         // Re-screen the encoded size before decoding (30 s cap).
-        const int maxBase64Chars = 30 * 16000 * 2 / 3 * 4 + 4;
+        const int maxBase64Chars = SpeechProtocol.MaxAudioSamples * 2 / 3 * 4 + 4;
         if (t.Pcm16.Length > maxBase64Chars)
         {
-            return new ErrorFrame(t.RequestId, "AUDIO_TOO_LONG", $"Audio longer than {30} s.");
+            return new ErrorFrame(t.RequestId, "AUDIO_TOO_LONG", $"Audio longer than {SpeechProtocol.MaxAudioSeconds} s.");
         }
 
         byte[] pcmBytes;
@@ -425,15 +425,15 @@ public sealed partial class SpeechServer : IAsyncDisposable
             return new ErrorFrame(t.RequestId, "BAD_AUDIO", "pcm16 must be a non-empty sequence of 16-bit samples.");
         }
 
-        if (pcmBytes.Length / 2 > 16000 * 30)
+        if (pcmBytes.Length / 2 > SpeechProtocol.MaxAudioSamples)
         {
-            return new ErrorFrame(t.RequestId, "AUDIO_TOO_LONG", $"Audio longer than {30} s.");
+            return new ErrorFrame(t.RequestId, "AUDIO_TOO_LONG", $"Audio longer than {SpeechProtocol.MaxAudioSeconds} s.");
         }
 
         var samples = Audio.Pcm16ToFloat(pcmBytes);
         // The cast to long keeps the multiply from overflowing int. For example, 48000 samples ×
         // 1000 / 16000 = 3000 ms.
-        var durationMs = (long)samples.Length * 1000 / 16000;
+        var durationMs = (long)samples.Length * 1000 / SpeechProtocol.SampleRate;
         var result = _engine.Transcribe(samples);
         return new TranscriptFrame(t.RequestId, result.Text, durationMs, result.SpeechMs);
     }
@@ -445,9 +445,9 @@ public sealed partial class SpeechServer : IAsyncDisposable
             throw new ModelMissingException("tts");
         }
 
-        if (string.IsNullOrWhiteSpace(s.Text) || s.Text.Length > 1000)
+        if (string.IsNullOrWhiteSpace(s.Text) || s.Text.Length > SpeechProtocol.MaxTextChars)
         {
-            return new ErrorFrame(s.RequestId, "BAD_REQUEST", $"text must be 1..{1000} characters.");
+            return new ErrorFrame(s.RequestId, "BAD_REQUEST", $"text must be 1..{SpeechProtocol.MaxTextChars} characters.");
         }
 
         // A missing speed means 1.0. NaN and infinities are refused, along with values outside
