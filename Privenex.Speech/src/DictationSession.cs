@@ -135,8 +135,8 @@ public sealed class DictationSession : IAsyncDisposable
 
     private void Window(float[] window)
     {
-        var speechFrame = _detector.Accept(window);        // raw → VAD carries its own history
-        var events = _segmenter.Push(window, speechFrame); // pre-roll included
+        var speech = _detector.Accept(window);             // raw → VAD carries its own history
+        var events = _segmenter.Push(window, speech);      // pre-roll included
         if (events.Count == 0)
         {
             if (_segmenter.IsOpen)
