@@ -174,7 +174,7 @@ public sealed partial class EnglishG2p
         // The acronym check runs on the original casing before the function-word lookup, so "US"
         // is spelled by letter while "us" takes the hand-fixed form.
         if (IsAcronym(token)) return Spell(token);
-        if (FunctionWords.TryGetValue(lower, out var base_)) return base_;
+        if (FunctionWords.TryGetValue(lower, out var fixedForm)) return fixedForm;
         // Single letters are spelled only after the function-word lookup, so "a" and "i" keep
         // their fixed forms.
         if (token.Length == 1) return Spell(token);
@@ -189,15 +189,15 @@ public sealed partial class EnglishG2p
         // acronym. For example, "cat's" becomes Word("cat") followed by the plural suffix.
         if (lower.EndsWith("'s", StringComparison.Ordinal) && lower.Length > 2)
         {
-            var base2 = Word(lower[..^2]);
-            return base2 + PluralSuffix(base2);
+            var stem = Word(lower[..^2]);
+            return stem + PluralSuffix(stem);
         }
         // Requiring more than three letters leaves a singular stem of at least three letters, and
         // the plural form is tried only when that stem is in the lexicon.
         if (lower.EndsWith('s') && lower.Length > 3 && lexicon.TryGet(lower[..^1], out var singular))
         {
-            var base2 = BritishPhonemizer.Convert(singular, lower[..^1]);
-            return base2 + PluralSuffix(base2);
+            var stem = BritishPhonemizer.Convert(singular, lower[..^1]);
+            return stem + PluralSuffix(stem);
         }
 
         var compound = Compound(lower);
