@@ -121,22 +121,22 @@ internal static class Program
         try
         {
             var stopwatch = Stopwatch.StartNew();
-            float[] noise;
+            float[] samples;
             if (engine.TtsReady)
             {
                 SynthesisResult warmTone = engine.Synthesize("Ready.", speed: 1.0f);
                 // STT reads 16 kHz input, so synthesized speech at whatever rate the TTS engine
                 // produced is converted first.
-                noise = Audio.Resample(warmTone.Samples, warmTone.SampleRate, SpeechProtocol.SampleRate);
+                samples = Audio.Resample(warmTone.Samples, warmTone.SampleRate, SpeechProtocol.SampleRate);
             }
             else
             {
                 // 16000 samples at 16 kHz is one second.
-                noise = new float[SpeechProtocol.SampleRate]; // 1 s of silence — exercises the ORT graph without the TTS engine
+                samples = new float[SpeechProtocol.SampleRate]; // 1 s of silence — exercises the ORT graph without the TTS engine
             }
             if (engine.SttReady)
             {
-                engine.Transcribe(noise);
+                engine.Transcribe(samples);
             }
             log.Info("warmup", ("ms", stopwatch.ElapsedMilliseconds));
         }
