@@ -25,7 +25,7 @@ public sealed class SherpaSpeechEngine : ISpeechEngine, IDisposable
     private readonly OnlineRecognizer? _streaming;
     private readonly KeywordSpotter? _kws;
     private readonly OfflineTts? _kokoro;
-    private readonly WindowsVoiceTts? _windows;
+    private readonly WindowsVoiceTts? _windowsVoice;
     private readonly int _speakerId;
     private readonly Lock _ttsLock = new();
 
@@ -80,11 +80,11 @@ public sealed class SherpaSpeechEngine : ISpeechEngine, IDisposable
             }
             else if (kind == TtsEngineKind.WindowsVoice)
             {
-                _windows = WindowsVoiceTts.TryCreate();
-                onModel("tts-windows", _windows is null ? "unavailable" : "ok", 0);
+                _windowsVoice = WindowsVoiceTts.TryCreate();
+                onModel("tts-windows", _windowsVoice is null ? "unavailable" : "ok", 0);
             }
 
-            if (_kokoro is not null || _windows is not null)
+            if (_kokoro is not null || _windowsVoice is not null)
             {
                 TtsKind = kind;
                 break;
@@ -93,7 +93,7 @@ public sealed class SherpaSpeechEngine : ISpeechEngine, IDisposable
     }
 
     public bool SttReady => _stt is not null;
-    public bool TtsReady => _kokoro is not null || _windows is not null;
+    public bool TtsReady => _kokoro is not null || _windowsVoice is not null;
     public bool VadReady => _vadModel is not null;
     public bool LivePartialsReady => _streaming is not null;
     public bool WakeWordReady => _kws is not null && _vadModel is not null;
@@ -136,7 +136,7 @@ public sealed class SherpaSpeechEngine : ISpeechEngine, IDisposable
             return new SynthesisResult(audio.Samples, audio.SampleRate);
         }
 
-        return _windows?.Synthesize(text, speed) ?? throw new ModelMissingException("tts");
+        return _windowsVoice?.Synthesize(text, speed) ?? throw new ModelMissingException("tts");
     }
 
     /// <summary>Without a VAD model every window counts as speech, so segments end only at their length cap.</summary>
@@ -155,7 +155,7 @@ public sealed class SherpaSpeechEngine : ISpeechEngine, IDisposable
         _streaming?.Dispose();
         _kws?.Dispose();
         _kokoro?.Dispose();
-        _windows?.Dispose();
+        _windowsVoice?.Dispose();
     }
 
     private T? Load<T>(string role, Func<ModelEntry, T> load) where T : class
