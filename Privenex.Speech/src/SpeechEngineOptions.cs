@@ -2,7 +2,7 @@ using Privenex.Speech.Tts;
 
 namespace Privenex.Speech;
 
-/// <summary>Configuration for constructing a <see cref="SpeechEngine"/>.</summary>
+/// <summary>Configuration for constructing a <see cref="SherpaSpeechEngine"/>.</summary>
 public sealed record SpeechEngineOptions(
     string ModelsDirectory,
     ModelManifest Manifest,

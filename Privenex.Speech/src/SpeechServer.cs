@@ -292,7 +292,7 @@ public sealed partial class SpeechServer : IAsyncDisposable
                     continue;
                 }
 
-                // session_start/transcribe/synthesize are connection-level frames; mid-stream
+                // stream_start/transcribe/synthesize are connection-level frames; mid-stream
                 // frames other than stream_end or audio are a protocol error, not a session kill.
                 await Send(new ErrorFrame(null, "PROTOCOL_ERROR",
                     "Only audio may be sent during dictation."), cancellationToken).ConfigureAwait(false);

@@ -10,7 +10,7 @@ public sealed record SpeechServerOptions(string SessionDirectory, int MaxInstanc
     /// <summary>Directory where the rendezvous file is written.</summary>
     public string SessionDirectory { get; init; } = SessionDirectory;
 
-    /// <summary>Maximum concurrent engine instances.</summary>
+    /// <summary>Maximum concurrent pipe instances (connections).</summary>
     public int MaxInstances { get; init; } = MaxInstances;
 
     /// <summary>Maximum time for the handshake at initialise.</summary>
