@@ -12,7 +12,7 @@ public static class AppLaunchPolicy
     public static readonly IReadOnlySet<string> DeniedPrograms =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            // §18.6 — code hosts and consoles
+            // code hosts and consoles
             "cmd", "powershell", "powershell_ise", "pwsh", "wt", "windowsterminal",
             "openconsole", "conhost", "wsl", "wslg", "wslhost",
             "bash", "sh", "mintty", "git-bash", "git-cmd",
@@ -29,7 +29,7 @@ public static class AppLaunchPolicy
             "installer", "msdt", "mstsc", "quickassist", "msra", "winver", "dxdiag", "msinfo32"
         };
 
-    /// <summary>§18.6 — extensions never launchable through the catalogue path.</summary>
+    /// <summary>Extensions never launchable through the catalogue path.</summary>
     public static readonly IReadOnlySet<string> DeniedExtensions =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -38,7 +38,7 @@ public static class AppLaunchPolicy
             ".jar", ".py", ".pyw", ".sh", ".inf", ".application", ".appref-ms"
         };
 
-    /// <summary>§18.6 — a start-menu entry whose display name carries one of these is a shell/admin tool.</summary>
+    /// <summary>A start-menu entry whose display name carries one of these is a shell/admin tool.</summary>
     public static readonly IReadOnlyList<string> DeniedNameWords = new[]
     {
         "command prompt", "powershell", "terminal", "console", "shell", "bash", "wsl", "ubuntu", "debian", "kali linux",
@@ -53,7 +53,7 @@ public static class AppLaunchPolicy
         "windows memory diagnostic"
     };
 
-    /// <summary>§18.5 — the only Windows programs allowed outside the shortcut catalogue, and only when they live
+    /// <summary>The only Windows programs allowed outside the shortcut catalogue, and only when they live
     /// in the protected Windows folder. User apps elsewhere stay openable from the catalogue;
     /// the denials stop this from becoming a backdoor into everything else under C:\Windows.</summary>
     public static readonly IReadOnlySet<string> AllowedWindowsPrograms =
@@ -63,7 +63,7 @@ public static class AppLaunchPolicy
             "write", "wordpad", "explorer", "stikynot", "soundrecorder", "xpsrchvw", "wmplayer", "narrator"
         };
 
-    /// <summary>§4.3.5 / §18.6 — returns a critic explanation, or null when the app may be launched.
+    /// <summary>Returns a critic explanation, or null when the app may be launched.
     /// <paramref name="requiresElevation"/> asks whether the target binary carries a requireAdministrator manifest.</summary>
     public static string? DenyReason(StartApp app, Func<string, bool>? requiresElevation = null)
     {
@@ -137,7 +137,7 @@ public static class AppLaunchPolicy
         return false;
     }
 
-    /// <summary>Final path component; models sometimes echo a path sample back as the target (§18.8 trust).</summary>
+    /// <summary>Final path component; models sometimes echo a path sample back as the target.</summary>
     static string SafeFileName(string pathOrId)
     {
         // Forward slashes are turned into backslashes so "a/b/tool.exe" still yields "tool.exe".
@@ -178,7 +178,7 @@ public static class AppLaunchPolicy
         return Math.Clamp((tokenScore * 10) - (extra * 3), 1, 99);
     }
 
-    /// <summary>§8.3 M5 — resolve a spoken request against catalogue entries into a ranked candidate list, top first.</summary>
+    /// <summary>Resolve a spoken request against catalogue entries into a ranked candidate list, top first.</summary>
     public static AppResolution Resolve(string spoken, IReadOnlyList<StartApp> apps, Func<string, bool>? requiresElevation = null)
     {
         // Equal scores fall back to shorter name, then name, so the order is deterministic for
@@ -191,7 +191,7 @@ public static class AppLaunchPolicy
             .ToList();
         if (matches.Count == 0)
         {
-            // §20.4 fuzz E27 — a common misspelling of an allowlisted app is still an app. Nothing is launched
+            // A common misspelling of an allowlisted app is still an app. Nothing is launched
             // on a fuzzy guess: the result is an honest "not found" plus allowed alternatives.
             var suggestions = apps.Select(a => (a.Name, Dist: SubpathResolver.Distance(SubpathResolver.Normalize(a.Name), SubpathResolver.Normalize(spoken))))
                 .Where(x => x.Dist <= Math.Max(2, spoken.Length / 3) && DenyReason(new StartApp(x.Name, x.Name, null)) is null)
@@ -211,7 +211,7 @@ public static class AppLaunchPolicy
         // falling to the next candidate.
         if (deny is not null) return new AppResolution(null, deny, Array.Empty<string>());
 
-        // E26 — equal scores, different normalized names and resolved targets: ask, never pick one silently.
+        // Equal scores, different normalized names and resolved targets: ask, never pick one silently.
         // An alias and its target with the same score ("edge", "microsoft edge") stay silent.
         var ties = matches.Where(x => x.Score == top.Score && !string.Equals(x.App.Name, top.App.Name, StringComparison.OrdinalIgnoreCase)
                                       && (x.App.TargetPath is null || !string.Equals(x.App.TargetPath, top.App.TargetPath, StringComparison.OrdinalIgnoreCase))

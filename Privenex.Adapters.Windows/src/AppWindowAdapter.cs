@@ -7,8 +7,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Privenex.Adapters.Windows;
 
 /// <summary>Allow-listed launch + close of our own desktop apps: <c>app.launch.approved</c>,
-/// <c>window.close</c>, <c>window.arrange</c>, <c>calculator.enter</c>. The app set was chosen in
-/// phase 1 A10 revision; Notepad was replaced by Paint. Each app declares its executable names
+/// <c>window.close</c>, <c>window.arrange</c>, <c>calculator.enter</c>.
+/// Notepad was replaced by Paint. Each app declares its executable names
 /// (the only processes we may kill) and its standalone health paths — WindowsApps execution
 /// aliases are valid <i>targets</i> but never health and are filtered from matching.</summary>
 public sealed class AppWindowAdapter : IAdapter
@@ -34,7 +34,7 @@ public sealed class AppWindowAdapter : IAdapter
         _calculator = calculator ?? new UiaCalculatorUi();
         _culture = culture ?? System.Globalization.CultureInfo.CurrentCulture;
         _arrange = arrange ?? new Win32PlacementUi();
-        _placer = placer ?? WindowPlacer.Off;   // off unless configured (D17)
+        _placer = placer ?? WindowPlacer.Off;   // off unless configured
         _ui = ui ?? new Win32DesktopUi();
         // Default wait for a new window is 15 seconds unless a wait is passed in.
         _wait = wait ?? TimeSpan.FromSeconds(15);
@@ -46,8 +46,8 @@ public sealed class AppWindowAdapter : IAdapter
         LaunchableAppIds = [.. _apps.Keys];
     }
 
-    /// <summary>The default apps use only absolute or WindowsApps alias paths — no PATH lookup
-    /// (inv. 14). The Notepad app is dropped: phase-1 A10 revision chose Paint.</summary>
+    /// <summary>The default apps use only absolute or WindowsApps alias paths — no PATH lookup.
+    /// The Notepad app is dropped in favour of Paint.</summary>
     public static IEnumerable<AppRegistration> DefaultApps()
     {
         // Built from the system directory and the per-user local app data, so no PATH search is
@@ -88,7 +88,7 @@ public sealed class AppWindowAdapter : IAdapter
             _ => throw new AdapterException(IpcErrorCode.UnsupportedCapability, "This step is not supported for this app.")
         };
 
-    /// <summary>Phase 2 A6: type an arithmetic expression into the Calculator window we opened
+    /// <summary>Type an arithmetic expression into the Calculator window we opened
     /// and verify the display (via UIA). <b>Not</b> a resend path: every attempt types again.
     /// Window arrangement (<c>calculator.arrange</c>) is a non-goal.</summary>
     private AdapterOutcome EnterCalculation(AdapterInvocation inv, CancellationToken ct)
@@ -175,7 +175,7 @@ public sealed class AppWindowAdapter : IAdapter
             throw new AdapterException(IpcErrorCode.VerificationFailed, $"{app.DisplayName} opened but is not responding.",
                 verification: VerificationStatus.Failed, checks: checks);
 
-        // Gated on/off→pin (D17): a placement problem becomes arrange_failed, not a failed launch.
+        // Gated on/off: a placement problem becomes arrange_failed, not a failed launch.
         checks.Add(_placer.PlaceAsCheck(found, createdByPrivenex: true));
         // The evidence hash depends only on the app id, so every verified launch of the same app
         // yields the same digest.

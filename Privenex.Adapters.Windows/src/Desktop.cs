@@ -48,7 +48,7 @@ internal static partial class Desktop
 
     /// <summary>
     /// Records the window an open produced: the duplicate-idempotency entry plus
-    /// the one-step close handle. First free slot wins (OQ-103).
+    /// the one-step close handle. First free slot wins.
     /// </summary>
     public static void ClaimSession(AdapterInvocation inv, string sessionKey, SessionHandle handle)
     {
@@ -60,8 +60,8 @@ internal static partial class Desktop
 
     /// <summary>
     /// A repeated open for a surface this task already holds refuses without
-    /// opening another (minimized is as open as visible — NO SILENT RECOVERY
-    /// sharpens OQ-085: presenting the owned window is never a second open).
+    /// opening another (minimized is as open as visible — NO SILENT RECOVERY:
+    /// presenting the owned window is never a second open).
     /// </summary>
     public static void RejectDuplicate(AdapterInvocation inv, string sessionKey)
     {
