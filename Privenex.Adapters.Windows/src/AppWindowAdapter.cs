@@ -142,7 +142,7 @@ public sealed class AppWindowAdapter : IAdapter
             // Recorded on every poll so the launch log reports how many new windows were seen on
             // the last pass, matched or not.
             newCount = fresh.Length;
-            // Strict: requires a process we launched or a UWP host (see ProcessMatch.Matches);
+            // Strict: requires a process we launched or a UWP host (see AppRegistration.Matches);
             // a mere visible window of this class is not enough.
             foreach (var w in fresh)
                 if (app.Matches(w.ClassName, _ui.GetProcessIdentity(w.ProcessId).MainModulePath))

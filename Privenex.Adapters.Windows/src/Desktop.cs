@@ -10,7 +10,7 @@ namespace Privenex.Adapters.Windows;
 /// per-app presets): the own-window ownership guard, verified window close, the
 /// no-silent-recovery duplicate-open rule, one-step undo claiming and the
 /// uncertain/unsent exception shapes. Window mechanics go through
-/// <see cref="IDesktopUi"/> or the typed <see cref="NativeWindows"/> wrappers.
+/// <see cref="IDesktopUi"/> or the typed <see cref="Native"/> wrappers.
 /// The adapter family is Windows-only
 /// (the broker factory registers it only on Windows), so it ships no runtime
 /// gate.
