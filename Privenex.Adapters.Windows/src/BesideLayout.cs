@@ -35,17 +35,17 @@ public static class BesideLayout
     {
         // Clamped into the work area first: if PRIVENEX is too wide for its own screen, the space
         // beside it is what is left on that screen rather than a negative amount of it.
-        var visible = Math.Clamp(privenex.Left, work.Left, work.Right);
+        var privenexLeft = Math.Clamp(privenex.Left, work.Left, work.Right);
         var privenexRight = Math.Clamp(privenex.Right, work.Left, work.Right);
 
         // For example, with a work area from 0 to 1920 and PRIVENEX from 600 to 1400, the left has
         // 600-0-8=592 and the right has 1920-1400-8=512, so the left side wins.
-        var room = Math.Max(0, visible - work.Left - Gap);
+        var roomLeft = Math.Max(0, privenexLeft - work.Left - Gap);
         var roomRight = Math.Max(0, work.Right - privenexRight - Gap);
 
         // The side with more room wins; the right on a tie.
-        var useRight = roomRight >= room;
-        var width = useRight ? roomRight : room;
+        var useRight = roomRight >= roomLeft;
+        var width = useRight ? roomRight : roomLeft;
 
         // The height test is against the whole work area, because the window's height is later cut
         // only to that.
@@ -57,15 +57,15 @@ public static class BesideLayout
         // Kept at its own size where it fits: the width gives only as far as the room beside
         // PRIVENEX, the height only as far as the work area's, so the top part still ends up visible.
         var height = Math.Min(window.Height, work.Height);
-        var width2 = Math.Min(window.Width, width);
+        var windowWidth = Math.Min(window.Width, width);
 
         // On the left, the window's right edge sits Gap before PRIVENEX. In the example above, an
         // 800-wide window is cut to 592 and placed at 600-8-592=0.
-        var left = useRight ? privenexRight + Gap : visible - Gap - width2;
+        var left = useRight ? privenexRight + Gap : privenexLeft - Gap - windowWidth;
         // Clamped into the work area, where PRIVENEX's own top edge would otherwise put the window
         // off the bottom of the screen.
         var top = Math.Clamp(privenex.Top, work.Top, work.Bottom - height);
 
-        return ScreenRect.FromSize(left, top, width2, height);
+        return ScreenRect.FromSize(left, top, windowWidth, height);
     }
 }
