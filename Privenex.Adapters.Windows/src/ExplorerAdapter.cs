@@ -98,9 +98,9 @@ public sealed class ExplorerAdapter : IAdapter
 
         // Counts the Explorer views hosted by this window; more than one means the user opened
         // other tabs in it after we did.
-        int fileExplorerWindows = _ui.ListExplorerViews().Count(view => view.Hwnd == hwnd);
+        int views = _ui.ListExplorerViews().Count(view => view.Hwnd == hwnd);
 
-        return fileExplorerWindows > 1
+        return views > 1
             ? "That File Explorer window now has other tabs open, so I left it for you to close."
             : null;
     }

@@ -53,13 +53,13 @@ public sealed class ShellStartMenuApps : IStartMenuApps
         dynamic shell = Activator.CreateInstance(shellType)!;
         try
         {
-            dynamic apps_folder = shell.NameSpace("shell:AppsFolder");
-            if (apps_folder is null)
+            dynamic appsFolder = shell.NameSpace("shell:AppsFolder");
+            if (appsFolder is null)
             {
                 return apps;
             }
 
-            dynamic items = apps_folder.Items();
+            dynamic items = appsFolder.Items();
             int count = (int)items.Count;
             // At most 5000 items are read, whatever Count reports.
             for (int i = 0; i < count && i < 5000; i++)

@@ -225,9 +225,9 @@ public sealed class UiaNotepadUi : INotepadUi
         // different document is never closed, or emptied, by mistake.
         if (matching.Count != 1 || !matching[0].IsSelected) { return false; }
         TrySetActiveDocumentValue(hwnd, string.Empty);
-        var tab = FindTab(hwnd, matching[0].Name)?.FindFirst(TreeScope.Descendants,
+        var closeButton = FindTab(hwnd, matching[0].Name)?.FindFirst(TreeScope.Descendants,
             new PropertyCondition(AutomationElement.AutomationIdProperty, "CloseButton"));
-        if (tab is null || !tab.TryGetCurrentPattern(InvokePattern.Pattern, out var pattern)) { return false; }
+        if (closeButton is null || !closeButton.TryGetCurrentPattern(InvokePattern.Pattern, out var pattern)) { return false; }
         ((InvokePattern)pattern).Invoke();
         // The click may open a discard prompt; it is answered before waiting for the document to
         // disappear.
@@ -237,9 +237,9 @@ public sealed class UiaNotepadUi : INotepadUi
 
     public bool CloseTab(nint hwnd, string tabName)
     {
-        var tab = FindTab(hwnd, tabName)?.FindFirst(TreeScope.Descendants,
+        var closeButton = FindTab(hwnd, tabName)?.FindFirst(TreeScope.Descendants,
             new PropertyCondition(AutomationElement.AutomationIdProperty, "CloseButton"));
-        if (tab is null || !tab.TryGetCurrentPattern(InvokePattern.Pattern, out var pattern)) { return false; }
+        if (closeButton is null || !closeButton.TryGetCurrentPattern(InvokePattern.Pattern, out var pattern)) { return false; }
         ((InvokePattern)pattern).Invoke();
         return true;
     }
@@ -252,9 +252,9 @@ public sealed class UiaNotepadUi : INotepadUi
         if (window is null) { return false; }
         try
         {
-            var saveButtons = window.FindAll(TreeScope.Descendants,
+            var buttons = window.FindAll(TreeScope.Descendants,
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button));
-            foreach (AutomationElement button in saveButtons)
+            foreach (AutomationElement button in buttons)
             {
                 // Only a button named exactly "Save", in any case, is pressed; the first one with
                 // an invoke pattern wins.

@@ -94,7 +94,7 @@ public static class WindowArranger
         bool Minimised() => ui.IsMinimized(hwnd);
         bool Maximised() => ui.IsMaximized(hwnd);
 
-        bool Query()
+        bool ArrangeAndConfirm()
         {
             switch (action)
             {
@@ -146,7 +146,7 @@ public static class WindowArranger
             }
         }
 
-        var confirmed = Query();
+        var confirmed = ArrangeAndConfirm();
         // The unconfirmed suffix keeps failed attempts apart from successes in the log while still
         // naming the action.
         AdapterLog.DesktopVerify(log, "window.arrange", confirmed,
@@ -171,8 +171,8 @@ public static class WindowArranger
         // always gives the same evidence hash whatever the locale. For example, a left snap on a
         // 1920×1040 work area at 0,0 hashes "arranged:snap_left:0,0,960,1040". Other actions hash
         // only the action name.
-        var shown = snappedTo is { } target2
-            ? string.Create(CultureInfo.InvariantCulture, $"{target2.Left},{target2.Top},{target2.Right},{target2.Bottom}")
+        var shown = snappedTo is { } snapped
+            ? string.Create(CultureInfo.InvariantCulture, $"{snapped.Left},{snapped.Top},{snapped.Right},{snapped.Bottom}")
             : action;
         return AdapterOutcome.Verified(
             new[]
