@@ -460,7 +460,7 @@ public sealed class ExcelEngine
             new CellAddress(cells.Max(c => c.Column), cells.Max(c => c.Row)));
         // Up to 3000 cells the whole box is read in one call and the wanted cells picked out by
         // offset; a scattered set with a larger box falls back to one call per cell.
-        if (outline.Cells <= 3000)
+        if (outline.Cells <= ExcelRefs.MaxRangeCells)
         {
             var block = sheet.Read(outline);
             foreach (var c in cells)
@@ -484,7 +484,7 @@ public sealed class ExcelEngine
         {
             throw Refuse("Each cell needs either a value or a formula, so I didn't change anything.");
         }
-        if (cells.Count > 500)
+        if (cells.Count > ExcelRefs.MaxWriteCells)
         {
             throw Refuse("That's more cells than I write in one go (500 at most), so I didn't change anything.");
         }
@@ -548,7 +548,7 @@ public sealed class ExcelEngine
                 {
                     // Empty text is refused as well as text over 1000 characters, and so are
                     // control characters other than tab, newline and carriage return.
-                    if (text.Length > 1000 || text.Length == 0
+                    if (text.Length > ExcelRefs.TextMax || text.Length == 0
                         || text.Any(c => c < ' ' && c is not ('\t' or '\n' or '\r')))
                     {
                         throw Refuse("One of those pieces of text is too long or has characters I can't write, so I didn't change anything.");
@@ -560,7 +560,7 @@ public sealed class ExcelEngine
                     var number = v.GetValue<double>();
                     // Magnitudes above 1e15 are refused; below that a double still holds every
                     // whole number exactly, so the read-back equality check stays meaningful.
-                    if (!double.IsFinite(number) || Math.Abs(number) > 1e15)
+                    if (!double.IsFinite(number) || Math.Abs(number) > ExcelRefs.NumberMax)
                     {
                         throw Refuse("One of those numbers is too big or isn't a number I can write, so I didn't change anything.");
                     }
@@ -610,8 +610,8 @@ public sealed class ExcelEngine
         }
 
         // At most 200 rows and 15 columns are shown.
-        var shownRows = Math.Min(range.Rows, 200);
-        var shownColumns = Math.Min(range.Columns, 15);
+        var shownRows = Math.Min(range.Rows, ExcelRefs.MaxReadRows);
+        var shownColumns = Math.Min(range.Columns, ExcelRefs.MaxReadColumns);
         var truncated = shownRows < range.Rows || shownColumns < range.Columns;
 
         var header = new List<string> { "Row" };
@@ -1050,7 +1050,7 @@ public sealed class ExcelEngine
         }
         // The same 3000-cell limit ReadCells uses for a single read, checked before Excel is
         // touched.
-        return parsed.Cells <= 3000
+        return parsed.Cells <= ExcelRefs.MaxRangeCells
             ? parsed
             : throw Refuse("That range is too big; I work with at most 3000 cells at a time.");
     }

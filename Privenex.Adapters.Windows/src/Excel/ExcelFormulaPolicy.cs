@@ -187,7 +187,7 @@ public static partial class ExcelFormulaPolicy
                     // 16384 is the last column a sheet has.
                     var from = ExcelRefs.ColumnNumber(columns.Groups[1].Value.Replace("$", string.Empty, StringComparison.Ordinal));
                     var to = ExcelRefs.ColumnNumber(columns.Groups[2].Value.Replace("$", string.Empty, StringComparison.Ordinal));
-                    if (from < 1 || to < 1 || from > 16384 || to > 16384)
+                    if (from < 1 || to < 1 || from > ExcelRefs.MaxColumn || to > ExcelRefs.MaxColumn)
                     {
                         return FormulaCheck.Fail("a column in the formula is outside the sheet");
                     }
