@@ -37,7 +37,7 @@ public static class CalculatorMath
     {
         ArgumentNullException.ThrowIfNull(expression);
         if (expression.Length > MaxLength)
-            throw Invalid($"That calculation is too long for me to enter.");
+            throw Invalid("That calculation is too long for me to enter.");
         var tokens = Tokenize(expression);
         var hasParens = tokens.Any(t => t is Paren);
         var hasPercent = tokens.Any(t => t is Percent);

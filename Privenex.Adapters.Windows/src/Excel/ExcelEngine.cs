@@ -89,7 +89,7 @@ public sealed class ExcelEngine
         => new(code, text, retryable: false);
 
     private static string? OptString(JsonObject args, string name)
-        => args.AsObject().ContainsKey(name) && args[name] is JsonValue v && v.TryGetValue<string>(out var s)
+        => args.ContainsKey(name) && args[name] is JsonValue v && v.TryGetValue<string>(out var s)
             ? s : null;
 
     private static bool SharesExcerpts(JsonObject args)
@@ -177,12 +177,11 @@ public sealed class ExcelEngine
                               ?? throw Refuse("Excel isn't open with a workbook right now. Open your workbook, or ask me to start a new one.");
             }
 
-            var wb = app.Workbook(matchedName)
+            workbook = app.Workbook(matchedName)
                      ?? throw Refuse(boundName is not null
                         ? "I don't have the workbook I started any more. Please ask me to start a new one."
                         : "I couldn't find an open workbook with that name in Excel.",
                         boundName is not null ? IpcErrorCode.OwnershipMismatch : IpcErrorCode.ArgsInvalid);
-            workbook = wb;
 
             IExcelSheet? sheet = null;
             if (needSheet)
@@ -396,7 +395,7 @@ public sealed class ExcelEngine
 
         // The evidence describes reality: the cells as they are now, and what was asked.
         var hash = Privenex.Broker.Sdk.Evidence.Sha256Hex(string.Join("\n", writes.Select(w => w.Canonical)));
-        var outcome = new AdapterOutcome(VerificationStatus.Passed, checks,
+        return new AdapterOutcome(VerificationStatus.Passed, checks,
             new IpcEvidence(hash, "excel.readback", summary, DateTimeOffset.UtcNow))
         {
             // The cells as they were read back, for the result tile.
@@ -404,7 +403,6 @@ public sealed class ExcelEngine
                 Cut($"{sheet.Name} in {target.Workbook.Name}", 200), new[] { "Cell", "Value", "Formula" },
                 rows, false, null)
         };
-        return outcome;
     }
 
     /// <summary>
@@ -702,7 +700,7 @@ public sealed class ExcelEngine
                     .Append('|').Append(cell.Formula);
             }
         }
-        var outcome = new AdapterOutcome(VerificationStatus.Passed, checks,
+        return new AdapterOutcome(VerificationStatus.Passed, checks,
             new IpcEvidence(Privenex.Broker.Sdk.Evidence.Sha256Hex(hashSource.ToString()),
                 "excel.range",
                 $"Read {range.Text} ({Plural((int)range.Cells, "cell")}, {Plural(formulaCells, "formula")})",
@@ -712,7 +710,6 @@ public sealed class ExcelEngine
                 truncated, null),
             SharedContent = sharedContent
         };
-        return outcome;
     }
 
     /// <summary>Control characters become spaces, so a value stays on one line.</summary>
