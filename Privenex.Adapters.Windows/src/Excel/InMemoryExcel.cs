@@ -571,7 +571,7 @@ public sealed class InMemoryExcel : IExcelHost
                         Skip();
                         // The position is saved before the word is read, so a word that turns out
                         // not to be a range can be parsed again as a full expression.
-                        var end = _i;
+                        var start = _i;
                         var word = Word();
                         Skip();
                         // A word directly followed by ':' is read as a range. Only cells holding
@@ -608,7 +608,7 @@ public sealed class InMemoryExcel : IExcelHost
                         {
                             // Rewind: an expression may itself start with a
                             // cell, e.g. `A1+1`.
-                            _i = end;
+                            _i = start;
                             args.Add(Expr());
                             cellArgs++;
                         }
