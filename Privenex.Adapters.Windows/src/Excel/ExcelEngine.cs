@@ -44,7 +44,7 @@ public sealed class ExcelEngine
         // malformed step.
         if (!_host.IsInstalled)
         {
-            throw Refuse("Microsoft Excel isn't installed on this PC, so I can't do that in Excel.",
+            throw Refuse(ExcelTexts.NotInstalled,
                 IpcErrorCode.AdapterUnavailable);
         }
 
@@ -67,13 +67,13 @@ public sealed class ExcelEngine
         {
             ExcelLog.Failed(_log, inv.Capability, "busy");
             throw new AdapterException(IpcErrorCode.Uncertain,
-                "Excel is busy right now (a cell may be in edit mode or a dialog is open). Finish that, then ask me again.",
+                ExcelTexts.Busy,
                 retryable: true);
         }
         catch (ExcelCallException)
         {
             ExcelLog.Failed(_log, inv.Capability, "excel_error");
-            throw new AdapterException(IpcErrorCode.ActionFailed, "Excel reported a problem with that step.",
+            throw new AdapterException(IpcErrorCode.ActionFailed, ExcelTexts.ExcelFailed,
                 retryable: false);
         }
         catch (AdapterException e)
@@ -121,7 +121,7 @@ public sealed class ExcelEngine
         // silently.
         if (requested != null && sessionKey != null)
         {
-            throw Refuse("Tell me which workbook: its name, or the one I started, not both.");
+            throw Refuse(ExcelTexts.BothTargets);
         }
 
         string? boundName = null;
@@ -132,7 +132,7 @@ public sealed class ExcelEngine
             if (!(inv.Sessions.TryGet(sessionKey, out var bound) && bound.AdapterId == _adapterId && bound.AppId == AppId)
                 || bound.State is not string name)
             {
-                throw Refuse("I don't have the workbook I started any more. Please ask me to start a new one.",
+                throw Refuse(ExcelTexts.SessionMissing,
                     IpcErrorCode.OwnershipMismatch);
             }
             boundName = name;
@@ -141,8 +141,8 @@ public sealed class ExcelEngine
         // With no running Excel instance the message depends on whether a session was named, so a
         // bound step reports a lost session instead of asking the user to open a workbook.
         var app = _host.Attach() ?? throw (boundName is null
-            ? Refuse("Excel isn't open with a workbook right now. Open your workbook, or ask me to start a new one.")
-            : Refuse("I don't have the workbook I started any more. Please ask me to start a new one.",
+            ? Refuse(ExcelTexts.NoWorkbook)
+            : Refuse(ExcelTexts.SessionMissing,
                 IpcErrorCode.OwnershipMismatch));
         IExcelWorkbook? workbook = null;
         try
@@ -154,7 +154,7 @@ public sealed class ExcelEngine
                 // is a lost session, never a fuzzy match on some other workbook.
                 matchedName = app.WorkbookNames().Contains(boundName, StringComparer.Ordinal)
                     ? boundName
-                    : throw Refuse("I don't have the workbook I started any more. Please ask me to start a new one.",
+                    : throw Refuse(ExcelTexts.SessionMissing,
                         IpcErrorCode.OwnershipMismatch);
             }
             else if (requested is not null)
@@ -162,25 +162,25 @@ public sealed class ExcelEngine
                 var open = app.WorkbookNames();
                 if (open.Count == 0)
                 {
-                    throw Refuse("Excel isn't open with a workbook right now. Open your workbook, or ask me to start a new one.");
+                    throw Refuse(ExcelTexts.NoWorkbook);
                 }
                 var match = WorkbookMatcher.Match(requested, open);
                 // Logged as counts, never the workbook's name.
                 ExcelLog.Matched(_log, match.Name is not null, match.Ambiguous, open.Count);
                 matchedName = match.Name ?? throw (match.Ambiguous
-                    ? Refuse("More than one open workbook matches that name; please say a bit more of its name.")
-                    : Refuse("I couldn't find an open workbook with that name in Excel."));
+                    ? Refuse(ExcelTexts.WorkbookAmbiguous)
+                    : Refuse(ExcelTexts.WorkbookNotFound));
             }
             else
             {
                 matchedName = app.ActiveWorkbookName()
-                              ?? throw Refuse("Excel isn't open with a workbook right now. Open your workbook, or ask me to start a new one.");
+                              ?? throw Refuse(ExcelTexts.NoWorkbook);
             }
 
             workbook = app.Workbook(matchedName)
                      ?? throw Refuse(boundName is not null
-                        ? "I don't have the workbook I started any more. Please ask me to start a new one."
-                        : "I couldn't find an open workbook with that name in Excel.",
+                        ? ExcelTexts.SessionMissing
+                        : ExcelTexts.WorkbookNotFound,
                         boundName is not null ? IpcErrorCode.OwnershipMismatch : IpcErrorCode.ArgsInvalid);
 
             IExcelSheet? sheet = null;
@@ -195,7 +195,7 @@ public sealed class ExcelEngine
                     var hits = sheets.Where(s => s.Equals(wanted.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
                     sheetName = hits.Count == 1
                         ? hits[0]
-                        : throw Refuse("I couldn't find a sheet with that name in that workbook.");
+                        : throw Refuse(ExcelTexts.SheetNotFound);
                 }
                 else
                 {
@@ -205,10 +205,10 @@ public sealed class ExcelEngine
                     // for example a chart sheet in front, the user is asked to name one.
                     sheetName = active is not null && sheets.Contains(active, StringComparer.Ordinal)
                         ? active
-                        : throw Refuse("The sheet in front isn't a worksheet. Tell me which sheet to use.");
+                        : throw Refuse(ExcelTexts.ActiveNotWorksheet);
                 }
                 sheet = workbook.Sheet(sheetName)
-                        ?? throw Refuse("I couldn't find a sheet with that name in that workbook.");
+                        ?? throw Refuse(ExcelTexts.SheetNotFound);
             }
 
             return new Target(app, workbook, sheet, sessionKey);
@@ -226,11 +226,11 @@ public sealed class ExcelEngine
     {
         if (t.Sheet.IsProtected)
         {
-            throw Refuse("That sheet is protected, so I didn't change it.");
+            throw Refuse(ExcelTexts.Protected);
         }
         if (t.Workbook.IsReadOnly)
         {
-            throw Refuse("That workbook is open as read-only, so I didn't change it.");
+            throw Refuse(ExcelTexts.ReadOnly);
         }
     }
 
@@ -273,8 +273,7 @@ public sealed class ExcelEngine
             if (occupied)
             {
                 // The prohibition in one sentence, never a cell address.
-                throw Refuse("Some of those cells already have something in them, so I didn't change anything. "
-                             + "Ask me to replace them if that's what you want.");
+                throw Refuse(ExcelTexts.NotEmpty);
             }
         }
 
@@ -369,19 +368,19 @@ public sealed class ExcelEngine
         if (callFailed)
         {
             throw new AdapterException(IpcErrorCode.VerificationFailed,
-                "Excel didn't accept one of the cells, so some cells may not have been written. Please check the sheet.",
+                ExcelTexts.WriteFailed,
                 retryable: false, VerificationStatus.NeedsRepair, checks);
         }
         if (mismatches > 0)
         {
             throw new AdapterException(IpcErrorCode.VerificationFailed,
-                "I wrote the cells, but some didn't read back as expected. Please check the sheet.",
+                ExcelTexts.ReadBackMismatch,
                 retryable: false, VerificationStatus.NeedsRepair, checks);
         }
         if (badFormulas > 0)
         {
             throw new AdapterException(IpcErrorCode.VerificationFailed,
-                "I wrote the cells, but Excel didn't understand a formula (it shows #NAME? or #REF!). Please check the sheet.",
+                ExcelTexts.NotUnderstood,
                 retryable: false, VerificationStatus.NeedsRepair, checks);
         }
 
@@ -480,11 +479,11 @@ public sealed class ExcelEngine
     {
         if (args["cells"] is not JsonArray cells || cells.Count == 0)
         {
-            throw Refuse("Each cell needs either a value or a formula, so I didn't change anything.");
+            throw Refuse(ExcelTexts.CellNeedsOne);
         }
         if (cells.Count > ExcelRefs.MaxWriteCells)
         {
-            throw Refuse("That's more cells than I write in one go (500 at most), so I didn't change anything.");
+            throw Refuse(ExcelTexts.TooManyCells);
         }
 
         var writes = new List<CellWrite>(cells.Count);
@@ -498,7 +497,7 @@ public sealed class ExcelEngine
             if (node is not JsonObject o
                 || o.Any(kv => !CellKeys.Contains(kv.Key)))
             {
-                throw Refuse("Each cell needs either a value or a formula, so I didn't change anything.");
+                throw Refuse(ExcelTexts.CellNeedsOne);
             }
 
             // The ref must be a JSON string that parses as a single cell; anything else, including
@@ -507,12 +506,12 @@ public sealed class ExcelEngine
                        is { } refText
                        && ExcelRefs.ParseArgCell(refText) is { } parsed
                 ? parsed
-                : throw Refuse("One of those cell addresses isn't a cell on the sheet, so I didn't change anything.");
+                : throw Refuse(ExcelTexts.BadCellRef);
             // A cell listed twice is refused rather than letting the later write win, since the
             // read-back would compare only one of the two against the cell.
             if (!seen.Add(cell))
             {
-                throw Refuse("The same cell is listed twice, so I didn't change anything.");
+                throw Refuse(ExcelTexts.DuplicateCell);
             }
 
             // A JSON null counts as absent here, so {"value": null} with no formula is refused as
@@ -523,7 +522,7 @@ public sealed class ExcelEngine
             // same message.
             if (hasValue == hasFormula)
             {
-                throw Refuse("Each cell needs either a value or a formula, so I didn't change anything.");
+                throw Refuse(ExcelTexts.CellNeedsOne);
             }
 
             if (hasFormula)
@@ -549,7 +548,7 @@ public sealed class ExcelEngine
                     if (text.Length > ExcelRefs.TextMax || text.Length == 0
                         || text.Any(c => c < ' ' && c is not ('\t' or '\n' or '\r')))
                     {
-                        throw Refuse("One of those pieces of text is too long or has characters I can't write, so I didn't change anything.");
+                        throw Refuse(ExcelTexts.BadText);
                     }
                     writes.Add(new CellWrite(cell, WriteKind.Text, 0, text));
                 }
@@ -560,24 +559,24 @@ public sealed class ExcelEngine
                     // whole number exactly, so the read-back equality check stays meaningful.
                     if (!double.IsFinite(number) || Math.Abs(number) > ExcelRefs.NumberMax)
                     {
-                        throw Refuse("One of those numbers is too big or isn't a number I can write, so I didn't change anything.");
+                        throw Refuse(ExcelTexts.BadNumber);
                     }
                     writes.Add(new CellWrite(cell, WriteKind.Number, number, null));
                 }
                 else
                 {
-                    throw Refuse("Each cell needs either a value or a formula, so I didn't change anything.");
+                    throw Refuse(ExcelTexts.CellNeedsOne);
                 }
             }
             else
             {
-                throw Refuse("Each cell needs either a value or a formula, so I didn't change anything.");
+                throw Refuse(ExcelTexts.CellNeedsOne);
             }
         }
 
         if (unsafeFormula)
         {
-            throw Refuse("That formula uses something I don't write in Excel, so I didn't change anything.");
+            throw Refuse(ExcelTexts.FormulaRefused);
         }
         return writes;
     }
@@ -729,12 +728,12 @@ public sealed class ExcelEngine
         // table, never from the arguments.
         if (numberFormat is not null && !ExcelRefs.FormatCodes.TryGetValue(numberFormat, out formatCode))
         {
-            throw Refuse("That isn't a number format I can use.");
+            throw Refuse(ExcelTexts.BadNumberFormat);
         }
         var autofit = args["autofit"] is JsonValue af && af.TryGetValue<bool>(out var afv) && afv;
         if (bold == null && formatCode == null && !autofit)
         {
-            throw Refuse("Tell me how to format those cells: bold, a number format or fitting the columns.");
+            throw Refuse(ExcelTexts.FormatNothing);
         }
 
         using var target = Resolve(inv, needSheet: true);
@@ -806,13 +805,13 @@ public sealed class ExcelEngine
         if (!boldApplied || !formatApplied)
         {
             throw new AdapterException(IpcErrorCode.VerificationFailed,
-                "I formatted the cells, but the formatting didn't read back as expected. Please check the sheet.",
+                ExcelTexts.FormatMismatch,
                 retryable: false, VerificationStatus.NeedsRepair, checks);
         }
         if (!valuesUnchanged)
         {
             throw new AdapterException(IpcErrorCode.VerificationFailed,
-                "Some cell values changed while formatting. Please check the sheet.",
+                ExcelTexts.ValuesChanged,
                 retryable: false, VerificationStatus.NeedsRepair, checks);
         }
 
@@ -831,7 +830,7 @@ public sealed class ExcelEngine
         // Checked before Excel is started, so a reused session name never adds a workbook.
         if (inv.Sessions.TryGet(sessionKey, out _))
         {
-            throw Refuse("That step reuses a session name that is already in use in this task.");
+            throw Refuse(ExcelTexts.SessionReused);
         }
 
         var app = _host.AttachOrStart();
@@ -862,7 +861,7 @@ public sealed class ExcelEngine
             if (!isNew || !isActive)
             {
                 throw new AdapterException(IpcErrorCode.VerificationFailed,
-                    "Excel didn't show the new workbook as expected. Please check Excel.",
+                    ExcelTexts.NewWorkbookUnverified,
                     retryable: false, VerificationStatus.NeedsRepair, checks);
             }
 
@@ -871,7 +870,7 @@ public sealed class ExcelEngine
             if (!inv.Sessions.TryAdd(sessionKey,
                     new SessionHandle(_adapterId, AppId, app.ProcessId, 0, null, added)))
             {
-                throw Refuse("That step reuses a session name that is already in use in this task.");
+                throw Refuse(ExcelTexts.SessionReused);
             }
             checks.Add(new VerificationCheck("session_bound", true, "The new workbook is bound to this task"));
 
@@ -913,11 +912,11 @@ public sealed class ExcelEngine
         var fileName = inv.RequireString("fileName");
         if (!SaveFolders.Contains(folder))
         {
-            throw Refuse("That folder is not one I can save to.");
+            throw Refuse(ExcelTexts.BadFolder);
         }
         if (!IsSafeXlsxName(fileName))
         {
-            throw Refuse("That isn't a file name I can save a workbook as.");
+            throw Refuse(ExcelTexts.BadFileName);
         }
         using var target = Resolve(inv, needSheet: false);
 
@@ -927,7 +926,7 @@ public sealed class ExcelEngine
         // created under it.
         if (string.IsNullOrEmpty(folderPath) || !Path.IsPathFullyQualified(folderPath) || !_fs.DirectoryExists(folderPath))
         {
-            throw new AdapterException(IpcErrorCode.ActionFailed, "That folder could not be found on this PC.",
+            throw new AdapterException(IpcErrorCode.ActionFailed, ExcelTexts.FolderMissing,
                 retryable: false);
         }
 
@@ -950,7 +949,7 @@ public sealed class ExcelEngine
             // follows it elsewhere.
             if (_fs.DirectoryExists(outputFolder) && _fs.IsLink(outputFolder))
             {
-                throw Refuse($"'{OutputFolderName}' is a link to somewhere else, so I won't save there.");
+                throw Refuse(ExcelTexts.OutputLink);
             }
             _files.CreateDirectory(outputFolder);
         }
@@ -983,7 +982,7 @@ public sealed class ExcelEngine
         if (savedPath == null || savedName == null)
         {
             throw new AdapterException(IpcErrorCode.ActionFailed,
-                "I couldn't find a free file name there. Nothing was overwritten.", retryable: false);
+                ExcelTexts.NoFreeName, retryable: false);
         }
 
         try
@@ -997,7 +996,7 @@ public sealed class ExcelEngine
             _files.ReleaseReservation(savedPath);
             if (e is ExcelBusyException) throw;
             throw new AdapterException(IpcErrorCode.ActionFailed,
-                "Excel couldn't save the workbook there. Nothing was overwritten.", retryable: false);
+                ExcelTexts.SaveFailed, retryable: false);
         }
 
         var newExists = _files.Exists(savedPath);
@@ -1019,7 +1018,7 @@ public sealed class ExcelEngine
         if (!newExists || !isXlsx || !referencesUpdated)
         {
             throw new AdapterException(IpcErrorCode.VerificationFailed,
-                "The workbook was saved, but I couldn't confirm the new file. Please check it.",
+                ExcelTexts.SaveUnverified,
                 retryable: false, VerificationStatus.NeedsRepair, checks);
         }
 
@@ -1043,13 +1042,13 @@ public sealed class ExcelEngine
         var range = inv.RequireString("range");
         if (ExcelRefs.ParseArgRange(range) is not { } parsed)
         {
-            throw Refuse("That isn't a range of cells I can use.");
+            throw Refuse(ExcelTexts.BadRange);
         }
         // The same 3000-cell limit ReadCells uses for a single read, checked before Excel is
         // touched.
         return parsed.Cells <= ExcelRefs.MaxRangeCells
             ? parsed
-            : throw Refuse("That range is too big; I work with at most 3000 cells at a time.");
+            : throw Refuse(ExcelTexts.RangeTooBig);
     }
 
     private static readonly HashSet<string> CellKeys = new(StringComparer.Ordinal)
