@@ -42,7 +42,7 @@ public static class SpeechProtocol
     /// <summary>Speech-rate clamp range.</summary>
     public const float MinSpeed = 0.8f;
     /// <summary>
-    /// Requested speeds outside 0.8–1.3 are clamped into this range, not rejected.
+    /// Requested speeds outside 0.8–1.3 are refused (BAD_REQUEST), not clamped.
     /// </summary>
     public const float MaxSpeed = 1.3f;
 

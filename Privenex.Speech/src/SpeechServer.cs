@@ -453,7 +453,7 @@ public sealed partial class SpeechServer : IAsyncDisposable
         // A missing speed means 1.0. NaN and infinities are refused, along with values outside
         // 0.8..1.3.
         var speed = s.Speed ?? 1f;
-        if (!float.IsFinite(speed) || speed < 0.8f || speed > 1.3f)
+        if (!float.IsFinite(speed) || speed < SpeechProtocol.MinSpeed || speed > SpeechProtocol.MaxSpeed)
         {
             return new ErrorFrame(s.RequestId, "BAD_REQUEST", "speed must be between 0.8 and 1.3.");
         }
