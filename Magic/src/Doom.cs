@@ -433,9 +433,9 @@ internal sealed class DoomCharge : UnityEngine.MonoBehaviour
         int size = style.fontSize;
         float beat = 0.75f + 0.25f * UnityEngine.Mathf.Sin(elapsed * UnityEngine.Mathf.Lerp(2f, 10f, progress));   // the channel's own heartbeat, faster as it winds up
         // Fades in over 0.6 s, then pulses between 0.5 and 1.0 opacity.
-        float privenex = UnityEngine.Mathf.Clamp01(elapsed / 0.6f) * beat;
-        style.normal.textColor = new UnityEngine.Color(0.85f, 0.04f, 0.02f, privenex);
-        shadow.normal.textColor = new UnityEngine.Color(0f, 0f, 0f, privenex * 0.85f);
+        float alpha = UnityEngine.Mathf.Clamp01(elapsed / 0.6f) * beat;
+        style.normal.textColor = new UnityEngine.Color(0.85f, 0.04f, 0.02f, alpha);
+        shadow.normal.textColor = new UnityEngine.Color(0f, 0f, 0f, alpha * 0.85f);
         // The jitter grows from ±2 px to ±12 px as the channel completes.
         float shake = UnityEngine.Mathf.Lerp(2f, 12f, progress);
         float mid = UnityEngine.Screen.height * 0.5f;
