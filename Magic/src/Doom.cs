@@ -282,8 +282,8 @@ internal static class DoomTipHook
         try
         {
             // Acts only on wands with a current plan in Casts under their instance ID and with
-            // shape id 8; every other cast is left as the game made it.
-            if (!Casts.Current.TryGetValue(__instance.GetInstanceID(), out Spell plan) || plan.ShapeId != 8)
+            // the Doom shape; every other cast is left as the game made it.
+            if (!Casts.Current.TryGetValue(__instance.GetInstanceID(), out Spell plan) || plan.ShapeId != SpellBook.Doom)
                 return;
 
             UnityEngine.Component orb = Growing?.GetValue(__instance) as UnityEngine.Component;

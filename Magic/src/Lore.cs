@@ -138,9 +138,9 @@ namespace Magic
         /// </summary>
         private static string PickWord()
         {
-            // Role id 8 is the one used as doom. If it is missing or has no words, the doom branch
+            // The Doom role. If it is missing or has no words, the doom branch
             // is skipped.
-            Role doom = SpellBook.RoleById(8);
+            Role doom = SpellBook.RoleById(SpellBook.Doom);
 
             // The chance is rolled on every whisper until UnlockDoom marks doom as unlocked, so
             // doom is whispered at most once. A doom whisper never adds to timesSaid.
