@@ -208,7 +208,7 @@ public static class SpellBook
     {
         // i is the Stat index; only size, splash radius and energy cost get a description, and the
         // others get an empty one.
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < Spell.StatCount; i++)
         {
             string desc =
                         i == (int)Stat.Size ? "Fireball size: 1 = normal. Changes both how big it looks and how big a target it hits." :
@@ -233,8 +233,8 @@ public static class SpellBook
         r.WordsEntry = cfg.Bind(sec, "Words", words, "Words for this modifier, separated by commas. One is picked each run. Without a shape word in the phrase it fizzles.");
         // a walks the values after the ten multipliers: the first cost stat in Stat order takes
         // values[10], the next values[11], and so on.
-        int a = 10;
-        for (int i = 0; i < 10; i++)
+        int a = Spell.StatCount;
+        for (int i = 0; i < Spell.StatCount; i++)
         {
             var stat = (Stat)i;
             r.Values[i] = cfg.Bind(sec, stat + "Mult", values[i], Range("", MultRange.min, MultRange.max));
@@ -508,7 +508,7 @@ public static class SpellBook
 
         var shape = shapes[0];
         spell.ShapeId = shape.Id;
-        for (int i = 0; i < 10; i++) spell.Stats[i] = shape.Value(i);
+        for (int i = 0; i < Spell.StatCount; i++) spell.Stats[i] = shape.Value(i);
 
         // Doom ignores modifiers.
         var mods = shape.Id == Doom
@@ -528,7 +528,7 @@ public static class SpellBook
         // With weight 1.5, a 0.8 multiplier on a higher-is-better stat becomes 1 + (−0.2 × 1.5) =
         // 0.7, a 1.2 multiplier on a cost becomes 1.3, and an add of +1 on a cost becomes 1.5;
         // helpful parts stay as they are, and Size is never scaled.
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < Spell.StatCount; i++)
         {
             float mult = mod.Value(i);
             float add = mod.AddOf(i);
@@ -545,7 +545,7 @@ public static class SpellBook
 
     static void Clamp(Spell s)
     {
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < Spell.StatCount; i++)
         {
             (float min, float max) = RangeOf(s.ShapeId, i);
             s.Stats[i] = Math.Min(max, Math.Max(min, s.Stats[i]));
@@ -565,7 +565,7 @@ public static class SpellBook
     {
         var spell = new Spell { ShapeId = FizzleShape, Fizzle = why, Detail = detail };
         spell.Roles.AddRange(from.Roles);
-        for (int i = 0; i < 10; i++) spell.Stats[i] = FizzleRole.Value(i);
+        for (int i = 0; i < Spell.StatCount; i++) spell.Stats[i] = FizzleRole.Value(i);
         Clamp(spell);
         return spell;
     }
@@ -577,7 +577,7 @@ public static class SpellBook
     {
         var spell = new Spell { ShapeId = Fireball };
         var role = RoleById(Fireball);
-        for (int i = 0; i < 10; i++) spell.Stats[i] = role.Value(i);
+        for (int i = 0; i < Spell.StatCount; i++) spell.Stats[i] = role.Value(i);
         Clamp(spell);
         return spell;
     }
