@@ -98,7 +98,7 @@ public static class SpellBook
     /// </summary>
     static readonly (float min, float max)[] StatRange =
     {
-        (0f, 1000f), (0f, 1000f), (0f, 5f), (0.1f, 100f), (0.05f, 30f),
+        (0f, 1000f), (0f, 1000f), (0f, MaxSplashRadius), (0.1f, 100f), (0.05f, 30f),
         (0f, 200f), (0f, 10f), (0f, 20f), (1f, 30f), (0.1f, 10f),
     };
 
