@@ -194,8 +194,7 @@ namespace Magic
                     }
                 }
 
-                bool listen = VoiceEnabled.Value && inHand != null;
-                Speech.Listening = listen;
+                Speech.Listening = VoiceEnabled.Value && inHand != null;
             }
 
             Speech.Tick();
