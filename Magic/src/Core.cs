@@ -213,9 +213,9 @@ public static class SpellBook
             string desc =
                         i == (int)Stat.Size ? "Fireball size: 1 = normal. Changes both how big it looks and how big a target it hits." :
                         i == (int)Stat.SplashRadius && role.Id == Doom ? "Blast radius in metres. Hits everyone inside, the caster included." :
-                        i == (int)Stat.SplashRadius ? $"Blast radius in metres. Hits everyone inside, the caster included. Capped at the largest blast the explosion can show." :
+                        i == (int)Stat.SplashRadius ? "Blast radius in metres. Hits everyone inside, the caster included. Capped at the largest blast the explosion can show." :
                         i == (int)Stat.EnergyCost && role.Id == Doom ? "Not used: doom drains the whole wand." :
-                        i == (int)Stat.EnergyCost ? $"Battery bars this spell uses. The wand's total is Hatter's Ember Wand FireballsPerCharge setting." :
+                        i == (int)Stat.EnergyCost ? "Battery bars this spell uses. The wand's total is Hatter's Ember Wand FireballsPerCharge setting." :
                         "";
             (float min, float max) = RangeOf(role.Id, i);
             // The config key is the stat's name, and RangeOf lets Doom's entries accept larger
