@@ -396,10 +396,10 @@ internal sealed class DoomCharge : UnityEngine.MonoBehaviour
             fontStyle = UnityEngine.FontStyle.Bold,
             wordWrap = false
         };
-        UnityEngine.Font boom = WarningFont();
-        if (boom != null)
+        UnityEngine.Font face = WarningFont();
+        if (face != null)
         {
-            style.font = boom;
+            style.font = face;
             // A found face is drawn at its normal weight; bold stays only on the skin's default
             // font.
             style.fontStyle = UnityEngine.FontStyle.Normal;
