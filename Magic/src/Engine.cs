@@ -24,7 +24,7 @@ namespace Magic
         const string Placeholder = "Z Q Z Q Z Q Z Q @init";
 
         // sherpa-onnx.dll is resolved by ours in Speech.ResolveFrom.
-        // NoInlining keeps the engine's script behind that resolver even if
+        // NoInlining keeps the engine's wrapper assembly behind that resolver even if
         // anything larger ever loads it.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Start(string modelDir)

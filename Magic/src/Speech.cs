@@ -33,7 +33,7 @@ namespace Magic
         /// </summary>
         public static volatile bool Ready;
 
-        // A phrase spoken aloud, handed to the stone that hears it.
+        // Phrases heard by the listener, for Plugin.Update to send as chat.
         public static readonly ConcurrentQueue<string> Heard = new ConcurrentQueue<string>();
 
         // The word test's current batch, separately, so it cannot fire a spell.
@@ -86,7 +86,7 @@ namespace Magic
             return null;
         }
 
-        // Answer the engine's own script with ours, from the same folder.
+        // Answer requests for the engine's wrapper assembly with ours, from the same folder.
         public static void ResolveFrom(string dir)
         {
             // Each call adds another handler. Returning null for every other assembly name leaves
