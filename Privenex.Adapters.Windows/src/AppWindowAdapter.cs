@@ -175,7 +175,7 @@ public sealed class AppWindowAdapter : IAdapter
             throw new AdapterException(IpcErrorCode.VerificationFailed, $"{app.DisplayName} opened but is not responding.",
                 verification: VerificationStatus.Failed, checks: checks);
 
-        // Gated on/off: a placement problem becomes arrange_failed, not a failed launch.
+        // Gated on/off: a placement problem shows as its placed_beside_privenex check, not a failed launch.
         checks.Add(_placer.PlaceAsCheck(found, createdByPrivenex: true));
         // The evidence hash depends only on the app id, so every verified launch of the same app
         // yields the same digest.
